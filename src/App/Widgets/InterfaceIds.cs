@@ -1,0 +1,11 @@
+using System;
+
+namespace App.Widgets
+{
+    public class InterfaceIds
+    {
+		public InterfaceIds() {  }
+
+		public static Guid InterfaceId = new Guid(Literals.bbi());
+	}
+}

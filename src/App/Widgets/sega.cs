@@ -1,0 +1,543 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace App.Widgets {
+	public class DibImage : IDisposable {
+		const uint ProfileEmbedded = 0x4D424544;
+		const uint ProfileLinked = 0x4C494E4B;
+		const uint ColorSpaceSrgb = 0x73524742;
+
+		static readonly string pluginDirectory = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), a.ResourceStrings.bdd());
+		nint buffer = IntPtr.Zero, pixelData = IntPtr.Zero;
+		BitmapV5Header sourceHeader, resolvedHeader;
+		int headerSize = 0, pixelDataSize = 0;
+		string libraryVersion, libraryName, libraryPath, sourceName, sourcePath, errorMessage;
+		bool hasAlpha = false;
+		int dataSize = 0;
+		string imageDescription;
+		long elapsedMilliseconds;
+
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+		delegate int PluginInfoFunc(int index, StringBuilder text, int size);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
+		delegate int PluginCheckFunc([MarshalAs(UnmanagedType.LPStr)] string fn, [In, Out] IntPtr bih);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+		delegate int PluginCheckUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, [In, Out] IntPtr bih);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
+		delegate int DecodeInfoFunc([MarshalAs(UnmanagedType.LPStr)] string fn, int length, uint flags, DecodeResult info);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+		delegate int DecodeInfoUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, int length, uint flags, DecodeResult info);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+		delegate int DecodeInfoFromBufferFunc([In, Out] IntPtr lpMem, int length, uint flags, DecodeResult info);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+		delegate int ProgressCallback(int done, int total, int p2);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
+		delegate LoadStatus DecodePixelsFunc([MarshalAs(UnmanagedType.LPStr)] string fn, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int p6);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+		delegate LoadStatus DecodePixelsUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int p6);
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+		delegate LoadStatus DecodePixelsFromBufferFunc([In, Out] nint lpMem, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int p6);
+
+		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
+		static extern nint LoadLibrary(string lpFileName);
+		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
+		static extern nint FreeLibrary(nint hLibModule);
+		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
+		static extern nint GetProcAddress(nint hModule, [MarshalAs(UnmanagedType.LPStr)] string lpProcName);
+		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = true, CharSet = CharSet.Unicode)]
+		static extern int GetShortPathName([MarshalAs(UnmanagedType.LPTStr)] string lpszLongPath, [MarshalAs(UnmanagedType.LPTStr)] StringBuilder lpszShortPath, int cchBuffer);
+
+		public static string GetPluginDirectory() => pluginDirectory;
+		public string GetLibraryVersion() => libraryVersion;
+		protected void SetLibraryVersion(string value) {
+			libraryVersion = value;
+		}
+		public string GetLibraryName() => libraryName;
+		protected void SetLibraryName(string value) {
+			libraryName = value;
+		}
+		public string GetLibraryPath() => libraryPath;
+		protected void SetLibraryPath(string value) {
+			libraryPath = value;
+		}
+		public string GetHeaderType() => ((HeaderKind)sourceHeader.lt).ToString();
+		public string GetSourceName() => sourceName;
+		protected void SetSourceName(string value) {
+			sourceName = value;
+		}
+		public string GetSourcePath() => sourcePath;
+		protected void SetSourcePath(string value) {
+			sourcePath = value;
+		}
+		public int GetPlanes() => sourceHeader.lw;
+		public int GetBitCount() => sourceHeader.lx;
+		public CompressionKind GetCompression() => sourceHeader.ly;
+		public uint GetRawImageSize() => sourceHeader.lz;
+		public string GetColorSpace() => ((ColorSpaceKind)sourceHeader.mi).ToString();
+		public uint GetSourceProfileOffset() => sourceHeader.mo;
+		public uint GetProfileOffset() => resolvedHeader.mo;
+		public uint GetProfileSize() => sourceHeader.mp;
+		public string GetErrorMessage() => errorMessage;
+		protected void SetErrorMessage(string value) {
+			errorMessage = value;
+		}
+		public byte[] GetProfileBytes() => resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp >= 152u ? ((Func<byte[]>)(() => {
+			var o = new byte[resolvedHeader.mp];
+			Marshal.Copy(buffer + (int)resolvedHeader.mo, o, 0, (int)resolvedHeader.mp);
+			return o;
+		}))() : null;
+		public DisplayNative.RenderingIntentFlags GetRenderingIntent() => (DisplayNative.RenderingIntentFlags)resolvedHeader.mn;
+		public void SetRenderingIntent(DisplayNative.RenderingIntentFlags value) {
+			resolvedHeader.mn = (uint)value;
+			Marshal.StructureToPtr(resolvedHeader, buffer, false);
+		}
+		public int GetWidth() => sourceHeader.lu;
+		public int GetHeight() => sourceHeader.lv;
+		public float GetHorizontalDpi() => sourceHeader.ma != 0 ? sourceHeader.ma * 0.0254f : 72f;
+		public float GetVerticalDpi() => sourceHeader.mb != 0 ? sourceHeader.mb * 0.0254f : 72f;
+		public bool HasAlphaChannel() => hasAlpha;
+		protected void SetHasAlphaChannel(bool value) {
+			hasAlpha = value;
+		}
+		public BitmapV5Header GetResolvedHeader() => resolvedHeader;
+		protected void SetResolvedHeader(BitmapV5Header value) {
+			resolvedHeader = value;
+		}
+		public nint GetDataPointer() => buffer;
+		public int GetDataSize() => dataSize;
+		protected void SetDataSize(int value) {
+			dataSize = value;
+		}
+		public nint GetBufferStart() => buffer;
+		public nint GetPixelDataPointer() => pixelData;
+		public string GetImageDescription() => imageDescription;
+		protected void SetImageDescription(string value) {
+			imageDescription = value;
+		}
+		public long GetElapsedMilliseconds() => elapsedMilliseconds;
+		void SetElapsedMilliseconds(long value) {
+			elapsedMilliseconds = value;
+		}
+
+		public DibImage(byte[] b) {
+			var sw = Stopwatch.StartNew();
+			var h = GCHandle.Alloc(b, GCHandleType.Pinned);
+			LoadDib(h.AddrOfPinnedObject(), IntPtr.Zero, b.Length, true);
+			h.Free();
+			SetElapsedMilliseconds(sw.ElapsedMilliseconds);
+			sw.Reset();
+		}
+		public DibImage(string file, byte[] b, string dir, Func<int, int, int, int> update = null) {
+			var sw = Stopwatch.StartNew();
+			byte[] lpMem;
+			Stream stm = null;
+			long length = 0;
+			int count = 0;
+
+			var sb = new StringBuilder(2048);
+			LoadStatus rc = LoadStatus.Success;
+			try {
+				if (b == null && String.IsNullOrEmpty(file) || String.IsNullOrEmpty(dir))
+					throw new ArgumentException();
+				if (b != null) {
+					lpMem = b;
+					length = count = lpMem.Length;
+				} else {
+					int n2 = sb.Capacity;
+					n2 = GetShortPathName(file, sb, n2);
+					SetSourcePath(n2 > 0 ? sb.ToString() : file);
+
+					stm = File.OpenRead(GetSourcePath()) ?? throw new FileLoadException();
+					length = stm.Length;
+
+					count = stm.Read(lpMem = new byte[2048], 0, 2048);
+					if (count < 2048 && length != count)
+						throw new FileLoadException();
+				}
+				var gch = GCHandle.Alloc(lpMem, GCHandleType.Pinned);
+				var hg = gch.AddrOfPinnedObject();
+
+				var bh = (BitmapFileHeader)Marshal.PtrToStructure(hg, typeof(BitmapFileHeader));
+				if (bh.kh == 0x42 && bh.ki == 0x4D && bh.kj <= length) {
+					int bs = Marshal.SizeOf(bh);
+					int ln = (int)(length - bs);
+
+					IntPtr btm;
+					GCHandle gch2 = default;
+					try {
+						if (b != null)
+							btm = hg + bs;
+						else {
+							var re = new byte[ln];
+							int nr = ln, pos = 0;
+
+							stm.Seek(bs, SeekOrigin.Begin);
+							update?.Invoke(0, ln, 0);
+							do {
+								count = stm.Read(re, pos, Math.Min(nr, 10 * 1024 * 1024));
+								pos += count;
+								nr -= count;
+								update?.Invoke(pos, ln, 0);
+							} while (count > 0 && nr > 0);
+
+							gch2 = GCHandle.Alloc(re, GCHandleType.Pinned);
+							btm = gch2.AddrOfPinnedObject();
+						}
+
+						var ibm = btm + (int)(bh.km - bs);
+
+						if (LoadDib(btm, ibm, ln, true))
+							return;
+						throw new ArgumentException();
+					} finally {
+						gch.Free();
+						if (gch2.IsAllocated)
+							gch2.Free();
+					}
+				}
+				foreach (string af in Directory.EnumerateFiles(dir, a.ResourceStrings.bcs(), SearchOption.TopDirectoryOnly)) {
+					IntPtr hLib = LoadLibrary(af);
+					if (hLib == IntPtr.Zero)
+						continue;
+
+					PluginInfoFunc bmi;
+					PluginCheckFunc lic;
+					PluginCheckUnicodeFunc licW;
+					DecodeInfoFunc lis = null;
+					DecodeInfoUnicodeFunc lisW = null;
+					DecodeInfoFromBufferFunc liw = null;
+					DecodePixelsFunc bdload = null;
+					DecodePixelsUnicodeFunc bdloadW = null;
+					DecodePixelsFromBufferFunc bdloadM = null;
+					try {
+						var p = GetProcAddress(hLib, a.ResourceStrings.bct());
+						bmi = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginInfoFunc));
+
+						p = GetProcAddress(hLib, a.ResourceStrings.bcu());
+						lic = (PluginCheckFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckFunc));
+
+						p = GetProcAddress(hLib, a.ResourceStrings.bcv());
+						if (p != IntPtr.Zero)
+							licW = (PluginCheckUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckUnicodeFunc));
+						else licW = null;
+
+						if (b == null) {
+							p = GetProcAddress(hLib, a.ResourceStrings.bcw());
+							lis = (DecodeInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFunc));
+
+							p = GetProcAddress(hLib, a.ResourceStrings.bcx());
+							bdload = (DecodePixelsFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFunc));
+
+							p = GetProcAddress(hLib, a.ResourceStrings.bcy());
+							if (p != IntPtr.Zero)
+								lisW = (DecodeInfoUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoUnicodeFunc));
+							else lisW = null;
+
+							p = GetProcAddress(hLib, a.ResourceStrings.bcz());
+							if (p != IntPtr.Zero)
+								bdloadW = (DecodePixelsUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsUnicodeFunc));
+							else bdloadW = null;
+						} else {
+							p = GetProcAddress(hLib, a.ResourceStrings.bcw());
+							liw = (DecodeInfoFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFromBufferFunc));
+
+							p = GetProcAddress(hLib, a.ResourceStrings.bcx());
+							bdloadM = (DecodePixelsFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFromBufferFunc));
+						}
+					} catch {
+						FreeLibrary(hLib);
+						continue;
+					}
+
+					SetLibraryPath(af);
+					bmi(0, sb, sb.Capacity);
+					SetLibraryName(sb.ToString());
+					bmi(1, sb, sb.Capacity);
+					SetLibraryVersion(sb.ToString());
+
+					if ((licW == null 
+						? lic(GetSourcePath(), hg) 
+						: licW(file, hg)) != 0) {
+						var rt = new DecodeResult();
+						long chunk = 0;
+						if ((b == null
+							? lisW == null 
+								? lis(GetSourcePath(), 0, 0u, rt)
+								: lisW(file, 0, 0u, rt)
+							: liw(hg, count, 1u, rt)
+						) == 0) {
+							/* When the image exceeds 200 MB in raw bitmap data,
+							   increase the GC's awareness */
+							if ((chunk = rt.awh * rt.awi * 4) >= 200_000_000L) {
+								GC.AddMemoryPressure(chunk);
+								GC.Collect(2, GCCollectionMode.Forced);
+								GC.WaitForFullGCComplete();
+							}
+							if (rt.awm != IntPtr.Zero) {
+								var cs = MemoryNative.LocalLock(rt.awm);
+								SetImageDescription(Marshal.PtrToStringAnsi(cs));
+								MemoryNative.LocalUnlock(rt.awm);
+								MemoryNative.LocalFree(rt.awm);
+							}
+						}
+
+						IntPtr hbi = IntPtr.Zero,
+							hbits = IntPtr.Zero;
+						ProgressCallback invoke = (p0, p1, p2) => update != null ? update(p0, p1, p2) : 0;
+						var result = b == null
+							? bdloadW == null 
+								? bdload(GetSourcePath(), 0, 0u, ref hbi, ref hbits, invoke, 0) 
+								: bdloadW(file, 0, 0u, ref hbi, ref hbits, invoke, 0)
+							: bdloadM(hg, count, 1u, ref hbi, ref hbits, invoke, 0);
+						rc = result;
+						if (result == LoadStatus.Success) {
+							try {
+								if (LoadDib(MemoryNative.LocalLock(hbi), MemoryNative.LocalLock(hbits), 0, true))
+									SetSourceName(file);
+								return;
+							} finally {
+								MemoryNative.LocalUnlock(hbi);
+								MemoryNative.LocalUnlock(hbits);
+								MemoryNative.LocalFree(hbi);
+								MemoryNative.LocalFree(hbits);
+								if (chunk >= 200_000_000L)
+									GC.RemoveMemoryPressure(chunk);
+								gch.Free();
+								FreeLibrary(hLib);
+								SetElapsedMilliseconds(sw.ElapsedMilliseconds);
+							}
+						}
+					}
+					FreeLibrary(hLib);
+				}
+				gch.Free();
+				throw rc switch {
+					LoadStatus.OutOfMemory or LoadStatus.MemoryError => new OutOfMemoryException(),
+					LoadStatus.ReadError or LoadStatus.FileError => new FileLoadException(),
+					_ => new Exception()
+				};
+			} finally {
+				if (stm != null)
+					stm.Close();
+				sw.Reset();
+			}
+		}
+		~DibImage() {
+			Release(false);
+		}
+
+		public static string[] GetSupportedFormats(string dir) {
+			var e = Directory.EnumerateFiles(dir, a.ResourceStrings.bcs(), SearchOption.TopDirectoryOnly);
+			var s = new StringBuilder(2048);
+			var l = new List<string>();
+			var sep = new char[] { ';', ' ' };
+			foreach (string file in e) {
+				IntPtr hLib = LoadLibrary(file);
+				if (hLib == IntPtr.Zero)
+					continue;
+				PluginInfoFunc gft;
+				try {
+					gft = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(GetProcAddress(hLib, a.ResourceStrings.bct()), typeof(PluginInfoFunc));
+				} catch {
+					FreeLibrary(hLib);
+					continue;
+				}
+				int r = 2;
+				while (gft(r, s, s.Capacity) != 0) {
+					r += 2;
+					l.AddRange(s.ToString().ToLower().Split(sep, StringSplitOptions.RemoveEmptyEntries));
+				}
+				FreeLibrary(hLib);
+			}
+			return l.Distinct().ToArray();
+		}
+
+		public void Dispose() {
+			Release(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected virtual void Release(bool disposing) {
+			if (buffer != IntPtr.Zero) {
+				Marshal.FreeCoTaskMem(buffer);
+				GC.RemoveMemoryPressure(GetDataSize());
+				buffer = IntPtr.Zero;
+			}
+		}
+		bool LoadDib(nint lpbi, nint lpBits, int offset = 0, bool bPad = true) {
+			IntPtr lp;
+			int len = 0, i = 0, 
+				cl = 0, mo = 0;
+
+			lp = lpbi;
+			sourceHeader.lt = (uint)Marshal.ReadInt32(lp + (i = 0));
+			sourceHeader.lu = Marshal.ReadInt32(lp + (i += sizeof(int)));
+			sourceHeader.lv = Marshal.ReadInt32(lp + (i += sizeof(int)));
+			sourceHeader.lw = (ushort)Marshal.ReadInt16(lp + (i += sizeof(int)));
+			sourceHeader.lx = ((ushort)Marshal.ReadInt16(lp + (i += sizeof(ushort))));
+			sourceHeader.ly = (CompressionKind)(uint)Marshal.ReadInt32(lp + (i += sizeof(ushort)));
+			sourceHeader.lz = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.ma = Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.mb = Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.mc = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.md = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			if (sourceHeader.lt > 40) {
+				sourceHeader.me = (uint)Marshal.ReadInt32(lp + (i = 40));
+				sourceHeader.mf = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.mg = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.mh = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.mi = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.mj = (CieXyzTriple)Marshal.PtrToStructure(lp + (i += sizeof(uint)), typeof(CieXyzTriple));
+				sourceHeader.mk = (uint)Marshal.ReadInt32(lp + (i += 36));
+				sourceHeader.ml = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.mm = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				if (sourceHeader.lt > 108) {
+					sourceHeader.mn = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+					sourceHeader.mo = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+					sourceHeader.mp = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+					sourceHeader.mq = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				}
+			}
+
+			resolvedHeader = sourceHeader;
+
+			headerSize = 124;
+
+			if (resolvedHeader.lt == 40u) {
+				if (resolvedHeader.lx == 16 || resolvedHeader.lx == 32)
+					headerSize += 16;
+			}
+
+			/* -- Number of colors in the table ... */
+			int ct = (int)(resolvedHeader.mc == 0u 
+				? resolvedHeader.lx <= 8 ? Math.Pow(2, resolvedHeader.lx) : 0 
+				: resolvedHeader.mc);
+			cl = ct * (int)sizeof(uint);
+			headerSize += cl;
+
+			len += (int)sourceHeader.lt;
+			if (resolvedHeader.lt == 124u && resolvedHeader.mi == ProfileEmbedded) {
+				mo = (int)resolvedHeader.mo;
+
+				/* Fixup offset */
+				resolvedHeader.mo = (uint)headerSize;
+				headerSize += (int)resolvedHeader.mp;
+			}
+
+			IntPtr dp;
+
+			if (resolvedHeader.ly == 0 || resolvedHeader.ly == CompressionKind.BI_BITFIELDS) {
+				double _s = resolvedHeader.lx / 8.0;
+				resolvedHeader.lz = (uint)(_s * resolvedHeader.lu);
+				
+				/* Size of each scanline padded to 4-byte padding, multiplied by height */
+				resolvedHeader.lz = (uint) (((((long) resolvedHeader.lz + 3u) & ~3u) * resolvedHeader.lv));
+
+				Marshal.WriteInt32(lp + 20, (int)resolvedHeader.lz);
+				pixelDataSize = (int)resolvedHeader.lz;
+			}
+
+			if (resolvedHeader.ma == 0) {
+				resolvedHeader.ma = 2834;
+				Marshal.WriteInt32(lp + 24, 2834);
+			}
+			if (resolvedHeader.mb == 0) {
+				resolvedHeader.mb = 2834;
+				Marshal.WriteInt32(lp + 28, 2834);
+			}
+			if (resolvedHeader.lt < 108 || resolvedHeader.mi == ProfileLinked || (resolvedHeader.mi == ProfileEmbedded && (resolvedHeader.mo == 0u || resolvedHeader.mp == 0u)))
+				resolvedHeader.mi = ColorSpaceSrgb;
+
+			resolvedHeader.lt = 124u;
+			headerSize = 124 + cl + (resolvedHeader.mi == ProfileEmbedded ? (int)resolvedHeader.mp : 0);
+
+			SetHasAlphaChannel((bPad && resolvedHeader.ly == 0 && resolvedHeader.lx == 32) || (resolvedHeader.ly == CompressionKind.BI_BITFIELDS && resolvedHeader.me == 0xFF0000 && resolvedHeader.mf == 0xFF00 && resolvedHeader.mg == 0xFF && resolvedHeader.mh == 0xFF000000));
+			buffer = Marshal.AllocCoTaskMem(headerSize + pixelDataSize);
+			pixelData = buffer + headerSize;
+
+			dp = buffer;
+
+			/* +124 for BITMAPV5HEADER */
+			Marshal.StructureToPtr(resolvedHeader, dp, true);
+
+			dp += (int)Marshal.SizeOf(resolvedHeader);
+
+			if (cl > 0) {
+				MemoryNative.CopyMemory(dp, lp + len, cl);
+				dp += cl; /* Advance */
+			}
+
+			/* -- Profile data, if any */
+			if (resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp > 0) {
+				MemoryNative.CopyMemory(dp, lp + mo, (int)resolvedHeader.mp);
+			}
+
+			if (offset > 0) {
+				offset -= pixelDataSize;
+				var src = lpBits != IntPtr.Zero
+					? (IntPtr)lpBits
+					: lp + offset;
+				MemoryNative.CopyMemory(pixelData, src, pixelDataSize);
+			}
+			else MemoryNative.CopyMemory(pixelData, lpBits, pixelDataSize);
+
+			if (sourceHeader.lt != 124u) SetErrorMessage(a.ResourceStrings.bda());
+			else if (resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp >= 152u) {
+				try {
+					using (var profile = new FallbackStrings(buffer + (int)resolvedHeader.mo, resolvedHeader.mp))
+						SetErrorMessage(profile.hp());
+				}
+				catch { SetErrorMessage(a.ResourceStrings.bdb()); }
+			}
+			else SetErrorMessage(a.ResourceStrings.bdc());
+
+			SetDataSize(headerSize + pixelDataSize);
+
+			GC.AddMemoryPressure(GetDataSize());
+			return true;
+		}
+	}
+
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
+	public struct ColorProfileHeader {
+		uint signature;
+		uint version;
+		public uint Size;
+
+		public ColorSpaceType ColorSpace;
+
+		public IntentType Intent;
+		public CieXyzTriple Endpoints;
+
+		public uint GammaRed, GammaGreen, GammaBlue;
+
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+		public string FileName;
+
+		public ColorProfileHeader(bool ms) {
+			signature = 0x50534F43;
+			version = 1024;
+			Size = (uint) Marshal.SizeOf(typeof(ColorProfileHeader));
+			ColorSpace = (ColorSpaceType) (uint) (ms ? 0x73524742 : 0x57696E20);
+			Intent = IntentType.LCS_GM_GRAPHICS;
+			Endpoints = default;
+			GammaRed = GammaGreen = GammaBlue = 0;
+			FileName = new string('\0', 260);
+		}
+		public ColorProfileHeader(string str) {
+			signature = 0x50534F43;
+			version = 1024;
+			Size = (uint)Marshal.SizeOf(typeof(ColorProfileHeader));
+			ColorSpace = 0x0;
+			Intent = IntentType.LCS_GM_GRAPHICS;
+			Endpoints = default;
+			GammaRed = GammaGreen = GammaBlue = 0;
+			FileName = str;
+		}
+	}
+}
