@@ -261,7 +261,7 @@ public class MainForm : ViewerFormBase, IViewerHost
 
     private void InitializeBYDLayout()
     {
-        if (!VisualStyleHelper.IsWindows10Rs5OrLater())
+        if (!VisualStyleHelper.IsWindows10Rs5OrLater)
             return;
         Modernize(darkMode);
         // Determine the mode of ToolStripMenuItem should have
@@ -285,13 +285,13 @@ public class MainForm : ViewerFormBase, IViewerHost
                 }
             };
         ToolStripMenuItem dwmOpt = new(a.Literals.bdn(), null, modeItems);
-        if (VisualStyleHelper.IsWindows11OrLater())
+        if (VisualStyleHelper.IsWindows11OrLater)
         {
             ToolStripMenuItem[] backdropItems = new ToolStripMenuItem[4] {
-                new(a.Literals.bdo()) { Checked = backdrop == DwmHelper.BackdropType.Default,    Tag = DwmHelper.BackdropType.Default },
+                new(a.Literals.bdo()) { Checked = backdrop == DwmHelper.BackdropType.Auto,    Tag = DwmHelper.BackdropType.Auto },
                 new(a.Literals.bdp()) { Checked = backdrop == DwmHelper.BackdropType.None,       Tag = DwmHelper.BackdropType.None },
-                new(a.Literals.bdq()) { Checked = backdrop == DwmHelper.BackdropType.Mica,       Tag = DwmHelper.BackdropType.Mica },
-                new(a.Literals.bdr()) { Checked = backdrop == DwmHelper.BackdropType.TabbedMica, Tag = DwmHelper.BackdropType.TabbedMica }
+                new(a.Literals.bdq()) { Checked = backdrop == DwmHelper.BackdropType.Main,       Tag = DwmHelper.BackdropType.Main },
+                new(a.Literals.bdr()) { Checked = backdrop == DwmHelper.BackdropType.Tabbed, Tag = DwmHelper.BackdropType.Tabbed }
             };
             foreach (ToolStripMenuItem item in backdropItems)
                 item.Click += (sender, e) =>
@@ -604,13 +604,13 @@ public class MainForm : ViewerFormBase, IViewerHost
                 else if (arg == a.Literals.bgu() || arg == a.Literals.bgv())
                     darkMode = false;
                 else if (arg == a.Literals.bgw() || arg == a.Literals.bgx())
-                    newBackdrop = DwmHelper.BackdropType.Default;
+                    newBackdrop = DwmHelper.BackdropType.Auto;
                 else if (arg == a.Literals.bgy() || arg == a.Literals.bgz() || arg == a.Literals.bha())
                     newBackdrop = DwmHelper.BackdropType.None;
                 else if (arg == a.Literals.bhb() || arg == a.Literals.bhc())
-                    newBackdrop = DwmHelper.BackdropType.Mica;
+                    newBackdrop = DwmHelper.BackdropType.Main;
                 else if (arg == a.Literals.bhd() || arg == a.Literals.bhe())
-                    newBackdrop = DwmHelper.BackdropType.TabbedMica;
+                    newBackdrop = DwmHelper.BackdropType.Tabbed;
             }
             if (Backdrop != newBackdrop)
                 Backdrop = newBackdrop;
@@ -648,16 +648,16 @@ public class MainForm : ViewerFormBase, IViewerHost
         settings += !darkMode.HasValue ? a.Literals.bif() : a.Literals.bbe();
         switch (Backdrop)
         {
-            case DwmHelper.BackdropType.Default:
+            case DwmHelper.BackdropType.Auto:
                 settings += a.Literals.bgw();
                 break;
             case DwmHelper.BackdropType.None:
                 settings += a.Literals.bgy();
                 break;
-            case DwmHelper.BackdropType.Mica:
+            case DwmHelper.BackdropType.Main:
                 settings += a.Literals.bhb();
                 break;
-            case DwmHelper.BackdropType.TabbedMica:
+            case DwmHelper.BackdropType.Tabbed:
                 settings += a.Literals.bhd();
                 break;
         }
@@ -792,7 +792,7 @@ public class MainForm : ViewerFormBase, IViewerHost
             PasteFromClipboard();
         else if (args.Length != 0)
             Load += (sender, e) => OpenFiles(args.Select(StringExtensions.ReplaceTrailingQuote).ToArray());
-        Log(string.Format(a.Literals.bij(), ColorProfileHelper.IsWcsEnabled() ? a.Literals.bil() : a.Literals.bik()), MessageKind.Information);
+        Log(string.Format(a.Literals.bij(), ColorProfileHelper.IsWcsEnabled ? a.Literals.bil() : a.Literals.bik()), MessageKind.Information);
         UpdateTitle();
         UpdateSliderVisibility();
     }
@@ -1265,7 +1265,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                     bitCountTextBox.Text = currentImage.GetBitCount().ToString();
                     compressionTextBox.Text = currentImage.GetCompression().ToString();
                     imageSizeTextBox.Text = currentImage.GetRawImageSize().ToString();
-                    if (currentImage.GetHeaderType() == App.Widgets.x.BITMAPV5HEADER.ToString())
+                    if (currentImage.GetHeaderType() == HeaderKind.BITMAPV5HEADER.ToString())
                     {
                         colorSpaceTextBox.Text = currentImage.GetColorSpace();
                         profileOffsetTextBox.Text = currentImage.GetSourceProfileOffset().ToString();
@@ -1352,7 +1352,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         if (!renderDisplay && !renderManaged)
             return;
         IntPtr screenDc = DisplayNative.GetDC(Handle);
-        DisplayNative.SetICMMode(screenDc, DisplayNative.IcmMode.ICM_OFF);
+        DisplayNative.SetICMMode(screenDc, DisplayNative.IcmMode.IcmOff);
         IntPtr memoryDc = DisplayNative.CreateCompatibleDC(screenDc);
         IntPtr display = IntPtr.Zero;
         IntPtr managed = IntPtr.Zero;
@@ -1376,7 +1376,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         {
             if (display != IntPtr.Zero || (display = DisplayNative.CreateCompatibleBitmap(screenDc, width, height)) != IntPtr.Zero)
             {
-                DisplayNative.SetICMMode(memoryDc, DisplayNative.IcmMode.ICM_OFF);
+                DisplayNative.SetICMMode(memoryDc, DisplayNative.IcmMode.IcmOff);
                 IntPtr flattened = IntPtr.Zero;
                 IntPtr source = bits;
                 if (flattenAlpha)
@@ -1384,7 +1384,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                     if (flattenAlpha = ColorFilter(bits, ref flattened, width, height, true))
                         source = flattened;
                 }
-                if (DisplayNative.SetDIBits(memoryDc, display, 0u, (uint)height, source, header, DisplayNative.ColorUsage.DIB_RGB_COLORS) > 0)
+                if (DisplayNative.SetDIBits(memoryDc, display, 0u, (uint)height, source, header, DisplayNative.ColorUsage.RgbColors) > 0)
                 {
                     displayBitmap = display;
                     bitmapSizes[0].Width = width;
@@ -1417,7 +1417,7 @@ public class MainForm : ViewerFormBase, IViewerHost
 
     private bool ConvertBitmap(IntPtr dc, ref IntPtr bitmap, IntPtr bits, IntPtr header, int width, int height, bool forPrinter, bool flattenAlpha = false)
     {
-        App.Widgets.ad info = (App.Widgets.ad)Marshal.PtrToStructure(header, typeof(App.Widgets.ad));
+        BitmapV5Header info = (BitmapV5Header)Marshal.PtrToStructure(header, typeof(BitmapV5Header));
         string printerProfileName = customPrinterProfileMenuItem.Checked ? printerProfile : printDocument.GetDriverName();
         App.Widgets.l sourceProfile = null;
         App.Widgets.l proofProfile = null;
@@ -1431,7 +1431,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         {
             try
             {
-                sourceProfile = new App.Widgets.l(new IntPtr((long)(uint)((int)currentImage.GetBufferStart() + (int)currentImage.GetProfileOffset())), currentImage.GetProfileSize());
+                sourceProfile = new App.Widgets.l(currentImage.GetBufferStart() + (int)currentImage.GetProfileOffset(), currentImage.GetProfileSize());
             }
             catch
             {
@@ -1469,19 +1469,19 @@ public class MainForm : ViewerFormBase, IViewerHost
             RenderIntent proofingIntent = proofingEnabled ? proofIntent : printerIntent;
             if (profileCount == 2u)
             {
-                ColorProfileHelper.SelectCMM(alternateCmmCheckBox.Checked ? ColorProfileHelper.CmmSignature.Adobe : ColorProfileHelper.CmmSignature.Default);
+                ColorProfileHelper.SelectCMM(alternateCmmCheckBox.Checked ? ColorProfileHelper.CmmSignature.CmmVariantB : ColorProfileHelper.CmmSignature.CmmVariantA);
                 intents.il(intent);
                 intents.ik(intent);
             }
             else if (alternateCmmCheckBox.Checked)
             {
-                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.Adobe);
+                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.CmmVariantB);
                 intents.ik(proofingIntent);
                 intents.il(intent);
             }
             else
             {
-                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.Default);
+                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.CmmVariantA);
                 intents.il(proofingIntent);
                 intents.ik(proofingIntent);
                 intents.im(intent);
@@ -1529,7 +1529,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 MemoryNative.CopyMemory(headerCopy, header, headerSize);
                 IntPtr palette = headerCopy + Marshal.SizeOf(info);
                 App.Widgets.n.hw(transform, palette, format, colors, 1, paletteSize, palette, App.Widgets.n.q.BM_xRGBQUADS, paletteSize, IntPtr.Zero, 0u);
-                DisplayNative.SetDIBits(dc, bitmap, 0u, (uint)height, bits, headerCopy, DisplayNative.ColorUsage.DIB_RGB_COLORS);
+                DisplayNative.SetDIBits(dc, bitmap, 0u, (uint)height, bits, headerCopy, DisplayNative.ColorUsage.RgbColors);
                 Marshal.FreeCoTaskMem(headerCopy);
             }
             else
@@ -1554,7 +1554,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                     IntPtr unused = IntPtr.Zero;
                     ColorFilter(convertBuffer, ref unused, width, height, false);
                 }
-                info.ly = App.Widgets.z.BI_BITFIELDS;
+                info.ly = CompressionKind.BI_BITFIELDS;
                 info.me = 0x00FF0000u;
                 info.mf = 0x0000FF00u;
                 info.mg = 0x000000FFu;
@@ -1562,7 +1562,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 info.lx = 32;
                 GCHandle handle = GCHandle.Alloc(info, GCHandleType.Pinned);
                 IntPtr infoPointer = handle.AddrOfPinnedObject();
-                DisplayNative.SetDIBits(dc, bitmap, 0u, (uint)height, convertBuffer, infoPointer, DisplayNative.ColorUsage.DIB_RGB_COLORS);
+                DisplayNative.SetDIBits(dc, bitmap, 0u, (uint)height, convertBuffer, infoPointer, DisplayNative.ColorUsage.RgbColors);
                 handle.Free();
             }
             DisplayNative.SelectObject(dc, oldBitmap);
@@ -1575,7 +1575,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         }
         finally
         {
-            ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.Default);
+            ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.CmmVariantA);
             if (transform != IntPtr.Zero)
                 App.Widgets.n.hw(transform);
             if (sourceProfile != null)
@@ -1691,8 +1691,8 @@ public class MainForm : ViewerFormBase, IViewerHost
             int colorCaps = GetDeviceCaps(informationContext, COLORMGMTCAPS);
             DisplayNative.DeleteDC(informationContext);
             printerIcmEnabled = devMode.IcmMethod != 0 || colorCaps != 0;
-            printerIcmBySystem = devMode.IcmMethod == DisplayNative.ah.SYSTEM;
-            printerIntent = devMode.PreferredIntent();
+            printerIcmBySystem = devMode.IcmMethod == DisplayNative.IcmMethodType.SYSTEM;
+            printerIntent = devMode.PreferredIntent;
             Log(string.Format(a.Literals.bjq(), new object[] { printDocument.PrinterSettings.PrinterName, devMode.IcmMethod, (App.Widgets.fm)colorCaps, printerIntent }), MessageKind.Information);
             MemoryNative.GlobalFree(devModeHandle);
         }
@@ -1701,7 +1701,7 @@ public class MainForm : ViewerFormBase, IViewerHost
     private void UpdateCheckBoxStates()
     {
         bool enabled = colorManagementCheckBox.Checked;
-        alternateCmmCheckBox.Enabled = enabled && ColorProfileHelper.HasRegistryOverride();
+        alternateCmmCheckBox.Enabled = enabled && ColorProfileHelper.HasRegistryOverride;
         softProofCheckBox.Enabled = enabled && (proofingEnabled || printerIcmEnabled);
     }
 
@@ -1709,10 +1709,10 @@ public class MainForm : ViewerFormBase, IViewerHost
     {
         char marker = new char[] { '-', '=', '*', '!', ':' }[(int)kind];
         string heading = string.Format(a.Literals.bjr(), marker, kind.ToString(), DateTime.Now).PadRight(80, marker);
-        int length = MessageNative.SendMessage(logTextBox.Handle, App.Widgets.bx.WM_GETTEXTLENGTH, IntPtr.Zero, IntPtr.Zero);
-        MessageNative.SendMessage(logTextBox.Handle, App.Widgets.bx.EM_SETSEL, (IntPtr)length, (IntPtr)length);
+        int length = MessageNative.SendMessage(logTextBox.Handle, WindowMessage.WM_GETTEXTLENGTH, IntPtr.Zero, IntPtr.Zero);
+        MessageNative.SendMessage(logTextBox.Handle, WindowMessage.EM_SETSEL, (IntPtr)length, (IntPtr)length);
         message = string.Format(a.Literals.bjs(), length > 0 ? a.Literals.bjt() : a.Literals.bbe(), heading, message);
-        MessageNative.SendMessage(logTextBox.Handle, App.Widgets.bx.EM_REPLACESEL, (IntPtr)1, lineEndingRegex.Replace(message + a.Literals.bjt(), a.Literals.bju()));
+        MessageNative.SendMessage(logTextBox.Handle, WindowMessage.EM_REPLACESEL, (IntPtr)1, lineEndingRegex.Replace(message + a.Literals.bjt(), a.Literals.bju()));
     }
 
     private void SaveRawData(string path, bool asBitmapFile)
@@ -1728,9 +1728,9 @@ public class MainForm : ViewerFormBase, IViewerHost
                     GCHandle handle = GCHandle.Alloc(rawData, GCHandleType.Pinned);
                     try
                     {
-                        App.Widgets.aa fileHeader = default(App.Widgets.aa);
+                        BitmapFileHeader fileHeader = default(BitmapFileHeader);
                         int fileHeaderSize = Marshal.SizeOf(fileHeader);
-                        App.Widgets.ad infoHeader = (App.Widgets.ad)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(App.Widgets.ad));
+                        BitmapV5Header infoHeader = (BitmapV5Header)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(BitmapV5Header));
                         handle.Free();
                         fileHeader.kh = 66;
                         fileHeader.ki = 77;
@@ -2983,14 +2983,14 @@ public class MainForm : ViewerFormBase, IViewerHost
         var sHeight = (int)Math.Floor(bounds.Height * (height / 100f));
         int destWidth, destHeight;
         var hn = g.GetHdc();
-        DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.ICM_OFF);
+        DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.IcmOff);
         var hdc = DisplayNative.CreateCompatibleDC(hn);
         var filtered = IntPtr.Zero;
         if (!printUnmanagedMenuItem.Checked && colorManagementCheckBox.Checked && (!printSystemManagedOnlyMenuItem.Checked || printerIcmBySystem) &&
             ConvertBitmap(hn, ref filtered, currentImage.GetPixelDataPointer(), currentImage.GetBufferStart(), currentImage.GetWidth(), currentImage.GetHeight(), true, false))
         {
             Log(a.Literals.bpn(), MessageKind.Information);
-            DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.ICM_DONE_OUTSIDEDC);
+            DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.IcmDoneOutsideDc);
         }
         else
             Log(a.Literals.bpo(), MessageKind.Information);
@@ -3016,12 +3016,12 @@ public class MainForm : ViewerFormBase, IViewerHost
             destHeight = (int)Math.Floor(currentImage.GetHeight() * (100f / currentImage.GetVerticalDpi()) * (height / 100f) * scaleFactor);
         }
         var backup = DisplayNative.SelectObject(hdc, filtered != IntPtr.Zero ? filtered : bitmaps[0]);
-        DisplayNative.SetStretchBltMode(hn, DisplayNative.StretchMode.HALFTONE);
-        DisplayNative.StretchBlt(hn, (sWidth - destWidth) / 2, (sHeight - destHeight) / 2, destWidth, destHeight, hdc, 0, 0, currentImage.GetWidth(), currentImage.GetHeight(), DisplayNative.RasterOperation.SRCCOPY);
+        DisplayNative.SetStretchBltMode(hn, DisplayNative.StretchMode.Halftone);
+        DisplayNative.StretchBlt(hn, (sWidth - destWidth) / 2, (sHeight - destHeight) / 2, destWidth, destHeight, hdc, 0, 0, currentImage.GetWidth(), currentImage.GetHeight(), DisplayNative.RasterOperation.SrcCopy);
         DisplayNative.SelectObject(hdc, backup);
         DisplayNative.DeleteDC(hdc);
         if (filtered != IntPtr.Zero) DisplayNative.DeleteObject(filtered);
-        DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.ICM_OFF);
+        DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.IcmOff);
         g.ReleaseHdc();
         e.HasMorePages = false;
     }

@@ -1,4 +1,5 @@
 using System;
+using a;
 
 namespace App.Widgets
 {

@@ -35,7 +35,7 @@ namespace App.Widgets {
     /// Retrieves the desktop folder of the shell namespace.
     /// </summary>
     [DllImport("shell32.dll", EntryPoint = "SHGetDesktopFolder")]
-    private static extern int SHGetDesktopFolder(ref IDesktopFolder desktopFolder);
+    private static extern int SHGetDesktopFolder(out IDesktopFolder desktopFolder);
     /// <summary>
     /// Indicates what to expect in the data field.
     /// </summary>
@@ -60,7 +60,20 @@ namespace App.Widgets {
       ValidArchiveData = HasData | Archive | Valid,
       ValidArchiveFolder = HasData | Folder | Archive | Valid,
       PendingProcessed = Pending | Processed,
+      List = Remote,
+      Memory = Buffered | HasData,
+      WebFile = ValidBufferedStream,
+      LocalFile = ValidStream,
+      FolderFile = ValidPendingRemote,
+      ClipboardDib = ValidArchiveFolder,
     }
+
+    public void AddChangedHandler(EventHandler<DownloadProgressEventArgs> handler) => NewPercent += handler;
+    public void AddChangedHandler(EventHandler<PositionChangedEventArgs> handler) => OnDiscoverData += handler;
+    public void AddChangedHandler(EventHandler<LoadCompletedEventArgs> handler) => OnDiscoverDataDone += handler;
+    public void RemoveChangedHandler(EventHandler<DownloadProgressEventArgs> handler) => NewPercent -= handler;
+    public void RemoveChangedHandler(EventHandler<PositionChangedEventArgs> handler) => OnDiscoverData -= handler;
+    public void RemoveChangedHandler(EventHandler<LoadCompletedEventArgs> handler) => OnDiscoverDataDone -= handler;
 
     protected void SetKind(SourceState state) {
       kind = state;
@@ -661,7 +674,7 @@ namespace App.Widgets {
     /// </summary>
     /// <param name="source">File or URL.</param>
     public MediaItem(string source) {
-      if (desktop == null) SHGetDesktopFolder(ref desktop);
+      if (desktop == null) SHGetDesktopFolder(out desktop);
       SetSource(source);
       instanceCount++;
     }
@@ -670,7 +683,7 @@ namespace App.Widgets {
     /// </summary>
     /// <param name="paths">The paths.</param>
     public MediaItem(string[] paths) {
-      if (desktop == null) SHGetDesktopFolder(ref desktop);
+      if (desktop == null) SHGetDesktopFolder(out desktop);
       SetFiles(paths);
       instanceCount++;
     }
@@ -679,7 +692,7 @@ namespace App.Widgets {
     /// </summary>
     /// <param name="idList">The ID list array.</param>
     public MediaItem(IntPtr idList) {
-      if (desktop == null) SHGetDesktopFolder(ref desktop);
+      if (desktop == null) SHGetDesktopFolder(out desktop);
       SetIdList(idList);
       instanceCount++;
     }
@@ -689,7 +702,7 @@ namespace App.Widgets {
     /// <param name="bytes">The bytes.</param>
     /// <param name="animated">if set to <c>true</c> the bytes hold an animated GIF.</param>
     public MediaItem(byte[] bytes, bool animated = false) {
-      if (desktop == null) SHGetDesktopFolder(ref desktop);
+      if (desktop == null) SHGetDesktopFolder(out desktop);
       SetData(bytes, animated);
       instanceCount++;
     }

@@ -323,7 +323,7 @@ namespace App.Widgets {
                     modes = null;
                     result = DisplayNative.DisplayConfigNative.GetDisplayConfigBufferSizes(QueryFlags.OnlyActivePaths, out pathCount, out modeCount);
                     if (result != 0) {
-                        throw new Exception(ResourceStrings.bdh());
+                        throw new Exception(a.Literals.bdh());
                     }
                     paths = new DisplayPathInfo[pathCount];
                     modes = new DisplayInfoUnion[modeCount];
@@ -348,7 +348,7 @@ namespace App.Widgets {
                     this.Target = paths[found].Target;
                     this.StatusFlags = paths[found].StatusFlags;
                 } else {
-                    throw new ArgumentException(ResourceStrings.bdi());
+                    throw new ArgumentException(a.Literals.bdi());
                 }
             }
         }
@@ -492,11 +492,11 @@ namespace App.Widgets {
                 }
             }
             HasRegistryOverride = false;
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(ResourceStrings.bbf());
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(a.Literals.bbf());
             if (rk != null) {
                 string[] asValueNames = rk.GetValueNames();
                 foreach (string value in asValueNames) {
-                    if (value.Equals(ResourceStrings.bbg())) {
+                    if (value.Equals(a.Literals.bbg())) {
                         HasRegistryOverride = true;
                         break;
                     }
@@ -531,7 +531,7 @@ namespace App.Widgets {
                             name = Marshal.PtrToStringUni(dc);
                             Marshal.FreeHGlobal(dc);
                         } else if (hr == unchecked((int)0x80070002)) {
-                            name = FallbackStrings.hr();
+                            name = l.hr();
                         }
                     }
                 } catch {
@@ -541,7 +541,7 @@ namespace App.Widgets {
                 // Fall back to the CreateIC/GetICMProfile method
                 StringBuilder sb = new StringBuilder(2048);
                 int nSize = sb.Capacity;
-                IntPtr hdc = DisplayNative.CreateIC(ResourceStrings.bbh(), lpmi.DeviceName, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hdc = DisplayNative.CreateIC(a.Literals.bbh(), lpmi.DeviceName, IntPtr.Zero, IntPtr.Zero);
                 DisplayNative.GetICMProfile(hdc, out nSize, sb);
                 DisplayNative.DeleteDC(hdc);
                 name = sb.ToString();
@@ -677,7 +677,7 @@ namespace App.Widgets {
     }
     public class ShellNative {
         [DllImport("shell32.dll")]
-        public static extern int SHGetDesktopFolder(ref IDesktopFolder folder);
+        public static extern int SHGetDesktopFolder(out IDesktopFolder folder);
     }
     public class DwmHelper {
         public static int SetImmersiveDarkMode(nint hWnd, bool enabled) {

@@ -12,7 +12,7 @@ namespace App.Widgets {
 		const uint ProfileLinked = 0x4C494E4B;
 		const uint ColorSpaceSrgb = 0x73524742;
 
-		static readonly string pluginDirectory = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), a.ResourceStrings.bdd());
+		static readonly string pluginDirectory = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), a.Literals.bdd());
 		nint buffer = IntPtr.Zero, pixelData = IntPtr.Zero;
 		BitmapV5Header sourceHeader, resolvedHeader;
 		int headerSize = 0, pixelDataSize = 0;
@@ -78,7 +78,7 @@ namespace App.Widgets {
 		public int GetBitCount() => sourceHeader.lx;
 		public CompressionKind GetCompression() => sourceHeader.ly;
 		public uint GetRawImageSize() => sourceHeader.lz;
-		public string GetColorSpace() => ((ColorSpaceKind)sourceHeader.mi).ToString();
+		public string GetColorSpace() => ((ColorSpaceType)sourceHeader.mi).ToString();
 		public uint GetSourceProfileOffset() => sourceHeader.mo;
 		public uint GetProfileOffset() => resolvedHeader.mo;
 		public uint GetProfileSize() => sourceHeader.mp;
@@ -200,7 +200,7 @@ namespace App.Widgets {
 							gch2.Free();
 					}
 				}
-				foreach (string af in Directory.EnumerateFiles(dir, a.ResourceStrings.bcs(), SearchOption.TopDirectoryOnly)) {
+				foreach (string af in Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly)) {
 					IntPtr hLib = LoadLibrary(af);
 					if (hLib == IntPtr.Zero)
 						continue;
@@ -215,38 +215,38 @@ namespace App.Widgets {
 					DecodePixelsUnicodeFunc bdloadW = null;
 					DecodePixelsFromBufferFunc bdloadM = null;
 					try {
-						var p = GetProcAddress(hLib, a.ResourceStrings.bct());
+						var p = GetProcAddress(hLib, a.Literals.bct());
 						bmi = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginInfoFunc));
 
-						p = GetProcAddress(hLib, a.ResourceStrings.bcu());
+						p = GetProcAddress(hLib, a.Literals.bcu());
 						lic = (PluginCheckFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckFunc));
 
-						p = GetProcAddress(hLib, a.ResourceStrings.bcv());
+						p = GetProcAddress(hLib, a.Literals.bcv());
 						if (p != IntPtr.Zero)
 							licW = (PluginCheckUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckUnicodeFunc));
 						else licW = null;
 
 						if (b == null) {
-							p = GetProcAddress(hLib, a.ResourceStrings.bcw());
+							p = GetProcAddress(hLib, a.Literals.bcw());
 							lis = (DecodeInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFunc));
 
-							p = GetProcAddress(hLib, a.ResourceStrings.bcx());
+							p = GetProcAddress(hLib, a.Literals.bcx());
 							bdload = (DecodePixelsFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFunc));
 
-							p = GetProcAddress(hLib, a.ResourceStrings.bcy());
+							p = GetProcAddress(hLib, a.Literals.bcy());
 							if (p != IntPtr.Zero)
 								lisW = (DecodeInfoUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoUnicodeFunc));
 							else lisW = null;
 
-							p = GetProcAddress(hLib, a.ResourceStrings.bcz());
+							p = GetProcAddress(hLib, a.Literals.bcz());
 							if (p != IntPtr.Zero)
 								bdloadW = (DecodePixelsUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsUnicodeFunc));
 							else bdloadW = null;
 						} else {
-							p = GetProcAddress(hLib, a.ResourceStrings.bcw());
+							p = GetProcAddress(hLib, a.Literals.bcw());
 							liw = (DecodeInfoFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFromBufferFunc));
 
-							p = GetProcAddress(hLib, a.ResourceStrings.bcx());
+							p = GetProcAddress(hLib, a.Literals.bcx());
 							bdloadM = (DecodePixelsFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFromBufferFunc));
 						}
 					} catch {
@@ -332,7 +332,7 @@ namespace App.Widgets {
 		}
 
 		public static string[] GetSupportedFormats(string dir) {
-			var e = Directory.EnumerateFiles(dir, a.ResourceStrings.bcs(), SearchOption.TopDirectoryOnly);
+			var e = Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly);
 			var s = new StringBuilder(2048);
 			var l = new List<string>();
 			var sep = new char[] { ';', ' ' };
@@ -342,7 +342,7 @@ namespace App.Widgets {
 					continue;
 				PluginInfoFunc gft;
 				try {
-					gft = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(GetProcAddress(hLib, a.ResourceStrings.bct()), typeof(PluginInfoFunc));
+					gft = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(GetProcAddress(hLib, a.Literals.bct()), typeof(PluginInfoFunc));
 				} catch {
 					FreeLibrary(hLib);
 					continue;
@@ -486,15 +486,15 @@ namespace App.Widgets {
 			}
 			else MemoryNative.CopyMemory(pixelData, lpBits, pixelDataSize);
 
-			if (sourceHeader.lt != 124u) SetErrorMessage(a.ResourceStrings.bda());
+			if (sourceHeader.lt != 124u) SetErrorMessage(a.Literals.bda());
 			else if (resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp >= 152u) {
 				try {
-					using (var profile = new FallbackStrings(buffer + (int)resolvedHeader.mo, resolvedHeader.mp))
+					using (var profile = new l(buffer + (int)resolvedHeader.mo, resolvedHeader.mp))
 						SetErrorMessage(profile.hp());
 				}
-				catch { SetErrorMessage(a.ResourceStrings.bdb()); }
+				catch { SetErrorMessage(a.Literals.bdb()); }
 			}
-			else SetErrorMessage(a.ResourceStrings.bdc());
+			else SetErrorMessage(a.Literals.bdc());
 
 			SetDataSize(headerSize + pixelDataSize);
 
@@ -511,7 +511,7 @@ namespace App.Widgets {
 
 		public ColorSpaceType ColorSpace;
 
-		public IntentType Intent;
+		public DisplayNative.RenderingIntentFlags Intent;
 		public CieXyzTriple Endpoints;
 
 		public uint GammaRed, GammaGreen, GammaBlue;
@@ -524,7 +524,7 @@ namespace App.Widgets {
 			version = 1024;
 			Size = (uint) Marshal.SizeOf(typeof(ColorProfileHeader));
 			ColorSpace = (ColorSpaceType) (uint) (ms ? 0x73524742 : 0x57696E20);
-			Intent = IntentType.LCS_GM_GRAPHICS;
+			Intent = DisplayNative.RenderingIntentFlags.RelativeColorimetric;
 			Endpoints = default;
 			GammaRed = GammaGreen = GammaBlue = 0;
 			FileName = new string('\0', 260);
@@ -534,7 +534,7 @@ namespace App.Widgets {
 			version = 1024;
 			Size = (uint)Marshal.SizeOf(typeof(ColorProfileHeader));
 			ColorSpace = 0x0;
-			Intent = IntentType.LCS_GM_GRAPHICS;
+			Intent = DisplayNative.RenderingIntentFlags.RelativeColorimetric;
 			Endpoints = default;
 			GammaRed = GammaGreen = GammaBlue = 0;
 			FileName = str;
