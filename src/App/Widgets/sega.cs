@@ -402,6 +402,10 @@ namespace App.Widgets {
 					sourceHeader.mp = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
 					sourceHeader.mq = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
 				}
+			} else if (sourceHeader.ly == CompressionKind.BI_BITFIELDS) {
+				sourceHeader.me = (uint)Marshal.ReadInt32(lp + 40);
+				sourceHeader.mf = (uint)Marshal.ReadInt32(lp + 44);
+				sourceHeader.mg = (uint)Marshal.ReadInt32(lp + 48);
 			}
 
 			resolvedHeader = sourceHeader;
