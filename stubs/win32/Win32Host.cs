@@ -2,6 +2,7 @@
 // calls Win32Host.Call through Mono's embedding API. It carries out on the control behind a handle the
 // edit-control messages that Mono's TextBox ignores, and, as Windows' DefWindowProc turns
 // WM_WINDOWPOSCHANGED into WM_SIZE and WM_MOVE (which Mono never sends), sends those to the forms.
+// Its setup creates HKCU\Environment, which Windows always has.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -13,6 +14,11 @@ public static class Win32Host {
 	const int WM_MOVE = 3, WM_SIZE = 5, WM_GETTEXTLENGTH = 0x0E, EM_SETSEL = 0xB1, EM_REPLACESEL = 0xC2;
 	static readonly HashSet<Form> forms = new HashSet<Form>();
 	static readonly MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+
+	// HKCU\Environment always exists on Windows; Mono's registry has it only once created.
+	static Win32Host() {
+		Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Environment").Close();
+	}
 
 	public static IntPtr Call(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam) {
 		if (msg == -1) { // GetMonitorInfo: the display's bounds and work area as two RECTs
