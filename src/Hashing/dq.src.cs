@@ -917,7 +917,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 infoPanelMenuItem.PerformClick();
                 break;
             case Keys.B:
-                showSliderMenuItem.PerformClick();
+                showSliderMenuItem.Checked = !showSliderMenuItem.Checked;
                 break;
             case Keys.U:
                 showControlsMenuItem.PerformClick();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
@@ -33,10 +34,22 @@ public sealed class Viewer : IDisposable
         body(viewer);
     });
 
+    // Mono's WindowsFormsSynchronizationContext posts through one static control made on the first thread that
+    // uses it: every viewer runs on that one thread, or the program's continuations never run.
+    private static readonly BlockingCollection<Action> work = new();
+
+    static Viewer()
+    {
+        Thread thread = new(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     public static void OnUiThread(Action body)
     {
         Exception error = null;
-        Thread thread = new(() =>
+        using ManualResetEventSlim done = new();
+        work.Add(() =>
         {
             try
             {
@@ -47,10 +60,9 @@ public sealed class Viewer : IDisposable
             {
                 error = e;
             }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (error != null)
             ExceptionDispatchInfo.Capture(error).Throw();
     }

@@ -319,7 +319,7 @@ namespace App.Widgets {
 				throw rc switch {
 					LoadStatus.OutOfMemory or LoadStatus.MemoryError => new OutOfMemoryException(),
 					LoadStatus.ReadError or LoadStatus.FileError => new FileLoadException(),
-					_ => new Exception()
+					_ => new ArgumentException()
 				};
 			} finally {
 				if (stm != null)
