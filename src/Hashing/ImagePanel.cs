@@ -28,7 +28,7 @@ public class ImagePanel : Panel
     private IntPtr bitmap = IntPtr.Zero;
     private Size imageSize = Size.Empty;
     private bool alpha, actualSize;
-    private double zoom = 1d;
+    private double zoom; // 0 while the image is fitted to the panel
     private di mode = di.Auto;
 
     public ImagePanel()
@@ -81,7 +81,7 @@ public class ImagePanel : Panel
     public void aez(bool value)
     {
         actualSize = value;
-        zoom = 1d;
+        zoom = value ? 1d : 0d;
         UpdateScrollSize();
         Invalidate();
         zoomChanged?.Invoke(this, EventArgs.Empty);
@@ -92,7 +92,7 @@ public class ImagePanel : Panel
     /// <summary>
     /// The zoom factor, 0 when the image is fitted to the panel.
     /// </summary>
-    public double afc() => actualSize ? zoom : 0d;
+    public double afc() => zoom;
 
     /// <summary>
     /// Width of the image as shown.
@@ -110,7 +110,6 @@ public class ImagePanel : Panel
     private void SetZoom(double factor)
     {
         zoom = Math.Max(0.01d, Math.Min(64d, factor));
-        actualSize = true;
         UpdateScrollSize();
         Invalidate();
         zoomChanged?.Invoke(this, EventArgs.Empty);
@@ -118,14 +117,14 @@ public class ImagePanel : Panel
 
     private double GetScale()
     {
-        if (actualSize)
+        if (zoom > 0d)
             return zoom;
         if (imageSize.IsEmpty || ClientSize.Width <= 0 || ClientSize.Height <= 0)
             return 1d;
         return Math.Min((double)ClientSize.Width / imageSize.Width, (double)ClientSize.Height / imageSize.Height);
     }
 
-    private void UpdateScrollSize() => AutoScrollMinSize = actualSize ? new Size(afd(), afe()) : Size.Empty;
+    private void UpdateScrollSize() => AutoScrollMinSize = zoom > 0d ? new Size(afd(), afe()) : Size.Empty;
 
     protected override void OnResize(EventArgs e)
     {

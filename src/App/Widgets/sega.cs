@@ -97,7 +97,7 @@ namespace App.Widgets {
 			Marshal.StructureToPtr(resolvedHeader, buffer, false);
 		}
 		public int GetWidth() => sourceHeader.lu;
-		public int GetHeight() => sourceHeader.lv;
+		public int GetHeight() => Math.Abs(sourceHeader.lv);
 		public float GetHorizontalDpi() => sourceHeader.ma != 0 ? sourceHeader.ma * 0.0254f : 72f;
 		public float GetVerticalDpi() => sourceHeader.mb != 0 ? sourceHeader.mb * 0.0254f : 72f;
 		public bool HasAlphaChannel() => hasAlpha;
@@ -437,10 +437,10 @@ namespace App.Widgets {
 
 			if (resolvedHeader.ly == 0 || resolvedHeader.ly == CompressionKind.BI_BITFIELDS) {
 				double _s = resolvedHeader.lx / 8.0;
-				resolvedHeader.lz = (uint)(_s * resolvedHeader.lu);
+				resolvedHeader.lz = (uint)Math.Ceiling(_s * resolvedHeader.lu);
 				
 				/* Size of each scanline padded to 4-byte padding, multiplied by height */
-				resolvedHeader.lz = (uint) (((((long) resolvedHeader.lz + 3u) & ~3u) * resolvedHeader.lv));
+				resolvedHeader.lz = (uint) (((((long) resolvedHeader.lz + 3u) & ~3u) * Math.Abs(resolvedHeader.lv)));
 
 				Marshal.WriteInt32(lp + 20, (int)resolvedHeader.lz);
 				pixelDataSize = (int)resolvedHeader.lz;
