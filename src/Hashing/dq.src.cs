@@ -382,6 +382,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 Marshal.Copy(currentImage.GetDataPointer(), bitmap, 0, currentImage.GetDataSize());
                 data.SetData(DataFormats.GetFormat(17).Name, autoConvert, ms);
                 ms.Write(bitmap, 0, currentImage.GetDataSize());
+                ms.Position = 0;
                 Clipboard.SetDataObject(data, true);
             }
             catch (Exception e) { Log(e.Message, MessageKind.Error); }
@@ -1738,7 +1739,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                         fileHeader.km = infoHeader.lt;
                         if (infoHeader.lt > 40u)
                         {
-                            fileHeader.km += infoHeader.mc * 4u;
+                            fileHeader.km += (infoHeader.mc == 0u && infoHeader.lx <= 8 ? 1u << infoHeader.lx : infoHeader.mc) * 4u;
                             if (infoHeader.lt == 124u && infoHeader.mp > 0u && infoHeader.mo < fileHeader.km + infoHeader.lz)
                                 fileHeader.km = Math.Max(fileHeader.km, infoHeader.mo) + infoHeader.mp;
                         }

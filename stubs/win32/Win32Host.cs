@@ -2,7 +2,7 @@
 // calls Win32Host.Call through Mono's embedding API. It carries out on the control behind a handle the
 // edit-control messages that Mono's TextBox ignores, and, as Windows' DefWindowProc turns
 // WM_WINDOWPOSCHANGED into WM_SIZE and WM_MOVE (which Mono never sends), sends those to the forms.
-// Its setup creates HKCU\Environment, which Windows always has.
+// Its setup creates HKCU\Environment and names clipboard format 17, as Windows always has them.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -18,6 +18,8 @@ public static class Win32Host {
 	// HKCU\Environment always exists on Windows; Mono's registry has it only once created.
 	static Win32Host() {
 		Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Environment").Close();
+		new DataFormats.Format("Format17", 17); // Windows' name for its clipboard format CF_DIBV5; Mono has none
+
 	}
 
 	public static IntPtr Call(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam) {

@@ -89,8 +89,13 @@ int SetPreferredAppMode(int mode)
 	return old;
 }
 
-/* dwmapi: no attribute is known, as on a Windows 10 that lacks them. */
-int DwmSetWindowAttribute(void *hwnd, uint32_t attr, const void *value, uint32_t size) { return (int)0x80070057; } /* E_INVALIDARG */
+/* dwmapi: no attribute is known, as on a Windows 10 that lacks them. The program's first call with its
+ * window (at start, before any paste) readies the managed part (WM_NULL). */
+int DwmSetWindowAttribute(void *hwnd, uint32_t attr, const void *value, uint32_t size)
+{
+	win32_host(hwnd, 0, 0, 0);
+	return (int)0x80070057; /* E_INVALIDARG */
+}
 
 /* winspool: no printer is known (GetLastError is errno under Mono). */
 BOOL OpenPrinter(const WCHAR *name, void **printer, void *defaults)
