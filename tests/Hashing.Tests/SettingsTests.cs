@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -135,6 +136,39 @@ public class SettingsTests
     }
 
     // HASHING_OPTIONS in HKCU\Environment, opened anew (Mono's registry reads a key's values when it opens it); a value given is put back.
+    // The program started as README says, under the test's X display: Ctrl+N starts a second viewer with the settings.
+    [Fact]
+    public void NewWindowStartsAViewerWithTheCurrentSettings()
+    {
+        string exe = typeof(MainForm).Assembly.Location;
+        Func<string[]> viewers = () => Directory.GetDirectories("/proc").Select(d => { try { return File.ReadAllText(d + "/cmdline"); } catch { return ""; } })
+            .Where(c => c.Contains(exe)).ToArray();
+        using Process first = Process.Start("mono", $"\"{exe}\" -toolbar- -topmost- \"{Picture(Folder(), "a.png", ImageFormat.Png)}\"");
+        try
+        {
+            string window = Run("xdotool", "search --sync --name \"a.png\"").Split('\n')[0];
+            Run("xdotool", $"key --window {window} ctrl+n");
+            Stopwatch watch = Stopwatch.StartNew();
+            while (viewers().Length < 2 && watch.ElapsedMilliseconds < 15000)
+                System.Threading.Thread.Sleep(100);
+            string second = viewers().Single(c => !c.Contains("a.png"));
+            Assert.Contains("\0-toolbar-\0", second);
+            Assert.Contains("\0-topmost-\0", second);
+        }
+        finally
+        {
+            Run("pkill", $"-f \"{exe}\"");
+        }
+    }
+
+    private static string Run(string file, string arguments)
+    {
+        using Process process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, UseShellExecute = false });
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit(15000);
+        return output;
+    }
+
     private static object Saved(object value)
     {
         using RegistryKey key = Registry.CurrentUser.OpenSubKey("Environment", true);
