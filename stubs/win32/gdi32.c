@@ -176,8 +176,9 @@ int GetDeviceCaps(void *hdc, int index)
 	return 0;
 }
 
-/* ---- DIBs: BITMAPINFOHEADER, V4 or V5; 1, 4, 8 bits with a palette, 16, 24, 32 bits; BI_RGB, BI_BITFIELDS */
-typedef struct { int w, h, bpp, stride, ncol, topdown, copy; uint32_t mask[4]; const uint32_t *pal; } Dib;
+/* ---- DIBs: BITMAPINFOHEADER, V4 or V5; 1, 4, 8 bits with a palette, 16, 24, 32 bits; BI_RGB, BI_BITFIELDS;
+ * bottom-up BI_RLE8 (8 bits) and BI_RLE4 (4 bits) */
+typedef struct { int w, h, bpp, stride, ncol, topdown, copy, rle; uint32_t size, mask[4]; const uint32_t *pal; } Dib;
 
 static uint32_t rd32(const uint8_t *p) { uint32_t v; memcpy(&v, p, 4); return v; }
 
@@ -191,7 +192,9 @@ static int dib_parse(const uint8_t *bmi, Dib *d)
 	d->topdown = h < 0;
 	d->h = h < 0 ? -h : h;
 	d->bpp = bmi[14] | bmi[15] << 8;
-	if (size < 40 || d->w <= 0 || (comp != 0 && comp != 3) || (comp == 3 && d->bpp != 16 && d->bpp != 32))
+	d->rle = (comp == 1 && d->bpp == 8) || (comp == 2 && d->bpp == 4);
+	d->size = rd32(bmi + 20);
+	if (size < 40 || d->w <= 0 || (comp != 0 && comp != 3 && (!d->rle || d->topdown || !d->size)) || (comp == 3 && d->bpp != 16 && d->bpp != 32))
 		return 0;
 	if (d->bpp != 1 && d->bpp != 4 && d->bpp != 8 && d->bpp != 16 && d->bpp != 24 && d->bpp != 32)
 		return 0;
@@ -228,6 +231,9 @@ static uint32_t chan(uint32_t v, uint32_t m)
 	return (uint32_t)((v * 255 + max / 2) / max);
 }
 
+/* Colour v of the colour table; black past its end. */
+static uint32_t dib_colour(const Dib *d, uint32_t v) { return (int)v < d->ncol ? rd32((const uint8_t *)(d->pal + v)) & 0xffffff : 0; }
+
 static void dib_row(const Dib *d, const uint8_t *s, uint32_t *o, int n)
 {
 	for (int x = 0; x < n; x++) {
@@ -249,12 +255,47 @@ static void dib_row(const Dib *d, const uint8_t *s, uint32_t *o, int n)
 		default: { /* palette */
 			int bit = x * d->bpp;
 			v = s[bit >> 3] >> (8 - d->bpp - (bit & 7)) & ((1 << d->bpp) - 1);
-			o[x] = (int)v < d->ncol ? rd32((const uint8_t *)(d->pal + v)) & 0xffffff : 0;
+			o[x] = dib_colour(d, v);
 			continue;
 		}
 		}
 		o[x] = chan(v, d->mask[2]) | chan(v, d->mask[1]) << 8 | chan(v, d->mask[0]) << 16 | chan(v, d->mask[3]) << 24;
 	}
+}
+
+/* The runs of an RLE DIB, from its bottom line up: a count and an index (RLE4: two indices taken in turn), or
+ * an escape: 0,0 end of line, 0,1 end of bitmap, 0,2,dx,dy a delta, 0,n n indices as they are, padded to 16 bits.
+ * Pixels that the runs skip keep their colour. Returns the lines decoded. */
+static int dib_rle(const Dib *d, const uint8_t *s, Bmp *b)
+{
+	const uint8_t *end = s + d->size;
+	int x = 0, y = 0;
+	while (end - s >= 2 && y < d->h) {
+		int n = s[0], c = s[1], abs = !n && c > 2, bytes = d->bpp == 8 ? c : (c + 1) / 2;
+		s += 2;
+		if (!n && c < 2) {
+			if (c == 1)
+				return d->h;
+			x = 0, y++;
+		} else if (!n && c == 2) {
+			if (end - s < 2)
+				break;
+			x += s[0], y += s[1], s += 2;
+		} else {
+			if (abs && end - s < bytes)
+				break;
+			for (int i = 0; i < (abs ? c : n); i++, x++) {
+				int v = abs ? s[d->bpp == 8 ? i : i / 2] : c;
+				if (d->bpp == 4)
+					v = i & 1 ? v & 15 : v >> 4;
+				if (x < d->w && x < b->w && d->h - 1 - y < b->h)
+					b->px[(size_t)(d->h - 1 - y) * b->w + x] = dib_colour(d, v);
+			}
+			if (abs)
+				s += (bytes + 1) & ~1;
+		}
+	}
+	return y < d->h ? y : d->h;
 }
 
 /* Scan lines start.. of the DIB (counted from its bottom when bottom-up) go to the bitmap's rows. */
@@ -265,6 +306,8 @@ int SetDIBits(void *hdc, void *hbm, uint32_t start, uint32_t lines, const void *
 	int n = 0;
 	if (!b || !bits || !bmi || !dib_parse(bmi, &d))
 		return 0;
+	if (d.rle) /* decoded whole, as GDI does */
+		return lines ? dib_rle(&d, bits, b) : 0;
 	for (uint32_t i = 0; i < lines && start + i < (uint32_t)d.h; i++, n++) {
 		int y = d.topdown ? (int)(start + i) : d.h - 1 - (int)(start + i);
 		if (y < b->h)

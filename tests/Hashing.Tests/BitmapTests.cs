@@ -102,6 +102,44 @@ public class BitmapTests : BitmapFolder
     public void DrawsEachLayout(int size, int bits, uint[] masks, bool topDown) =>
         Viewer.Run(new[] { "-colormanagement-", Write(size, bits, masks, topDown) }, viewer => AssertQuadrants(viewer, bits));
 
+    // RLE8 or RLE4 written by hand: each line an absolute run of 5 (padded to 16 bits) and encoded runs; on the
+    // bottom line a delta skips 5 pixels of the right half, which stay black; end of bitmap last.
+    [Theory]
+    [InlineData(8, true)]
+    [InlineData(4, false)]
+    public void DrawsRunLengthEncodedBitmap(int bits, bool colorManagement)
+    {
+        const int width = 33, height = 20;
+        var data = new System.Collections.Generic.List<byte>();
+        for (int y = height - 1; y >= 0; y--)
+        {
+            int q = y < height / 2 ? 0 : 2;
+            byte Index(int i) => (byte)(bits == 8 ? i : i * 17);
+            data.AddRange(new byte[] { 0, 5 }.Concat(bits == 8 ? Enumerable.Repeat((byte)q, 5) : new[] { Index(q), Index(q), (byte)(q << 4) }).Concat(new byte[] { 0, 11, Index(q) }));
+            data.AddRange(y == height - 1 ? new byte[] { 0, 2, 5, 0, 12, Index(q + 1), 0, 0 } : new byte[] { 17, Index(q + 1), 0, 0 });
+        }
+        data[data.Count - 1] = 1;
+        string path = Path.Combine(folder, $"rle{bits}.bmp");
+        using (BinaryWriter writer = new(File.Create(path)))
+        {
+            writer.Write((ushort)0x4D42);
+            foreach (int value in new[] { 70 + data.Count, 0, 70, 40, width, height, 1 | bits << 16, bits == 8 ? 1 : 2, data.Count, 2835, 2835, 4, 0 }
+                .Concat(Enumerable.Range(0, 4).Select(q => Quadrant(bits, q).ToArgb() & 0xFFFFFF)))
+                writer.Write(value);
+            writer.Write(data.ToArray());
+        }
+        Viewer.Run(new[] { colorManagement ? "-colormanagement+" : "-colormanagement-", path }, viewer =>
+        {
+            Assert.Equal(bits == 8 ? "BI_RLE8" : "BI_RLE4", viewer.Get<TextBox>("compressionTextBox").Text);
+            AssertQuadrants(viewer, bits);
+            ImagePanel panel = viewer.Get<ImagePanel>("imagePanel");
+            int w = panel.afd(), h = panel.afe();
+            using Bitmap shot = viewer.Shot();
+            Assert.Equal(new[] { Color.Black.ToArgb(), Quadrant(bits, 3).ToArgb() }, new[] { 37, 45 }.Select(x =>
+                shot.GetPixel((panel.ClientSize.Width - w) / 2 + w * x / 66, (panel.ClientSize.Height - h) / 2 + h * 39 / 40).ToArgb()));
+        });
+    }
+
     [Fact]
     public void FileThatIsNotAnImageLeavesViewerRunning()
     {

@@ -443,8 +443,8 @@ namespace App.Widgets {
 				resolvedHeader.lz = (uint) (((((long) resolvedHeader.lz + 3u) & ~3u) * Math.Abs(resolvedHeader.lv)));
 
 				Marshal.WriteInt32(lp + 20, (int)resolvedHeader.lz);
-				pixelDataSize = (int)resolvedHeader.lz;
 			}
+			pixelDataSize = (int)resolvedHeader.lz;
 
 			if (resolvedHeader.ma == 0) {
 				resolvedHeader.ma = 2834;
