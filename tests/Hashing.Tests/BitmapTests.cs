@@ -140,6 +140,24 @@ public class BitmapTests : BitmapFolder
         });
     }
 
+    // A header that places the bits, the colour table or the embedded profile past the end of the file is refused.
+    [Theory]
+    [InlineData(10, 124)] // bfOffBits: 124 bytes before the end
+    [InlineData(46, 256)] // biClrUsed: 256 colours
+    [InlineData(130, 0)] // bV5ProfileSize: the file's length
+    public void RefusesBitmapWhosePartsLiePastItsEnd(int at, int value)
+    {
+        string path = Write(at == 46 ? 40 : 124, at == 46 ? 8 : 24, profile: at == 130 ? File.ReadAllBytes(App.Widgets.l.hr()) : null);
+        byte[] file = File.ReadAllBytes(path);
+        BitConverter.GetBytes(at == 46 ? value : file.Length - value).CopyTo(file, at);
+        File.WriteAllBytes(path, file);
+        Viewer.Run(new[] { path }, viewer =>
+        {
+            Assert.Contains(Path.GetFileName(path) + " is not a supported image.", viewer.Log);
+            Assert.Null(viewer.Get<App.Widgets.DibImage>("currentImage"));
+        });
+    }
+
     [Fact]
     public void FileThatIsNotAnImageLeavesViewerRunning()
     {

@@ -127,8 +127,12 @@ namespace App.Widgets {
 		public DibImage(byte[] b) {
 			var sw = Stopwatch.StartNew();
 			var h = GCHandle.Alloc(b, GCHandleType.Pinned);
-			LoadDib(h.AddrOfPinnedObject(), IntPtr.Zero, b.Length, true);
-			h.Free();
+			try {
+				if (!LoadDib(h.AddrOfPinnedObject(), IntPtr.Zero, b.Length, true))
+					throw new ArgumentException();
+			} finally {
+				h.Free();
+			}
 			SetElapsedMilliseconds(sw.ElapsedMilliseconds);
 			sw.Reset();
 		}
@@ -138,6 +142,7 @@ namespace App.Widgets {
 			Stream stm = null;
 			long length = 0;
 			int count = 0;
+			GCHandle gch = default;
 
 			var sb = new StringBuilder(2048);
 			LoadStatus rc = LoadStatus.Success;
@@ -159,7 +164,7 @@ namespace App.Widgets {
 					if (count < 2048 && length != count)
 						throw new FileLoadException();
 				}
-				var gch = GCHandle.Alloc(lpMem, GCHandleType.Pinned);
+				gch = GCHandle.Alloc(lpMem, GCHandleType.Pinned);
 				var hg = gch.AddrOfPinnedObject();
 
 				var bh = (BitmapFileHeader)Marshal.PtrToStructure(hg, typeof(BitmapFileHeader));
@@ -191,8 +196,11 @@ namespace App.Widgets {
 
 						var ibm = btm + (int)(bh.km - bs);
 
-						if (LoadDib(btm, ibm, ln, true))
+						if (LoadDib(btm, ibm, ln, true)) {
+							SetSourceName(file);
+							SetElapsedMilliseconds(sw.ElapsedMilliseconds);
 							return;
+						}
 						throw new ArgumentException();
 					} finally {
 						gch.Free();
@@ -312,6 +320,8 @@ namespace App.Widgets {
 								SetElapsedMilliseconds(sw.ElapsedMilliseconds);
 							}
 						}
+						if (chunk >= 200_000_000L)
+							GC.RemoveMemoryPressure(chunk);
 					}
 					FreeLibrary(hLib);
 				}
@@ -324,6 +334,8 @@ namespace App.Widgets {
 			} finally {
 				if (stm != null)
 					stm.Close();
+				if (gch.IsAllocated)
+					gch.Free();
 				sw.Reset();
 			}
 		}
@@ -456,6 +468,12 @@ namespace App.Widgets {
 			}
 			if (resolvedHeader.lt < 108 || resolvedHeader.mi == ProfileLinked || (resolvedHeader.mi == ProfileEmbedded && (resolvedHeader.mo == 0u || resolvedHeader.mp == 0u)))
 				resolvedHeader.mi = ColorSpaceSrgb;
+
+			/* -- The colour table, the profile and the bits lie within the data, when its length is known */
+			long bitsAt = lpBits != IntPtr.Zero ? (long)lpBits - (long)lp : offset - (long)resolvedHeader.lz;
+			if (offset > 0 && (ct < 0 || len + (long)ct * sizeof(uint) > offset || bitsAt < 0 || bitsAt + resolvedHeader.lz > offset
+				|| resolvedHeader.mi == ProfileEmbedded && (uint)mo + (long)resolvedHeader.mp > offset))
+				return false;
 
 			resolvedHeader.lt = 124u;
 			headerSize = 124 + cl + (resolvedHeader.mi == ProfileEmbedded ? (int)resolvedHeader.mp : 0);
