@@ -30,6 +30,9 @@ enum { SFGAO_STREAM = 0x400000, SFGAO_FILESYSANCESTOR = 0x10000000, SFGAO_FOLDER
 	SFGAO_FILESYSTEM = 0x40000000, SHCONTF_FOLDERS = 0x20, SHCONTF_NONFOLDERS = 0x40,
 	SHCONTF_INCLUDEHIDDEN = 0x80, SHGDN_INFOLDER = 1, STRRET_WSTR = 0 };
 
+/* STRRET: the type, then the union, which its pointer aligns (at 8 in a 64-bit process). */
+typedef struct { uint32_t uType; union { WCHAR *pOleStr; uint32_t uOffset; char cStr[260]; }; } STRRET;
+
 /* One layout for the three objects: a folder (path), an enumerator (names, pos), a stream (fd). */
 typedef struct {
 	void **vt;
@@ -379,13 +382,11 @@ static HRESULT GetAttributesOf(Obj *o, uint32_t count, const uint8_t **items, ui
 	return S_OK;
 }
 
-static HRESULT GetDisplayNameOf(Obj *o, const uint8_t *p, uint32_t flags, uint8_t *strret) {
+static HRESULT GetDisplayNameOf(Obj *o, const uint8_t *p, uint32_t flags, STRRET *strret) {
 	char *path = join(o->path, p), *last = strrchr(path, '/');
-	WCHAR *name = to16((flags & SHGDN_INFOLDER) && last[1] ? last + 1 : path);
-	uint32_t type = STRRET_WSTR;
+	strret->pOleStr = to16((flags & SHGDN_INFOLDER) && last[1] ? last + 1 : path);
+	strret->uType = STRRET_WSTR;
 	free(path);
-	memcpy(strret, &type, 4);
-	memcpy(strret + 4, &name, sizeof name);
 	return S_OK;
 }
 
@@ -400,13 +401,10 @@ HRESULT SHGetDesktopFolder(Obj **result) {
 
 /* shlwapi: Mono's BSTR (Mono 6.8 on Linux) is the UTF-16 text after a 4-byte byte length, one
    malloc block starting at the length, freed with free(bstr - 4). The STRRET's string is freed. */
-HRESULT StrRetToBSTR(uint8_t *strret, const void *pidl, WCHAR **bstr) {
-	uint32_t type;
-	WCHAR *text;
-	memcpy(&type, strret, 4);
-	memcpy(&text, strret + 4, sizeof text);
+HRESULT StrRetToBSTR(STRRET *strret, const void *pidl, WCHAR **bstr) {
+	WCHAR *text = strret->pOleStr;
 	*bstr = NULL;
-	if (type != STRRET_WSTR || !text) return E_INVALIDARG;
+	if (strret->uType != STRRET_WSTR || !text) return E_INVALIDARG;
 	uint32_t n = len16(text) * 2;
 	uint8_t *b = malloc(4 + n + 2);
 	memcpy(b, &n, 4);

@@ -393,8 +393,8 @@ namespace App.Widgets {
             public uint TargetId;
             public uint ModeInfoIndex;
             public DisplayOutputTechnology OutputTechnology;
-            public DisplayScaling Rotation;
-            public DisplayRotation Scaling;
+            public DisplayRotation Rotation;
+            public DisplayScaling Scaling;
             public Rational RefreshRate;
             public ScanLineOrdering ScanLineOrdering;
             public bool IsAvailable;
@@ -700,10 +700,10 @@ namespace App.Widgets {
         public enum DwmWindowAttribute : int {
             UseImmersiveDarkModeLegacy = 19,
             UseImmersiveDarkMode,
-            SystemBackdrop = 33
+            SystemBackdrop = 38
         }
         public enum BackdropType {
-            Auto = -1,
+            Auto,
             None,
             Main,
             Transient,
