@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using App.Widgets;
 using Xunit;
@@ -117,6 +118,20 @@ public class ListTests : IDisposable
         Assert.Contains("b.png is not a supported image.", viewer.Log);
         Assert.StartsWith("c.png (2/2) - ", viewer.Form.Text);
     });
+
+    // A second cancellable listing cancels the first; each reports its end, and the second lists the folder.
+    [Fact]
+    public void SecondListingOfAFolderCancelsTheFirstAndCompletes()
+    {
+        using MediaItem media = new(In("b.png"));
+        System.Collections.Concurrent.ConcurrentQueue<bool> ends = new();
+        media.AddChangedHandler(new EventHandler<MediaItem.LoadCompletedEventArgs>((_, e) => ends.Enqueue(e.GetSucceeded())));
+        media.LoadAsync();
+        media.LoadAsync();
+        Assert.True(SpinWait.SpinUntil(() => ends.Count == 2 && !media.IsLoading(), 10000));
+        Assert.Equal(new[] { false, true }, ends.OrderBy(end => end));
+        Assert.Equal(4, media.GetCount());
+    }
 
     [Theory]
     [InlineData("", "", "", "A.PNG b.png c.bmp noext notes.txt x.tar.png")]

@@ -44,16 +44,22 @@ public class SourceTests
         Assert.Null(viewer.Get<DibImage>("currentImage"));
     }));
 
+    // Also as the one line of a .url file.
     [Theory]
-    [InlineData("png")]
-    [InlineData("bmp")]
-    public void DataUriIsShownUnderItsName(string type) =>
-        Viewer.Run(new[] { $"data:image/{type};base64," + Convert.ToBase64String(type == "png" ? Png : Bmp) }, viewer =>
+    [InlineData("png", false)]
+    [InlineData("bmp", false)]
+    [InlineData("png", true)]
+    public void DataUriIsShownUnderItsName(string type, bool inUrlFile) => InTemp(folder =>
+    {
+        string uri = $"data:image/{type};base64," + Convert.ToBase64String(type == "png" ? Png : Bmp), list = Path.Combine(folder, "one.url");
+        File.WriteAllText(list, uri);
+        Viewer.Run(new[] { inUrlFile ? list : uri }, viewer =>
         {
             Assert.StartsWith("URILocation (1/1)", viewer.Form.Text);
             Assert.Equal("URILocation." + type, viewer.Get<MediaItem>("currentMedia").GetSafeFileName());
             AssertHalves(viewer);
         });
+    });
 
     [Fact]
     public void PasteOpensEachFormatTheClipboardCarries() => InTemp(folder => Viewer.Run(new string[0], viewer =>

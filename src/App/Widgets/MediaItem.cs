@@ -127,7 +127,8 @@ namespace App.Widgets {
         // Can we work with this? 
         try {
           SetFiles(File.ReadAllLines(source).Select(line => StringExtensions.UnquoteString(line)).ToArray());
-          SetKind(GetKind() | SourceState.ProcessedRemote);
+          if (files.Count > 0)
+            SetKind(GetKind() | SourceState.ProcessedRemote);
           return;
         } catch {
         }
@@ -153,16 +154,18 @@ namespace App.Widgets {
         }
         AttributeFlags attributes = AttributeFlags.Folder;
         uint eaten = 0;
-        if (desktop.yc(IntPtr.Zero, IntPtr.Zero, source, ref eaten, out folderIdList, ref attributes) == 0) {
+        IntPtr parsed;
+        if (desktop.yc(IntPtr.Zero, IntPtr.Zero, source, ref eaten, out parsed, ref attributes) == 0) {
           if ((attributes & AttributeFlags.Folder) != 0) {
-            folderIdList = PidlNative.yg(folderIdList);
+            folderIdList = PidlNative.yg(parsed);
             SetKind(SourceState.ValidPendingRemote);
           } else {
-            itemIds.Add(PidlNative.yg(PidlNative.yh(folderIdList)));
-            PidlNative.yi(folderIdList);
-            folderIdList = PidlNative.yg(folderIdList);
+            itemIds.Add(PidlNative.yg(PidlNative.yh(parsed)));
+            PidlNative.yi(parsed);
+            folderIdList = PidlNative.yg(parsed);
             SetKind(SourceState.ValidStream);
           }
+          PidlNative.yj(parsed);
           IntPtr unknown = IntPtr.Zero;
           Guid folderId = Marshal.GenerateGuidForType(typeof(IDesktopFolder));
           desktop.yc(folderIdList, IntPtr.Zero, ref folderId, out unknown);
@@ -257,7 +260,7 @@ namespace App.Widgets {
         if (GetIndex() >= files.Count) {
           SetIndex(0);
         }
-      } else if (itemIds.Count > 0) {
+      } else if (itemIds.Count > 0) lock (itemLock) {
         PidlNative.yj(itemIds[GetIndex()]);
         itemIds.RemoveAt(GetIndex());
         if (GetIndex() >= itemIds.Count) {
@@ -336,7 +339,7 @@ namespace App.Widgets {
           }
         }
         if (found.Count > 0) {
-          if (!cancelled) {
+          if (!cancelled) lock (itemLock) {
             index = current;
             displayName = null;
             itemIds.ForEach(itemId => PidlNative.yj(itemId));
@@ -354,11 +357,11 @@ namespace App.Widgets {
       };
       loadCancellation?.Cancel();
       if (cancellable) {
-        loadCancellation = new CancellationTokenSource();
-        token = loadCancellation.Token;
-        Task.Factory
-          .StartNew(work, token, TaskCreationOptions.PreferFairness, TaskScheduler.Default).ContinueWith((task) => {
-            loadCancellation.Dispose(); loadCancellation = null;
+        var cancellation = loadCancellation = new CancellationTokenSource();
+        token = cancellation.Token;
+        (loadTask = Task.Factory
+          .StartNew(work, token, TaskCreationOptions.PreferFairness, TaskScheduler.Default)).ContinueWith((task) => {
+            Interlocked.CompareExchange(ref loadCancellation, null, cancellation); cancellation.Dispose();
             var completed = task.Status == TaskStatus.RanToCompletion;
             if (completed) {
               OnDiscoverData?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
@@ -431,7 +434,7 @@ namespace App.Widgets {
       if (uri == null) {
         if (files.Count > 0) {
           return files[GetIndex()];
-        } else if (itemIds.Count > 0) {
+        } else if (itemIds.Count > 0) lock (itemLock) {
           IntPtr fullIdList = PidlNative.yg(folderIdList, itemIds[GetIndex()]);
           try {
             if (PidlNative.yg(fullIdList, pathBuffer)) {
@@ -496,7 +499,8 @@ namespace App.Widgets {
         if (files.Count > 0) {
           return File.ReadAllBytes(files[GetIndex()]);
         } else {
-          var fullIdList = PidlNative.yg(folderIdList, itemIds[GetIndex()]);
+          IntPtr fullIdList;
+          lock (itemLock) fullIdList = PidlNative.yg(folderIdList, itemIds[GetIndex()]);
           IntPtr unknown = IntPtr.Zero;
           IStream stream = null;
           Guid streamId = Marshal.GenerateGuidForType(typeof(IStream));
@@ -518,7 +522,7 @@ namespace App.Widgets {
               target.Write(buffer, 0, read);// writes the block to the target array
               total += read; // keep track of the bytes transferred
               NewPercent?.Invoke(this, new DownloadProgressEventArgs(total, (int)statistics.cbSize));
-            } while (total < statistics.cbSize);
+            } while (read > 0 && total < statistics.cbSize);
             Marshal.FreeCoTaskMem(readCount);
             Marshal.FinalReleaseComObject(stream);
             target.Close();
@@ -543,8 +547,8 @@ namespace App.Widgets {
           displayName = uri.Segments.Last();
         } else if (files.Count > 0) {
           displayName = Path.GetFileName(files[GetIndex()]);
-        } else if (itemIds.Count > 0) {
-          PidlNative.yg(folderIdList, itemIds[GetIndex()]);
+        } else if (itemIds.Count > 0) lock (itemLock) {
+          PidlNative.yj(PidlNative.yg(folderIdList, itemIds[GetIndex()]));
           StrRet name = new StrRet();
           if (folder.yc(itemIds[GetIndex()], NameFlags.InFolder | NameFlags.ForParsing, out name) == 0) {
             displayName = name.ReadString(itemIds[GetIndex()]);
@@ -651,6 +655,11 @@ namespace App.Widgets {
     private const string ClipboardLabel = "<Clipboard>";
     private Uri uri;
     private CancellationTokenSource loadCancellation;
+    private Task loadTask;
+    /// <summary>
+    /// Guards the item list and index that a folder enumeration replaces.
+    /// </summary>
+    private readonly object itemLock = new object();
     private string displayName;
 
     static MediaItem() {
@@ -676,7 +685,7 @@ namespace App.Widgets {
     public MediaItem(string source) {
       if (desktop == null) SHGetDesktopFolder(out desktop);
       SetSource(source);
-      instanceCount++;
+      Interlocked.Increment(ref instanceCount);
     }
     /// <summary>
     /// Creates an item from a list of file paths.
@@ -685,7 +694,7 @@ namespace App.Widgets {
     public MediaItem(string[] paths) {
       if (desktop == null) SHGetDesktopFolder(out desktop);
       SetFiles(paths);
-      instanceCount++;
+      Interlocked.Increment(ref instanceCount);
     }
     /// <summary>
     /// Creates an item from a shell ID list array.
@@ -694,7 +703,7 @@ namespace App.Widgets {
     public MediaItem(IntPtr idList) {
       if (desktop == null) SHGetDesktopFolder(out desktop);
       SetIdList(idList);
-      instanceCount++;
+      Interlocked.Increment(ref instanceCount);
     }
     /// <summary>
     /// Binds to byte[] data.
@@ -704,7 +713,7 @@ namespace App.Widgets {
     public MediaItem(byte[] bytes, bool animated = false) {
       if (desktop == null) SHGetDesktopFolder(out desktop);
       SetData(bytes, animated);
-      instanceCount++;
+      Interlocked.Increment(ref instanceCount);
     }
 
     private IDesktopFolder folder;
@@ -718,8 +727,9 @@ namespace App.Widgets {
       if (disposed) return;
       if (disposing) {
         loadCancellation?.Cancel();
+        try { loadTask?.Wait(); } catch (AggregateException) { }
       }
-      if (--instanceCount <= 0 && desktop != null) {
+      if (Interlocked.Decrement(ref instanceCount) <= 0 && desktop != null) {
         Marshal.FinalReleaseComObject(desktop);
         desktop = null;
       }
