@@ -365,7 +365,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         var handle = GCHandle.Alloc(binary, GCHandleType.Pinned);
         var ptr = handle.AddrOfPinnedObject();
         try { OpenDib(ptr); }
-        catch { }
+        catch (Exception e) { Log(e.Message, MessageKind.Error); }
         finally { handle.Free(); }
     }
 
@@ -492,7 +492,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 if (arg == a.Literals.bdz())
                 {
                     i++;
-                    if (fromCommandLine)
+                    if (fromCommandLine && i < args.Length)
                         Caption = args[i];
                 }
                 else if (arg == a.Literals.bea() || arg == a.Literals.beb())
@@ -1342,6 +1342,8 @@ public class MainForm : ViewerFormBase, IViewerHost
                     GC.Collect(2, GCCollectionMode.Forced);
                     GC.WaitForFullGCComplete(-1);
                 }
+                else
+                    Log(e.GetBaseException().Message, MessageKind.Error);
                 Text = previousTitle;
                 IsBusy = false;
             }
@@ -1654,6 +1656,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         }
         catch
         {
+            order = true;
             if (wcs && target != IntPtr.Zero)
             {
                 Marshal.FreeCoTaskMem(target);
@@ -2882,14 +2885,14 @@ public class MainForm : ViewerFormBase, IViewerHost
                 proofIntent = setup.jl;
                 targetProfilePath = setup.jq;
                 softProofCheckBox.Text = a.Literals.bpl();
-                softProofCheckBox.Enabled = colorManagementCheckBox.Enabled;
+                softProofCheckBox.Enabled = colorManagementCheckBox.Checked;
             }
             else
             {
                 proofingEnabled = false;
                 displayIntent = setup.jk;
                 softProofCheckBox.Text = a.Literals.bmu();
-                softProofCheckBox.Enabled = colorManagementCheckBox.Enabled & printerIcmEnabled;
+                softProofCheckBox.Enabled = colorManagementCheckBox.Checked & printerIcmEnabled;
             }
             if (currentImage != null)
             {
