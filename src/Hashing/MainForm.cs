@@ -175,7 +175,7 @@ public class MainForm : ViewerFormBase, IViewerHost
     /// </summary>
     [DllImport("user32.dll")]
     private static extern IntPtr MonitorFromWindow([In] IntPtr hWnd,
-                                                   [In] App.Widgets.bv dwFlags);
+                                                   [In] MonitorFlags dwFlags);
     [DllImport("gdi32.dll")]
     private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
 
@@ -821,11 +821,11 @@ public class MainForm : ViewerFormBase, IViewerHost
     {
         if ((m.Msg == WM_MOVE || m.Msg == WM_SIZE) && WindowState != FormWindowState.Minimized)
         {
-            string profile = ColorProfileHelper.GetDisplayProfileName(MonitorFromWindow(Handle, App.Widgets.bv.MONITOR_DEFAULTTONEAREST));
+            string profile = ColorProfileHelper.GetDisplayProfileName(MonitorFromWindow(Handle, MonitorFlags.MONITOR_DEFAULTTONEAREST));
             if (!string.IsNullOrEmpty(profile) && monitorProfile != profile)
             {
-                using (App.Widgets.l displayProfile = new App.Widgets.l(profile))
-                    Log(a.Literals.bim() + displayProfile.hp(), MessageKind.Information);
+                using (ColorProfile displayProfile = new ColorProfile(profile))
+                    Log(a.Literals.bim() + displayProfile.GetDescription(), MessageKind.Information);
                 monitorProfile = profile;
                 if (currentImage != null)
                 {
@@ -1422,11 +1422,11 @@ public class MainForm : ViewerFormBase, IViewerHost
     {
         BitmapV5Header info = (BitmapV5Header)Marshal.PtrToStructure(header, typeof(BitmapV5Header));
         string printerProfileName = customPrinterProfileMenuItem.Checked ? printerProfile : printDocument.GetDriverName();
-        App.Widgets.l sourceProfile = null;
-        App.Widgets.l proofProfile = null;
-        App.Widgets.l targetProfile = null;
-        App.Widgets.n.o profiles = new App.Widgets.n.o();
-        App.Widgets.n.p intents = new App.Widgets.n.p();
+        ColorProfile sourceProfile = null;
+        ColorProfile proofProfile = null;
+        ColorProfile targetProfile = null;
+        ColorTransform.ProfileList profiles = new ColorTransform.ProfileList();
+        ColorTransform.IntentList intents = new ColorTransform.IntentList();
         uint profileCount = 2u;
         uint flags = (uint)((conversionOptions[0] ? 3 : 1) | (conversionOptions[1] ? 262144 : 0));
         IntPtr transform = IntPtr.Zero;
@@ -1434,85 +1434,85 @@ public class MainForm : ViewerFormBase, IViewerHost
         {
             try
             {
-                sourceProfile = new App.Widgets.l(currentImage.GetBufferStart() + (int)currentImage.GetProfileOffset(), currentImage.GetProfileSize());
+                sourceProfile = new ColorProfile(currentImage.GetBufferStart() + (int)currentImage.GetProfileOffset(), currentImage.GetProfileSize());
             }
             catch
             {
                 try
                 {
-                    sourceProfile = new App.Widgets.l(Environment.GetEnvironmentVariable(a.Literals.bjj(), EnvironmentVariableTarget.User));
+                    sourceProfile = new ColorProfile(Environment.GetEnvironmentVariable(a.Literals.bjj(), EnvironmentVariableTarget.User));
                 }
                 catch
                 {
-                    sourceProfile = App.Widgets.l.hs();
+                    sourceProfile = ColorProfile.CreateSrgbProfile();
                 }
             }
-            targetProfile = new App.Widgets.l(forPrinter ? printerProfileName : monitorProfile);
+            targetProfile = new ColorProfile(forPrinter ? printerProfileName : monitorProfile);
             if (softProofCheckBox.Enabled && softProofCheckBox.Checked)
             {
                 if (proofingEnabled)
-                    proofProfile = new App.Widgets.l(targetProfilePath);
+                    proofProfile = new ColorProfile(targetProfilePath);
                 else if (!forPrinter)
-                    proofProfile = new App.Widgets.l(printerProfileName);
+                    proofProfile = new ColorProfile(printerProfileName);
             }
-            profiles.ib(sourceProfile.ho());
+            profiles.SetFirst(sourceProfile.GetHandle());
             if (proofProfile != null)
             {
-                proofProfileDescription = proofProfile.hp();
+                proofProfileDescription = proofProfile.GetDescription();
                 profileCount = 3u;
-                profiles.ic(proofProfile.ho());
-                profiles.id(targetProfile.ho());
+                profiles.SetSecond(proofProfile.GetHandle());
+                profiles.SetThird(targetProfile.GetHandle());
             }
             else
             {
                 proofProfileDescription = null;
-                profiles.ic(targetProfile.ho());
+                profiles.SetSecond(targetProfile.GetHandle());
             }
             RenderIntent intent = forPrinter ? printerIntent : displayIntent;
             RenderIntent proofingIntent = proofingEnabled ? proofIntent : printerIntent;
             if (profileCount == 2u)
             {
-                ColorProfileHelper.SelectCMM(alternateCmmCheckBox.Checked ? ColorProfileHelper.CmmSignature.CmmVariantB : ColorProfileHelper.CmmSignature.CmmVariantA);
-                intents.il(intent);
-                intents.ik(intent);
+                ColorProfileHelper.SelectCMM(alternateCmmCheckBox.Checked ? ColorProfileHelper.CmmSignature.Adobe : ColorProfileHelper.CmmSignature.Windows);
+                intents.SetSecond(intent);
+                intents.SetFirst(intent);
             }
             else if (alternateCmmCheckBox.Checked)
             {
-                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.CmmVariantB);
-                intents.ik(proofingIntent);
-                intents.il(intent);
+                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.Adobe);
+                intents.SetFirst(proofingIntent);
+                intents.SetSecond(intent);
             }
             else
             {
-                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.CmmVariantA);
-                intents.il(proofingIntent);
-                intents.ik(proofingIntent);
-                intents.im(intent);
+                ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.Windows);
+                intents.SetSecond(proofingIntent);
+                intents.SetFirst(proofingIntent);
+                intents.SetThird(intent);
                 if (intent != RenderIntent.AbsoluteColorimetric)
                     flags |= 131072u;
                 flags |= 65536u;
             }
-            transform = App.Widgets.n.hw(profiles, profileCount, intents, profileCount, flags, 0u);
+            transform = ColorTransform.CreateMultiProfileTransform(profiles, profileCount, intents, profileCount, flags, 0u);
             int stride = width;
-            App.Widgets.n.q format;
-            switch (info.lx)
+            ColorTransform.BitmapFormat format;
+            switch (info.BitCount)
             {
                 case 24:
-                    format = App.Widgets.n.q.BM_RGBTRIPLETS;
+                    format = ColorTransform.BitmapFormat.BM_RGBTRIPLETS;
                     stride = stride * 3;
                     stride = stride + (4 - stride % 4) % 4;
                     break;
                 case 16:
-                    format = App.Widgets.n.q.BM_x555RGB;
+                    format = ColorTransform.BitmapFormat.BM_x555RGB;
                     stride = stride * 2;
                     stride = stride + (4 - stride % 4) % 4;
                     break;
                 case 32:
-                    format = App.Widgets.n.q.BM_xRGBQUADS;
+                    format = ColorTransform.BitmapFormat.BM_xRGBQUADS;
                     stride = stride * 4;
                     break;
                 default:
-                    format = App.Widgets.n.q.BM_xRGBQUADS;
+                    format = ColorTransform.BitmapFormat.BM_xRGBQUADS;
                     break;
             }
             if (transform == IntPtr.Zero)
@@ -1523,15 +1523,15 @@ public class MainForm : ViewerFormBase, IViewerHost
             if (bitmap == IntPtr.Zero)
                 bitmap = DisplayNative.CreateBitmap(width, height, 1u, 32u, IntPtr.Zero);
             IntPtr oldBitmap = DisplayNative.SelectObject(dc, bitmap);
-            if (info.lx < 16)
+            if (info.BitCount < 16)
             {
-                int colors = info.mc == 0u ? (int)Math.Pow(2d, info.lx) : (int)info.mc;
+                int colors = info.ClrUsed == 0u ? (int)Math.Pow(2d, info.BitCount) : (int)info.ClrUsed;
                 int paletteSize = colors * 4;
                 int headerSize = Marshal.SizeOf(info) + paletteSize;
                 IntPtr headerCopy = Marshal.AllocCoTaskMem(headerSize);
                 MemoryNative.CopyMemory(headerCopy, header, headerSize);
                 IntPtr palette = headerCopy + Marshal.SizeOf(info);
-                App.Widgets.n.hw(transform, palette, format, colors, 1, paletteSize, palette, App.Widgets.n.q.BM_xRGBQUADS, paletteSize, IntPtr.Zero, 0u);
+                ColorTransform.TranslateBitmapBits(transform, palette, format, colors, 1, paletteSize, palette, ColorTransform.BitmapFormat.BM_xRGBQUADS, paletteSize, IntPtr.Zero, 0u);
                 DisplayNative.SetDIBits(dc, bitmap, 0u, (uint)height, bits, headerCopy, DisplayNative.ColorUsage.RgbColors);
                 Marshal.FreeCoTaskMem(headerCopy);
             }
@@ -1547,22 +1547,22 @@ public class MainForm : ViewerFormBase, IViewerHost
                         int rows = (worker == workers - 1 ? height : (int)(start + rowsPerWorker)) - (int)start;
                         int sourceOffset = (int)start * stride;
                         int targetOffset = (int)start * width * 4;
-                        App.Widgets.n.hw(transform, bits + sourceOffset, format, width, rows, stride, convertBuffer + targetOffset, App.Widgets.n.q.BM_xRGBQUADS, width * 4, IntPtr.Zero, 0u);
+                        ColorTransform.TranslateBitmapBits(transform, bits + sourceOffset, format, width, rows, stride, convertBuffer + targetOffset, ColorTransform.BitmapFormat.BM_xRGBQUADS, width * 4, IntPtr.Zero, 0u);
                     });
                 }
                 else
-                    App.Widgets.n.hw(transform, bits, format, width, height, stride, convertBuffer, App.Widgets.n.q.BM_xRGBQUADS, width * 4, IntPtr.Zero, 0u);
+                    ColorTransform.TranslateBitmapBits(transform, bits, format, width, height, stride, convertBuffer, ColorTransform.BitmapFormat.BM_xRGBQUADS, width * 4, IntPtr.Zero, 0u);
                 if (flattenAlpha)
                 {
                     IntPtr unused = IntPtr.Zero;
                     ColorFilter(convertBuffer, ref unused, width, height, false);
                 }
-                info.ly = CompressionKind.BI_BITFIELDS;
-                info.me = 0x00FF0000u;
-                info.mf = 0x0000FF00u;
-                info.mg = 0x000000FFu;
-                info.mh = 0xFF000000u;
-                info.lx = 32;
+                info.Compression = CompressionKind.BI_BITFIELDS;
+                info.RedMask = 0x00FF0000u;
+                info.GreenMask = 0x0000FF00u;
+                info.BlueMask = 0x000000FFu;
+                info.AlphaMask = 0xFF000000u;
+                info.BitCount = 32;
                 GCHandle handle = GCHandle.Alloc(info, GCHandleType.Pinned);
                 IntPtr infoPointer = handle.AddrOfPinnedObject();
                 DisplayNative.SetDIBits(dc, bitmap, 0u, (uint)height, convertBuffer, infoPointer, DisplayNative.ColorUsage.RgbColors);
@@ -1578,9 +1578,9 @@ public class MainForm : ViewerFormBase, IViewerHost
         }
         finally
         {
-            ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.CmmVariantA);
+            ColorProfileHelper.SelectCMM(ColorProfileHelper.CmmSignature.Windows);
             if (transform != IntPtr.Zero)
-                App.Widgets.n.hw(transform);
+                ColorTransform.DeleteColorTransform(transform);
             if (sourceProfile != null)
                 sourceProfile.Dispose();
             if (proofProfile != null)
@@ -1697,7 +1697,7 @@ public class MainForm : ViewerFormBase, IViewerHost
             printerIcmEnabled = devMode.IcmMethod != 0 || colorCaps != 0;
             printerIcmBySystem = devMode.IcmMethod == DisplayNative.IcmMethodType.SYSTEM;
             printerIntent = devMode.PreferredIntent;
-            Log(string.Format(a.Literals.bjq(), new object[] { printDocument.PrinterSettings.PrinterName, devMode.IcmMethod, (App.Widgets.fm)colorCaps, printerIntent }), MessageKind.Information);
+            Log(string.Format(a.Literals.bjq(), new object[] { printDocument.PrinterSettings.PrinterName, devMode.IcmMethod, (ColorManagementCaps)colorCaps, printerIntent }), MessageKind.Information);
             MemoryNative.GlobalFree(devModeHandle);
         }
     }
@@ -1736,19 +1736,19 @@ public class MainForm : ViewerFormBase, IViewerHost
                         int fileHeaderSize = Marshal.SizeOf(fileHeader);
                         BitmapV5Header infoHeader = (BitmapV5Header)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(BitmapV5Header));
                         handle.Free();
-                        fileHeader.kh = 66;
-                        fileHeader.ki = 77;
-                        fileHeader.kj = (uint)(fileHeaderSize + rawData.Length);
-                        fileHeader.km = infoHeader.lt;
-                        if (infoHeader.lt > 40u)
+                        fileHeader.SignatureB = 66;
+                        fileHeader.SignatureM = 77;
+                        fileHeader.FileSize = (uint)(fileHeaderSize + rawData.Length);
+                        fileHeader.OffBits = infoHeader.Size;
+                        if (infoHeader.Size > 40u)
                         {
-                            fileHeader.km += (infoHeader.mc == 0u && infoHeader.lx <= 8 ? 1u << infoHeader.lx : infoHeader.mc) * 4u;
-                            if (infoHeader.lt == 124u && infoHeader.mp > 0u && infoHeader.mo < fileHeader.km + infoHeader.lz)
-                                fileHeader.km = Math.Max(fileHeader.km, infoHeader.mo) + infoHeader.mp;
+                            fileHeader.OffBits += (infoHeader.ClrUsed == 0u && infoHeader.BitCount <= 8 ? 1u << infoHeader.BitCount : infoHeader.ClrUsed) * 4u;
+                            if (infoHeader.Size == 124u && infoHeader.ProfileSize > 0u && infoHeader.ProfileData < fileHeader.OffBits + infoHeader.SizeImage)
+                                fileHeader.OffBits = Math.Max(fileHeader.OffBits, infoHeader.ProfileData) + infoHeader.ProfileSize;
                         }
-                        if (fileHeader.km + infoHeader.lz > rawData.Length)
-                            fileHeader.km = (uint)(rawData.Length - (long)infoHeader.lz);
-                        fileHeader.km += (uint)fileHeaderSize;
+                        if (fileHeader.OffBits + infoHeader.SizeImage > rawData.Length)
+                            fileHeader.OffBits = (uint)(rawData.Length - (long)infoHeader.SizeImage);
+                        fileHeader.OffBits += (uint)fileHeaderSize;
                         using (FileStream stream = new FileStream(path, FileMode.Create))
                         using (BinaryWriter writer = new BinaryWriter(stream))
                         {
@@ -2856,41 +2856,41 @@ public class MainForm : ViewerFormBase, IViewerHost
 
     private void ColorSetup_Click(object sender, EventArgs e)
     {
-        App.Widgets.t setup = new App.Widgets.t(true);
-        setup.jf = CMS_DISABLERENDERINTENT | CMS_USEDESCRIPTION | (colorManagementCheckBox.Checked ? 0u : CMS_DISABLEICM) | (proofingEnabled ? CMS_SETPROOFINTENT | CMS_ENABLEPROOFING : CMS_SETRENDERINTENT);
-        setup.jg = Handle;
-        setup.jh = currentImage == null ? a.Literals.bda() : currentImage.GetResolvedHeader().mi == 1296188740u ? currentImage.GetErrorMessage() : currentImage.GetResolvedHeader().mi == 0u ? a.Literals.bpk() : a.Literals.bpj();
-        setup.jj = printDocument.PrinterSettings.PrinterName;
+        ColorMatchSetup setup = new ColorMatchSetup(true);
+        setup.Flags = CMS_DISABLERENDERINTENT | CMS_USEDESCRIPTION | (colorManagementCheckBox.Checked ? 0u : CMS_DISABLEICM) | (proofingEnabled ? CMS_SETPROOFINTENT | CMS_ENABLEPROOFING : CMS_SETRENDERINTENT);
+        setup.Owner = Handle;
+        setup.SourceName = currentImage == null ? a.Literals.bda() : currentImage.GetResolvedHeader().CSType == 1296188740u ? currentImage.GetErrorMessage() : currentImage.GetResolvedHeader().CSType == 0u ? a.Literals.bpk() : a.Literals.bpj();
+        setup.PrinterName = printDocument.PrinterSettings.PrinterName;
         if (!string.IsNullOrEmpty(targetProfilePath))
         {
-            setup.jf |= CMS_SETTARGETPROFILE;
-            setup.jq = targetProfilePath.PadRight(2048, '\0');
-            setup.jr = 2048u;
+            setup.Flags |= CMS_SETTARGETPROFILE;
+            setup.TargetProfile = targetProfilePath.PadRight(2048, '\0');
+            setup.TargetProfileSize = 2048u;
         }
         if (!string.IsNullOrEmpty(printerProfile))
         {
-            setup.jf |= CMS_SETPRINTERPROFILE;
-            setup.jo = printerProfile.PadRight(2048, '\0');
-            setup.jp = 2048u;
+            setup.Flags |= CMS_SETPRINTERPROFILE;
+            setup.PrinterProfile = printerProfile.PadRight(2048, '\0');
+            setup.PrinterProfileSize = 2048u;
         }
-        setup.jk = displayIntent;
-        setup.jl = proofIntent;
-        if (setup.jw())
+        setup.RenderingIntent = displayIntent;
+        setup.ProofingIntent = proofIntent;
+        if (setup.Show())
         {
-            colorManagementCheckBox.Checked = (setup.jf & CMS_DISABLEICM) == 0u;
-            printerProfile = setup.jo;
-            if ((setup.jf & CMS_ENABLEPROOFING) != 0u)
+            colorManagementCheckBox.Checked = (setup.Flags & CMS_DISABLEICM) == 0u;
+            printerProfile = setup.PrinterProfile;
+            if ((setup.Flags & CMS_ENABLEPROOFING) != 0u)
             {
                 proofingEnabled = true;
-                proofIntent = setup.jl;
-                targetProfilePath = setup.jq;
+                proofIntent = setup.ProofingIntent;
+                targetProfilePath = setup.TargetProfile;
                 softProofCheckBox.Text = a.Literals.bpl();
                 softProofCheckBox.Enabled = colorManagementCheckBox.Checked;
             }
             else
             {
                 proofingEnabled = false;
-                displayIntent = setup.jk;
+                displayIntent = setup.RenderingIntent;
                 softProofCheckBox.Text = a.Literals.bmu();
                 softProofCheckBox.Enabled = colorManagementCheckBox.Checked & printerIcmEnabled;
             }

@@ -73,7 +73,7 @@ public class BitmapTests : BitmapFolder
     [Fact]
     public void OpensV5BitmapWithProfileFromCommandLine()
     {
-        byte[] profile = File.ReadAllBytes(App.Widgets.l.hr());
+        byte[] profile = File.ReadAllBytes(App.Widgets.ColorProfile.GetSrgbProfileName());
         string path = Write(124, 24, profile: profile);
         Viewer.Run(new[] { path }, viewer =>
         {
@@ -147,7 +147,7 @@ public class BitmapTests : BitmapFolder
     [InlineData(130, 0)] // bV5ProfileSize: the file's length
     public void RefusesBitmapWhosePartsLiePastItsEnd(int at, int value)
     {
-        string path = Write(at == 46 ? 40 : 124, at == 46 ? 8 : 24, profile: at == 130 ? File.ReadAllBytes(App.Widgets.l.hr()) : null);
+        string path = Write(at == 46 ? 40 : 124, at == 46 ? 8 : 24, profile: at == 130 ? File.ReadAllBytes(App.Widgets.ColorProfile.GetSrgbProfileName()) : null);
         byte[] file = File.ReadAllBytes(path);
         BitConverter.GetBytes(at == 46 ? value : file.Length - value).CopyTo(file, at);
         File.WriteAllBytes(path, file);

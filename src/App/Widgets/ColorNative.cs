@@ -14,7 +14,7 @@ namespace App.Widgets {
 	}
 
 	[Flags]
-	public enum fm {
+	public enum ColorManagementCaps {
 		CM_NONE = 0,
 		CM_DEVICE_ICM = 1,
 		CM_GAMMA_RAMP = 2,
@@ -22,7 +22,7 @@ namespace App.Widgets {
 	}
 
 	// An open ICC profile (HPROFILE).
-	public class l : IDisposable {
+	public class ColorProfile : IDisposable {
 		const uint DescriptionTag = 0x64657363, LocalizedType = 0x6D6C7563; // 'desc' (tag and v2 type), 'mluc'
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -43,12 +43,12 @@ namespace App.Widgets {
 		[DllImport("mscms.dll", CharSet = CharSet.Unicode)]
 		static extern bool GetStandardColorSpaceProfileW(string machine, uint profileId, StringBuilder name, ref uint size);
 		[DllImport("mscms.dll")]
-		static extern bool CreateProfileFromLogColorSpaceA(ref ColorProfileHeader colorSpace, out IntPtr profile);
+		static extern bool CreateProfileFromLogColorSpaceA(ref LogColorSpace colorSpace, out IntPtr profile);
 
 		IntPtr handle, memory;
 
 		// A profile file; a bare name is in the colour directory.
-		public l(string name) {
+		public ColorProfile(string name) {
 			if (string.IsNullOrEmpty(name))
 				throw new ArgumentNullException(nameof(name));
 			if (Path.GetFileName(name) == name) {
@@ -63,7 +63,7 @@ namespace App.Widgets {
 		}
 
 		// Profile bytes in memory (an embedded profile).
-		public l(IntPtr data, uint size) {
+		public ColorProfile(IntPtr data, uint size) {
 			if (data == IntPtr.Zero || size == 0u)
 				throw new ArgumentException(nameof(size));
 			Open(2u, data, size);
@@ -76,10 +76,10 @@ namespace App.Widgets {
 				throw new IOException();
 		}
 
-		public IntPtr ho() => handle;
+		public IntPtr GetHandle() => handle;
 
 		// The profile's description: a v2 'desc' or a v4 'mluc' (en-US, else the first record).
-		public string hp() {
+		public string GetDescription() {
 			uint size = 0u;
 			bool reference;
 			GetColorProfileElement(handle, DescriptionTag, 0u, ref size, null, out reference);
@@ -102,22 +102,22 @@ namespace App.Widgets {
 		}
 
 		// The standard sRGB profile's file name.
-		public static string hr() {
+		public static string GetSrgbProfileName() {
 			StringBuilder name = new StringBuilder(1024);
 			uint size = 2048u;
 			return GetStandardColorSpaceProfileW(null, 0x73524742u, name, ref size) ? name.ToString() : null;
 		}
 
 		// An sRGB profile made from a LOGCOLORSPACE.
-		public static l hs() {
-			ColorProfileHeader colorSpace = new ColorProfileHeader(true);
+		public static ColorProfile CreateSrgbProfile() {
+			LogColorSpace colorSpace = new LogColorSpace(true);
 			IntPtr data;
 			if (!CreateProfileFromLogColorSpaceA(ref colorSpace, out data))
 				throw new ExternalException();
 			try {
 				byte[] header = new byte[4];
 				Marshal.Copy(data, header, 0, 4);
-				l profile = new l(data, (uint)BigEndian(header, 0));
+				ColorProfile profile = new ColorProfile(data, (uint)BigEndian(header, 0));
 				profile.memory = data;
 				return profile;
 			}
@@ -139,65 +139,65 @@ namespace App.Widgets {
 	}
 
 	// Colour transforms.
-	public static class n {
+	public static class ColorTransform {
 		[StructLayout(LayoutKind.Sequential)]
-		public class o {
+		public class ProfileList {
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
 			IntPtr[] profiles = new IntPtr[3];
-			public void ib(IntPtr profile) { profiles[0] = profile; }
-			public void ic(IntPtr profile) { profiles[1] = profile; }
-			public void id(IntPtr profile) { profiles[2] = profile; }
+			public void SetFirst(IntPtr profile) { profiles[0] = profile; }
+			public void SetSecond(IntPtr profile) { profiles[1] = profile; }
+			public void SetThird(IntPtr profile) { profiles[2] = profile; }
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
-		public class p {
+		public class IntentList {
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
 			uint[] intents = new uint[3];
-			public void ik(RenderIntent intent) { intents[0] = (uint)intent; }
-			public void il(RenderIntent intent) { intents[1] = (uint)intent; }
-			public void im(RenderIntent intent) { intents[2] = (uint)intent; }
+			public void SetFirst(RenderIntent intent) { intents[0] = (uint)intent; }
+			public void SetSecond(RenderIntent intent) { intents[1] = (uint)intent; }
+			public void SetThird(RenderIntent intent) { intents[2] = (uint)intent; }
 		}
 
 		// BMFORMAT
-		public enum q {
+		public enum BitmapFormat {
 			BM_x555RGB = 0,
 			BM_RGBTRIPLETS = 2,
 			BM_xRGBQUADS = 8
 		}
 
-		[DllImport("mscms.dll", EntryPoint = "CreateMultiProfileTransform")]
-		public static extern IntPtr hw(o profiles, uint profileCount, p intents, uint intentCount, uint flags, uint preferredCmm);
-		[DllImport("mscms.dll", EntryPoint = "TranslateBitmapBits")]
-		public static extern bool hw(IntPtr transform, IntPtr source, q sourceFormat, int width, int height, int sourceStride, IntPtr target, q targetFormat, int targetStride, IntPtr callback, nuint callbackData);
-		[DllImport("mscms.dll", EntryPoint = "DeleteColorTransform")]
-		public static extern bool hw(IntPtr transform);
+		[DllImport("mscms.dll")]
+		public static extern IntPtr CreateMultiProfileTransform(ProfileList profiles, uint profileCount, IntentList intents, uint intentCount, uint flags, uint preferredCmm);
+		[DllImport("mscms.dll")]
+		public static extern bool TranslateBitmapBits(IntPtr transform, IntPtr source, BitmapFormat sourceFormat, int width, int height, int sourceStride, IntPtr target, BitmapFormat targetFormat, int targetStride, IntPtr callback, nuint callbackData);
+		[DllImport("mscms.dll")]
+		public static extern bool DeleteColorTransform(IntPtr transform);
 	}
 
 	// COLORMATCHSETUPW
 	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-	public struct t {
-		public uint jd, je, jf;
-		public IntPtr jg;
-		public string jh, ji, jj;
-		public RenderIntent jk, jl;
-		public string jm;
-		public uint jn;
-		public string jo;
-		public uint jp;
-		public string jq;
-		public uint jr;
-		public IntPtr js, jt, ju, jv;
+	public struct ColorMatchSetup {
+		public uint Size, Version, Flags;
+		public IntPtr Owner;
+		public string SourceName, DisplayName, PrinterName;
+		public RenderIntent RenderingIntent, ProofingIntent;
+		public string MonitorProfile;
+		public uint MonitorProfileSize;
+		public string PrinterProfile;
+		public uint PrinterProfileSize;
+		public string TargetProfile;
+		public uint TargetProfileSize;
+		public IntPtr Hook, HookParam, ApplyCallback, ApplyCallbackParam;
 
 		[DllImport("icmui.dll", CharSet = CharSet.Unicode)]
-		static extern bool SetupColorMatchingW(ref t setup);
+		static extern bool SetupColorMatchingW(ref ColorMatchSetup setup);
 
-		public t(bool initialize) : this() {
+		public ColorMatchSetup(bool initialize) : this() {
 			if (initialize) {
-				jd = (uint)Marshal.SizeOf(typeof(t));
-				je = 0x200u; // COLOR_MATCH_VERSION
+				Size = (uint)Marshal.SizeOf(typeof(ColorMatchSetup));
+				Version = 0x200u; // COLOR_MATCH_VERSION
 			}
 		}
 
-		public bool jw() => SetupColorMatchingW(ref this);
+		public bool Show() => SetupColorMatchingW(ref this);
 	}
 }

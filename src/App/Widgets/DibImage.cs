@@ -65,7 +65,7 @@ namespace App.Widgets {
 		protected void SetLibraryPath(string value) {
 			libraryPath = value;
 		}
-		public string GetHeaderType() => ((HeaderKind)sourceHeader.lt).ToString();
+		public string GetHeaderType() => ((HeaderKind)sourceHeader.Size).ToString();
 		public string GetSourceName() => sourceName;
 		protected void SetSourceName(string value) {
 			sourceName = value;
@@ -74,32 +74,32 @@ namespace App.Widgets {
 		protected void SetSourcePath(string value) {
 			sourcePath = value;
 		}
-		public int GetPlanes() => sourceHeader.lw;
-		public int GetBitCount() => sourceHeader.lx;
-		public CompressionKind GetCompression() => sourceHeader.ly;
-		public uint GetRawImageSize() => sourceHeader.lz;
-		public string GetColorSpace() => ((ColorSpaceType)sourceHeader.mi).ToString();
-		public uint GetSourceProfileOffset() => sourceHeader.mo;
-		public uint GetProfileOffset() => resolvedHeader.mo;
-		public uint GetProfileSize() => sourceHeader.mp;
+		public int GetPlanes() => sourceHeader.Planes;
+		public int GetBitCount() => sourceHeader.BitCount;
+		public CompressionKind GetCompression() => sourceHeader.Compression;
+		public uint GetRawImageSize() => sourceHeader.SizeImage;
+		public string GetColorSpace() => ((ColorSpaceType)sourceHeader.CSType).ToString();
+		public uint GetSourceProfileOffset() => sourceHeader.ProfileData;
+		public uint GetProfileOffset() => resolvedHeader.ProfileData;
+		public uint GetProfileSize() => sourceHeader.ProfileSize;
 		public string GetErrorMessage() => errorMessage;
 		protected void SetErrorMessage(string value) {
 			errorMessage = value;
 		}
-		public byte[] GetProfileBytes() => resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp >= 152u ? ((Func<byte[]>)(() => {
-			var o = new byte[resolvedHeader.mp];
-			Marshal.Copy(buffer + (int)resolvedHeader.mo, o, 0, (int)resolvedHeader.mp);
+		public byte[] GetProfileBytes() => resolvedHeader.CSType == ProfileEmbedded && resolvedHeader.ProfileSize >= 152u ? ((Func<byte[]>)(() => {
+			var o = new byte[resolvedHeader.ProfileSize];
+			Marshal.Copy(buffer + (int)resolvedHeader.ProfileData, o, 0, (int)resolvedHeader.ProfileSize);
 			return o;
 		}))() : null;
-		public DisplayNative.RenderingIntentFlags GetRenderingIntent() => (DisplayNative.RenderingIntentFlags)resolvedHeader.mn;
+		public DisplayNative.RenderingIntentFlags GetRenderingIntent() => (DisplayNative.RenderingIntentFlags)resolvedHeader.Intent;
 		public void SetRenderingIntent(DisplayNative.RenderingIntentFlags value) {
-			resolvedHeader.mn = (uint)value;
+			resolvedHeader.Intent = (uint)value;
 			Marshal.StructureToPtr(resolvedHeader, buffer, false);
 		}
-		public int GetWidth() => sourceHeader.lu;
-		public int GetHeight() => Math.Abs(sourceHeader.lv);
-		public float GetHorizontalDpi() => sourceHeader.ma != 0 ? sourceHeader.ma * 0.0254f : 72f;
-		public float GetVerticalDpi() => sourceHeader.mb != 0 ? sourceHeader.mb * 0.0254f : 72f;
+		public int GetWidth() => sourceHeader.Width;
+		public int GetHeight() => Math.Abs(sourceHeader.Height);
+		public float GetHorizontalDpi() => sourceHeader.XPelsPerMeter != 0 ? sourceHeader.XPelsPerMeter * 0.0254f : 72f;
+		public float GetVerticalDpi() => sourceHeader.YPelsPerMeter != 0 ? sourceHeader.YPelsPerMeter * 0.0254f : 72f;
 		public bool HasAlphaChannel() => hasAlpha;
 		protected void SetHasAlphaChannel(bool value) {
 			hasAlpha = value;
@@ -168,7 +168,7 @@ namespace App.Widgets {
 				var hg = gch.AddrOfPinnedObject();
 
 				var bh = (BitmapFileHeader)Marshal.PtrToStructure(hg, typeof(BitmapFileHeader));
-				if (bh.kh == 0x42 && bh.ki == 0x4D && bh.kj <= length) {
+				if (bh.SignatureB == 0x42 && bh.SignatureM == 0x4D && bh.FileSize <= length) {
 					int bs = Marshal.SizeOf(bh);
 					int ln = (int)(length - bs);
 
@@ -194,7 +194,7 @@ namespace App.Widgets {
 							btm = gch2.AddrOfPinnedObject();
 						}
 
-						var ibm = btm + (int)(bh.km - bs);
+						var ibm = btm + (int)(bh.OffBits - bs);
 
 						if (LoadDib(btm, ibm, ln, true)) {
 							SetSourceName(file);
@@ -281,16 +281,16 @@ namespace App.Widgets {
 						) == 0) {
 							/* When the image exceeds 200 MB in raw bitmap data,
 							   increase the GC's awareness */
-							if ((chunk = rt.awh * rt.awi * 4) >= 200_000_000L) {
+							if ((chunk = rt.Width * rt.Height * 4) >= 200_000_000L) {
 								GC.AddMemoryPressure(chunk);
 								GC.Collect(2, GCCollectionMode.Forced);
 								GC.WaitForFullGCComplete();
 							}
-							if (rt.awm != IntPtr.Zero) {
-								var cs = MemoryNative.LocalLock(rt.awm);
+							if (rt.Info != IntPtr.Zero) {
+								var cs = MemoryNative.LocalLock(rt.Info);
 								SetImageDescription(Marshal.PtrToStringAnsi(cs));
-								MemoryNative.LocalUnlock(rt.awm);
-								MemoryNative.LocalFree(rt.awm);
+								MemoryNative.LocalUnlock(rt.Info);
+								MemoryNative.LocalFree(rt.Info);
 							}
 						}
 
@@ -387,98 +387,98 @@ namespace App.Widgets {
 				cl = 0, mo = 0;
 
 			lp = lpbi;
-			sourceHeader.lt = (uint)Marshal.ReadInt32(lp + (i = 0));
-			sourceHeader.lu = Marshal.ReadInt32(lp + (i += sizeof(int)));
-			sourceHeader.lv = Marshal.ReadInt32(lp + (i += sizeof(int)));
-			sourceHeader.lw = (ushort)Marshal.ReadInt16(lp + (i += sizeof(int)));
-			sourceHeader.lx = ((ushort)Marshal.ReadInt16(lp + (i += sizeof(ushort))));
-			sourceHeader.ly = (CompressionKind)(uint)Marshal.ReadInt32(lp + (i += sizeof(ushort)));
-			sourceHeader.lz = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.ma = Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.mb = Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.mc = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.md = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			if (sourceHeader.lt > 40) {
-				sourceHeader.me = (uint)Marshal.ReadInt32(lp + (i = 40));
-				sourceHeader.mf = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.mg = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.mh = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.mi = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.mj = (CieXyzTriple)Marshal.PtrToStructure(lp + (i += sizeof(uint)), typeof(CieXyzTriple));
-				sourceHeader.mk = (uint)Marshal.ReadInt32(lp + (i += 36));
-				sourceHeader.ml = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.mm = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				if (sourceHeader.lt > 108) {
-					sourceHeader.mn = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-					sourceHeader.mo = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-					sourceHeader.mp = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-					sourceHeader.mq = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.Size = (uint)Marshal.ReadInt32(lp + (i = 0));
+			sourceHeader.Width = Marshal.ReadInt32(lp + (i += sizeof(int)));
+			sourceHeader.Height = Marshal.ReadInt32(lp + (i += sizeof(int)));
+			sourceHeader.Planes = (ushort)Marshal.ReadInt16(lp + (i += sizeof(int)));
+			sourceHeader.BitCount = ((ushort)Marshal.ReadInt16(lp + (i += sizeof(ushort))));
+			sourceHeader.Compression = (CompressionKind)(uint)Marshal.ReadInt32(lp + (i += sizeof(ushort)));
+			sourceHeader.SizeImage = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.XPelsPerMeter = Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.YPelsPerMeter = Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.ClrUsed = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.ClrImportant = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			if (sourceHeader.Size > 40) {
+				sourceHeader.RedMask = (uint)Marshal.ReadInt32(lp + (i = 40));
+				sourceHeader.GreenMask = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.BlueMask = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.AlphaMask = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.CSType = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.Endpoints = (CieXyzTriple)Marshal.PtrToStructure(lp + (i += sizeof(uint)), typeof(CieXyzTriple));
+				sourceHeader.GammaRed = (uint)Marshal.ReadInt32(lp + (i += 36));
+				sourceHeader.GammaGreen = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				sourceHeader.GammaBlue = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+				if (sourceHeader.Size > 108) {
+					sourceHeader.Intent = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+					sourceHeader.ProfileData = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+					sourceHeader.ProfileSize = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+					sourceHeader.Reserved = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
 				}
-			} else if (sourceHeader.ly == CompressionKind.BI_BITFIELDS) {
-				sourceHeader.me = (uint)Marshal.ReadInt32(lp + 40);
-				sourceHeader.mf = (uint)Marshal.ReadInt32(lp + 44);
-				sourceHeader.mg = (uint)Marshal.ReadInt32(lp + 48);
+			} else if (sourceHeader.Compression == CompressionKind.BI_BITFIELDS) {
+				sourceHeader.RedMask = (uint)Marshal.ReadInt32(lp + 40);
+				sourceHeader.GreenMask = (uint)Marshal.ReadInt32(lp + 44);
+				sourceHeader.BlueMask = (uint)Marshal.ReadInt32(lp + 48);
 			}
 
 			resolvedHeader = sourceHeader;
 
 			headerSize = 124;
 
-			if (resolvedHeader.lt == 40u) {
-				if (resolvedHeader.lx == 16 || resolvedHeader.lx == 32)
+			if (resolvedHeader.Size == 40u) {
+				if (resolvedHeader.BitCount == 16 || resolvedHeader.BitCount == 32)
 					headerSize += 16;
 			}
 
 			/* -- Number of colors in the table ... */
-			int ct = (int)(resolvedHeader.mc == 0u 
-				? resolvedHeader.lx <= 8 ? Math.Pow(2, resolvedHeader.lx) : 0 
-				: resolvedHeader.mc);
+			int ct = (int)(resolvedHeader.ClrUsed == 0u 
+				? resolvedHeader.BitCount <= 8 ? Math.Pow(2, resolvedHeader.BitCount) : 0 
+				: resolvedHeader.ClrUsed);
 			cl = ct * (int)sizeof(uint);
 			headerSize += cl;
 
-			len += (int)sourceHeader.lt;
-			if (resolvedHeader.lt == 124u && resolvedHeader.mi == ProfileEmbedded) {
-				mo = (int)resolvedHeader.mo;
+			len += (int)sourceHeader.Size;
+			if (resolvedHeader.Size == 124u && resolvedHeader.CSType == ProfileEmbedded) {
+				mo = (int)resolvedHeader.ProfileData;
 
 				/* Fixup offset */
-				resolvedHeader.mo = (uint)headerSize;
-				headerSize += (int)resolvedHeader.mp;
+				resolvedHeader.ProfileData = (uint)headerSize;
+				headerSize += (int)resolvedHeader.ProfileSize;
 			}
 
 			IntPtr dp;
 
-			if (resolvedHeader.ly == 0 || resolvedHeader.ly == CompressionKind.BI_BITFIELDS) {
-				double _s = resolvedHeader.lx / 8.0;
-				resolvedHeader.lz = (uint)Math.Ceiling(_s * resolvedHeader.lu);
+			if (resolvedHeader.Compression == 0 || resolvedHeader.Compression == CompressionKind.BI_BITFIELDS) {
+				double _s = resolvedHeader.BitCount / 8.0;
+				resolvedHeader.SizeImage = (uint)Math.Ceiling(_s * resolvedHeader.Width);
 				
 				/* Size of each scanline padded to 4-byte padding, multiplied by height */
-				resolvedHeader.lz = (uint) (((((long) resolvedHeader.lz + 3u) & ~3u) * Math.Abs(resolvedHeader.lv)));
+				resolvedHeader.SizeImage = (uint) (((((long) resolvedHeader.SizeImage + 3u) & ~3u) * Math.Abs(resolvedHeader.Height)));
 
-				Marshal.WriteInt32(lp + 20, (int)resolvedHeader.lz);
+				Marshal.WriteInt32(lp + 20, (int)resolvedHeader.SizeImage);
 			}
-			pixelDataSize = (int)resolvedHeader.lz;
+			pixelDataSize = (int)resolvedHeader.SizeImage;
 
-			if (resolvedHeader.ma == 0) {
-				resolvedHeader.ma = 2834;
+			if (resolvedHeader.XPelsPerMeter == 0) {
+				resolvedHeader.XPelsPerMeter = 2834;
 				Marshal.WriteInt32(lp + 24, 2834);
 			}
-			if (resolvedHeader.mb == 0) {
-				resolvedHeader.mb = 2834;
+			if (resolvedHeader.YPelsPerMeter == 0) {
+				resolvedHeader.YPelsPerMeter = 2834;
 				Marshal.WriteInt32(lp + 28, 2834);
 			}
-			if (resolvedHeader.lt < 108 || resolvedHeader.mi == ProfileLinked || (resolvedHeader.mi == ProfileEmbedded && (resolvedHeader.mo == 0u || resolvedHeader.mp == 0u)))
-				resolvedHeader.mi = ColorSpaceSrgb;
+			if (resolvedHeader.Size < 108 || resolvedHeader.CSType == ProfileLinked || (resolvedHeader.CSType == ProfileEmbedded && (resolvedHeader.ProfileData == 0u || resolvedHeader.ProfileSize == 0u)))
+				resolvedHeader.CSType = ColorSpaceSrgb;
 
 			/* -- The colour table, the profile and the bits lie within the data, when its length is known */
-			long bitsAt = lpBits != IntPtr.Zero ? (long)lpBits - (long)lp : offset - (long)resolvedHeader.lz;
-			if (offset > 0 && (ct < 0 || len + (long)ct * sizeof(uint) > offset || bitsAt < 0 || bitsAt + resolvedHeader.lz > offset
-				|| resolvedHeader.mi == ProfileEmbedded && (uint)mo + (long)resolvedHeader.mp > offset))
+			long bitsAt = lpBits != IntPtr.Zero ? (long)lpBits - (long)lp : offset - (long)resolvedHeader.SizeImage;
+			if (offset > 0 && (ct < 0 || len + (long)ct * sizeof(uint) > offset || bitsAt < 0 || bitsAt + resolvedHeader.SizeImage > offset
+				|| resolvedHeader.CSType == ProfileEmbedded && (uint)mo + (long)resolvedHeader.ProfileSize > offset))
 				return false;
 
-			resolvedHeader.lt = 124u;
-			headerSize = 124 + cl + (resolvedHeader.mi == ProfileEmbedded ? (int)resolvedHeader.mp : 0);
+			resolvedHeader.Size = 124u;
+			headerSize = 124 + cl + (resolvedHeader.CSType == ProfileEmbedded ? (int)resolvedHeader.ProfileSize : 0);
 
-			SetHasAlphaChannel((bPad && resolvedHeader.ly == 0 && resolvedHeader.lx == 32) || (resolvedHeader.ly == CompressionKind.BI_BITFIELDS && resolvedHeader.me == 0xFF0000 && resolvedHeader.mf == 0xFF00 && resolvedHeader.mg == 0xFF && resolvedHeader.mh == 0xFF000000));
+			SetHasAlphaChannel((bPad && resolvedHeader.Compression == 0 && resolvedHeader.BitCount == 32) || (resolvedHeader.Compression == CompressionKind.BI_BITFIELDS && resolvedHeader.RedMask == 0xFF0000 && resolvedHeader.GreenMask == 0xFF00 && resolvedHeader.BlueMask == 0xFF && resolvedHeader.AlphaMask == 0xFF000000));
 			buffer = Marshal.AllocCoTaskMem(headerSize + pixelDataSize);
 			pixelData = buffer + headerSize;
 
@@ -495,8 +495,8 @@ namespace App.Widgets {
 			}
 
 			/* -- Profile data, if any */
-			if (resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp > 0) {
-				MemoryNative.CopyMemory(dp, lp + mo, (int)resolvedHeader.mp);
+			if (resolvedHeader.CSType == ProfileEmbedded && resolvedHeader.ProfileSize > 0) {
+				MemoryNative.CopyMemory(dp, lp + mo, (int)resolvedHeader.ProfileSize);
 			}
 
 			if (offset > 0) {
@@ -508,11 +508,11 @@ namespace App.Widgets {
 			}
 			else MemoryNative.CopyMemory(pixelData, lpBits, pixelDataSize);
 
-			if (sourceHeader.lt != 124u) SetErrorMessage(a.Literals.bda());
-			else if (resolvedHeader.mi == ProfileEmbedded && resolvedHeader.mp >= 152u) {
+			if (sourceHeader.Size != 124u) SetErrorMessage(a.Literals.bda());
+			else if (resolvedHeader.CSType == ProfileEmbedded && resolvedHeader.ProfileSize >= 152u) {
 				try {
-					using (var profile = new l(buffer + (int)resolvedHeader.mo, resolvedHeader.mp))
-						SetErrorMessage(profile.hp());
+					using (var profile = new ColorProfile(buffer + (int)resolvedHeader.ProfileData, resolvedHeader.ProfileSize))
+						SetErrorMessage(profile.GetDescription());
 				}
 				catch { SetErrorMessage(a.Literals.bdb()); }
 			}
@@ -526,7 +526,7 @@ namespace App.Widgets {
 	}
 
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
-	public struct ColorProfileHeader {
+	public struct LogColorSpace {
 		uint signature;
 		uint version;
 		public uint Size;
@@ -541,20 +541,20 @@ namespace App.Widgets {
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
 		public string FileName;
 
-		public ColorProfileHeader(bool ms) {
+		public LogColorSpace(bool ms) {
 			signature = 0x50534F43;
 			version = 1024;
-			Size = (uint) Marshal.SizeOf(typeof(ColorProfileHeader));
+			Size = (uint) Marshal.SizeOf(typeof(LogColorSpace));
 			ColorSpace = (ColorSpaceType) (uint) (ms ? 0x73524742 : 0x57696E20);
 			Intent = DisplayNative.RenderingIntentFlags.RelativeColorimetric;
 			Endpoints = default;
 			GammaRed = GammaGreen = GammaBlue = 0;
 			FileName = new string('\0', 260);
 		}
-		public ColorProfileHeader(string str) {
+		public LogColorSpace(string str) {
 			signature = 0x50534F43;
 			version = 1024;
-			Size = (uint)Marshal.SizeOf(typeof(ColorProfileHeader));
+			Size = (uint)Marshal.SizeOf(typeof(LogColorSpace));
 			ColorSpace = 0x0;
 			Intent = DisplayNative.RenderingIntentFlags.RelativeColorimetric;
 			Endpoints = default;

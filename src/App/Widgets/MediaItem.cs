@@ -90,10 +90,10 @@ namespace App.Widgets {
         folder = null;
       }
       if (folderIdList != IntPtr.Zero) {
-        PidlNative.yj(folderIdList);
+        PidlNative.ILFree(folderIdList);
         folderIdList = IntPtr.Zero;
       }
-      itemIds.ForEach(itemId => PidlNative.yj(itemId));
+      itemIds.ForEach(itemId => PidlNative.ILFree(itemId));
       itemIds.Clear();
       SetIndex(0);
       SetActive(false);
@@ -155,20 +155,20 @@ namespace App.Widgets {
         AttributeFlags attributes = AttributeFlags.Folder;
         uint eaten = 0;
         IntPtr parsed;
-        if (desktop.yc(IntPtr.Zero, IntPtr.Zero, source, ref eaten, out parsed, ref attributes) == 0) {
+        if (desktop.ParseDisplayName(IntPtr.Zero, IntPtr.Zero, source, ref eaten, out parsed, ref attributes) == 0) {
           if ((attributes & AttributeFlags.Folder) != 0) {
-            folderIdList = PidlNative.yg(parsed);
+            folderIdList = PidlNative.ILClone(parsed);
             SetKind(SourceState.ValidPendingRemote);
           } else {
-            itemIds.Add(PidlNative.yg(PidlNative.yh(parsed)));
-            PidlNative.yi(parsed);
-            folderIdList = PidlNative.yg(parsed);
+            itemIds.Add(PidlNative.ILClone(PidlNative.ILFindLastID(parsed)));
+            PidlNative.ILRemoveLastID(parsed);
+            folderIdList = PidlNative.ILClone(parsed);
             SetKind(SourceState.ValidStream);
           }
-          PidlNative.yj(parsed);
+          PidlNative.ILFree(parsed);
           IntPtr unknown = IntPtr.Zero;
           Guid folderId = Marshal.GenerateGuidForType(typeof(IDesktopFolder));
-          desktop.yc(folderIdList, IntPtr.Zero, ref folderId, out unknown);
+          desktop.BindToObject(folderIdList, IntPtr.Zero, ref folderId, out unknown);
           folder = (IDesktopFolder)Marshal.GetObjectForIUnknown(unknown);
           Marshal.Release(unknown);
           SetActive(true);
@@ -196,10 +196,10 @@ namespace App.Widgets {
     /// <param name="idList">Pointer to the ID list array.</param>
     private void SetIdList(IntPtr idList) {
       Cleanup();
-      folderIdList = PidlNative.yg(idList + Marshal.ReadInt32(idList, 4));
+      folderIdList = PidlNative.ILClone(idList + Marshal.ReadInt32(idList, 4));
       IntPtr unknown = IntPtr.Zero;
       Guid folderId = Marshal.GenerateGuidForType(typeof(IDesktopFolder));
-      desktop.yc(folderIdList, IntPtr.Zero, ref folderId, out unknown);
+      desktop.BindToObject(folderIdList, IntPtr.Zero, ref folderId, out unknown);
       folder = (IDesktopFolder)Marshal.GetObjectForIUnknown(unknown);
       Marshal.Release(unknown);
       int count = Marshal.ReadInt32(idList);
@@ -208,16 +208,16 @@ namespace App.Widgets {
         int offset = Marshal.ReadInt32(idList, 4 * (position + 1));
         var child = new IntPtr[1] { idList + offset };
         AttributeFlags attributes = AttributeFlags.Folder;
-        folder.yc(1, child, ref attributes);
+        folder.GetAttributesOf(1, child, ref attributes);
         if ((attributes & AttributeFlags.Folder) == 0) {
-          itemIds.Add(PidlNative.yg(idList + offset));
+          itemIds.Add(PidlNative.ILClone(idList + offset));
         } else if (count == 1) {
-          IntPtr combined = PidlNative.yg(folderIdList, child[0]);
-          PidlNative.yj(folderIdList);
+          IntPtr combined = PidlNative.ILCombine(folderIdList, child[0]);
+          PidlNative.ILFree(folderIdList);
           Marshal.FinalReleaseComObject(folder);
           folderIdList = combined;
           folderId = Marshal.GenerateGuidForType(typeof(IDesktopFolder));
-          desktop.yc(folderIdList, IntPtr.Zero, ref folderId, out unknown);
+          desktop.BindToObject(folderIdList, IntPtr.Zero, ref folderId, out unknown);
           folder = (IDesktopFolder)Marshal.GetObjectForIUnknown(unknown);
           Marshal.Release(unknown);
           SetKind(SourceState.ValidPendingRemote);
@@ -261,7 +261,7 @@ namespace App.Widgets {
           SetIndex(0);
         }
       } else if (itemIds.Count > 0) lock (itemLock) {
-        PidlNative.yj(itemIds[GetIndex()]);
+        PidlNative.ILFree(itemIds[GetIndex()]);
         itemIds.RemoveAt(GetIndex());
         if (GetIndex() >= itemIds.Count) {
           SetIndex(0);
@@ -284,7 +284,7 @@ namespace App.Widgets {
       if (!IsActive()) return;
       if (folderIdList == IntPtr.Zero || folder == null) return;
       ItemEnumerator enumerator;
-      folder.yc(IntPtr.Zero, EnumFlags.NonFolders, out enumerator);
+      folder.EnumObjects(IntPtr.Zero, EnumFlags.NonFolders, out enumerator);
       if (enumerator == null) {
         return;
       }
@@ -306,26 +306,26 @@ namespace App.Widgets {
         var matched = itemIds.Count <= 0;
         int current = 0;
         bool cancelled = false;
-        while (enumerator.yc(1, item, out fetched) >= 0 && fetched == 1) {
+        while (enumerator.Next(1, item, out fetched) >= 0 && fetched == 1) {
           try {
             cancelled = cancellable && token.IsCancellationRequested;
             if (cancelled) break;
-            if (!matched && folder.yc(IntPtr.Zero, item[0], itemIds[GetIndex()]) == 0) {
+            if (!matched && folder.CompareIDs(IntPtr.Zero, item[0], itemIds[GetIndex()]) == 0) {
               current = found.Count;
-              found.Add(PidlNative.yg(item[0]));
+              found.Add(PidlNative.ILClone(item[0]));
               matched = true;
-            } else if (folder.yc(item[0], NameFlags.InFolder | NameFlags.ForParsing, out name) == 0) {
+            } else if (folder.GetDisplayNameOf(item[0], NameFlags.InFolder | NameFlags.ForParsing, out name) == 0) {
               var parts = name.ReadString(item[0]).Split(dot, 2);
               if (parts.Length < 2) {
                 AttributeFlags attributes = AttributeFlags.FileSystem;
-                if (masks == null || (folder.yc(1, item, ref attributes) == 0 && ((uint)attributes) == 0)) {
-                  found.Add(PidlNative.yg(item[0]));
+                if (masks == null || (folder.GetAttributesOf(1, item, ref attributes) == 0 && ((uint)attributes) == 0)) {
+                  found.Add(PidlNative.ILClone(item[0]));
                 }
               } else {
                 string suffix = dot[0] + parts.Last().ToLower();
                 if (masks == null || masks.FirstOrDefault(mask => suffix.EndsWith(mask)) != null) {
                   if (excludes == null || excludes.FirstOrDefault(mask => suffix.EndsWith(mask)) == null) {
-                    found.Add(PidlNative.yg(item[0]));
+                    found.Add(PidlNative.ILClone(item[0]));
                   }
                 }
               }
@@ -335,18 +335,18 @@ namespace App.Widgets {
             cancelled = true;
             break;
           } finally {
-            PidlNative.yj(item[0]);
+            PidlNative.ILFree(item[0]);
           }
         }
         if (found.Count > 0) {
           if (!cancelled) lock (itemLock) {
             index = current;
             displayName = null;
-            itemIds.ForEach(itemId => PidlNative.yj(itemId));
+            itemIds.ForEach(itemId => PidlNative.ILFree(itemId));
             itemIds.Clear();
             itemIds = found;
           } else {
-            found.ForEach(itemId => PidlNative.yj(itemId));
+            found.ForEach(itemId => PidlNative.ILFree(itemId));
             found.Clear();
           }
         }
@@ -435,13 +435,13 @@ namespace App.Widgets {
         if (files.Count > 0) {
           return files[GetIndex()];
         } else if (itemIds.Count > 0) lock (itemLock) {
-          IntPtr fullIdList = PidlNative.yg(folderIdList, itemIds[GetIndex()]);
+          IntPtr fullIdList = PidlNative.ILCombine(folderIdList, itemIds[GetIndex()]);
           try {
-            if (PidlNative.yg(fullIdList, pathBuffer)) {
+            if (PidlNative.SHGetPathFromIDListW(fullIdList, pathBuffer)) {
               return pathBuffer.ToString();
             }
           } finally {
-            PidlNative.yj(fullIdList);
+            PidlNative.ILFree(fullIdList);
           }
         }
       }
@@ -500,14 +500,14 @@ namespace App.Widgets {
           return File.ReadAllBytes(files[GetIndex()]);
         } else {
           IntPtr fullIdList;
-          lock (itemLock) fullIdList = PidlNative.yg(folderIdList, itemIds[GetIndex()]);
+          lock (itemLock) fullIdList = PidlNative.ILCombine(folderIdList, itemIds[GetIndex()]);
           IntPtr unknown = IntPtr.Zero;
           IStream stream = null;
           Guid streamId = Marshal.GenerateGuidForType(typeof(IStream));
-          desktop.ym(fullIdList, IntPtr.Zero, ref streamId, out unknown);
+          desktop.BindToStorage(fullIdList, IntPtr.Zero, ref streamId, out unknown);
           stream = (IStream)Marshal.GetObjectForIUnknown(unknown);
           Marshal.Release(unknown);
-          PidlNative.yj(fullIdList);
+          PidlNative.ILFree(fullIdList);
           if (stream != null) {
             System.Runtime.InteropServices.ComTypes.STATSTG statistics = new System.Runtime.InteropServices.ComTypes.STATSTG();
             stream.Stat(out statistics, /* STATFLAG_NONAME */ 1);
@@ -548,11 +548,11 @@ namespace App.Widgets {
         } else if (files.Count > 0) {
           displayName = Path.GetFileName(files[GetIndex()]);
         } else if (itemIds.Count > 0) lock (itemLock) {
-          PidlNative.yj(PidlNative.yg(folderIdList, itemIds[GetIndex()]));
+          PidlNative.ILFree(PidlNative.ILCombine(folderIdList, itemIds[GetIndex()]));
           StrRet name = new StrRet();
-          if (folder.yc(itemIds[GetIndex()], NameFlags.InFolder | NameFlags.ForParsing, out name) == 0) {
+          if (folder.GetDisplayNameOf(itemIds[GetIndex()], NameFlags.InFolder | NameFlags.ForParsing, out name) == 0) {
             displayName = name.ReadString(itemIds[GetIndex()]);
-            if (folder.yc(itemIds[GetIndex()], NameFlags.InFolder | NameFlags.ForEditing, out name) == 0) {
+            if (folder.GetDisplayNameOf(itemIds[GetIndex()], NameFlags.InFolder | NameFlags.ForEditing, out name) == 0) {
               var separator = new string[] { name.ReadString(itemIds[GetIndex()]) };
               var parts = displayName.Split(separator, 2, StringSplitOptions.None);
               if (parts.Length < 2 || parts[0] != "Unknown" || parts[1] != "Unknown" && parts[1][0] != '.') {

@@ -446,8 +446,8 @@ namespace App.Widgets {
             public uint TargetId;
         }
         public enum CmmSignature : uint {
-            CmmVariantA = 1466527264,
-            CmmVariantB = 1094992453,
+            Windows = 1466527264,
+            Adobe = 1094992453,
             CmmVariantC = 1433897113
         }
         static bool registryOverride;
@@ -531,7 +531,7 @@ namespace App.Widgets {
                             name = Marshal.PtrToStringUni(dc);
                             Marshal.FreeHGlobal(dc);
                         } else if (hr == unchecked((int)0x80070002)) {
-                            name = l.hr();
+                            name = ColorProfile.GetSrgbProfileName();
                         }
                     }
                 } catch {

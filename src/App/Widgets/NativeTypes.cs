@@ -9,15 +9,15 @@ namespace App.Widgets {
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
 	public struct BitmapV5Header {
-		public uint lt;
-		public int lu, lv;
-		public ushort lw, lx;
-		public CompressionKind ly;
-		public uint lz;
-		public int ma, mb;
-		public uint mc, md, me, mf, mg, mh, mi;
-		public CieXyzTriple mj;
-		public uint mk, ml, mm, mn, mo, mp, mq;
+		public uint Size;
+		public int Width, Height;
+		public ushort Planes, BitCount;
+		public CompressionKind Compression;
+		public uint SizeImage;
+		public int XPelsPerMeter, YPelsPerMeter;
+		public uint ClrUsed, ClrImportant, RedMask, GreenMask, BlueMask, AlphaMask, CSType;
+		public CieXyzTriple Endpoints;
+		public uint GammaRed, GammaGreen, GammaBlue, Intent, ProfileData, ProfileSize, Reserved;
 	}
 
 	/// <summary>
@@ -25,10 +25,10 @@ namespace App.Widgets {
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct BitmapFileHeader {
-		public byte kh, ki;
-		public uint kj;
-		public ushort kk, kl;
-		public uint km;
+		public byte SignatureB, SignatureM;
+		public uint FileSize;
+		public ushort Reserved1, Reserved2;
+		public uint OffBits;
 	}
 
 	[StructLayout(LayoutKind.Sequential)]
@@ -99,10 +99,10 @@ namespace App.Widgets {
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public class DecodeResult {
-		public int awf, awg, awh, awi;
-		public ushort awj, awk;
-		public short awl;
-		public IntPtr awm;
+		public int Left, Top, Width, Height;
+		public ushort XDensity, YDensity;
+		public short ColorDepth;
+		public IntPtr Info;
 	}
 
 	/// <summary>
@@ -112,7 +112,7 @@ namespace App.Widgets {
 		NotImplemented = -1, Success, Aborted, UnknownFormat, DataBroken, OutOfMemory, MemoryError, ReadError, FileError, InternalError
 	}
 
-	public enum bv : uint {
+	public enum MonitorFlags : uint {
 		MONITOR_DEFAULTTONULL, MONITOR_DEFAULTTOPRIMARY, MONITOR_DEFAULTTONEAREST
 	}
 

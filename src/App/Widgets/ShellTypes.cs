@@ -6,25 +6,25 @@ namespace App.Widgets {
 	// IShellFolder: every slot in vtable order.
 	[ComImport, Guid("000214E6-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface IDesktopFolder {
-		[PreserveSig] int yc(IntPtr hwnd, IntPtr bindContext, [MarshalAs(UnmanagedType.LPWStr)] string name, ref uint eaten, out IntPtr idList, ref AttributeFlags attributes);
-		[PreserveSig] int yc(IntPtr hwnd, EnumFlags flags, out ItemEnumerator enumerator);
-		[PreserveSig] int yc(IntPtr idList, IntPtr bindContext, ref Guid iid, out IntPtr result);
-		[PreserveSig] int ym(IntPtr idList, IntPtr bindContext, ref Guid iid, out IntPtr result);
-		[PreserveSig] int yc(IntPtr lParam, IntPtr idList1, IntPtr idList2);
-		[PreserveSig] int yn(IntPtr hwnd, ref Guid iid, out IntPtr result);
-		[PreserveSig] int yc(uint count, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] IntPtr[] idLists, ref AttributeFlags attributes);
-		[PreserveSig] int yo(IntPtr hwnd, uint count, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] IntPtr[] idLists, ref Guid iid, IntPtr reserved, out IntPtr result);
-		[PreserveSig] int yc(IntPtr idList, NameFlags flags, out StrRet name);
-		[PreserveSig] int yp(IntPtr hwnd, IntPtr idList, [MarshalAs(UnmanagedType.LPWStr)] string name, NameFlags flags, out IntPtr newIdList);
+		[PreserveSig] int ParseDisplayName(IntPtr hwnd, IntPtr bindContext, [MarshalAs(UnmanagedType.LPWStr)] string name, ref uint eaten, out IntPtr idList, ref AttributeFlags attributes);
+		[PreserveSig] int EnumObjects(IntPtr hwnd, EnumFlags flags, out ItemEnumerator enumerator);
+		[PreserveSig] int BindToObject(IntPtr idList, IntPtr bindContext, ref Guid iid, out IntPtr result);
+		[PreserveSig] int BindToStorage(IntPtr idList, IntPtr bindContext, ref Guid iid, out IntPtr result);
+		[PreserveSig] int CompareIDs(IntPtr lParam, IntPtr idList1, IntPtr idList2);
+		[PreserveSig] int CreateViewObject(IntPtr hwnd, ref Guid iid, out IntPtr result);
+		[PreserveSig] int GetAttributesOf(uint count, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] IntPtr[] idLists, ref AttributeFlags attributes);
+		[PreserveSig] int GetUIObjectOf(IntPtr hwnd, uint count, [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] IntPtr[] idLists, ref Guid iid, IntPtr reserved, out IntPtr result);
+		[PreserveSig] int GetDisplayNameOf(IntPtr idList, NameFlags flags, out StrRet name);
+		[PreserveSig] int SetNameOf(IntPtr hwnd, IntPtr idList, [MarshalAs(UnmanagedType.LPWStr)] string name, NameFlags flags, out IntPtr newIdList);
 	}
 
 	// IEnumIDList
 	[ComImport, Guid("000214F2-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface ItemEnumerator {
-		[PreserveSig] int yc(uint count, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] IntPtr[] idLists, out uint fetched);
-		[PreserveSig] int yd(uint count);
-		[PreserveSig] int ye();
-		[PreserveSig] int yf(out ItemEnumerator clone);
+		[PreserveSig] int Next(uint count, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)] IntPtr[] idLists, out uint fetched);
+		[PreserveSig] int Skip(uint count);
+		[PreserveSig] int Reset();
+		[PreserveSig] int Clone(out ItemEnumerator clone);
 	}
 
 	// SFGAO
@@ -55,17 +55,17 @@ namespace App.Widgets {
 	}
 
 	public static class PidlNative {
-		[DllImport("shell32.dll", EntryPoint = "ILClone")]
-		public static extern IntPtr yg(IntPtr idList);
-		[DllImport("shell32.dll", EntryPoint = "ILCombine")]
-		public static extern IntPtr yg(IntPtr idList1, IntPtr idList2);
-		[DllImport("shell32.dll", EntryPoint = "SHGetPathFromIDListW", CharSet = CharSet.Unicode)]
-		public static extern bool yg(IntPtr idList, StringBuilder path);
-		[DllImport("shell32.dll", EntryPoint = "ILFindLastID")]
-		public static extern IntPtr yh(IntPtr idList);
-		[DllImport("shell32.dll", EntryPoint = "ILRemoveLastID")]
-		public static extern bool yi(IntPtr idList);
-		[DllImport("shell32.dll", EntryPoint = "ILFree")]
-		public static extern void yj(IntPtr idList);
+		[DllImport("shell32.dll")]
+		public static extern IntPtr ILClone(IntPtr idList);
+		[DllImport("shell32.dll")]
+		public static extern IntPtr ILCombine(IntPtr idList1, IntPtr idList2);
+		[DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+		public static extern bool SHGetPathFromIDListW(IntPtr idList, StringBuilder path);
+		[DllImport("shell32.dll")]
+		public static extern IntPtr ILFindLastID(IntPtr idList);
+		[DllImport("shell32.dll")]
+		public static extern bool ILRemoveLastID(IntPtr idList);
+		[DllImport("shell32.dll")]
+		public static extern void ILFree(IntPtr idList);
 	}
 }

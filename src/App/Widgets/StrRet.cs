@@ -14,14 +14,14 @@ namespace App.Widgets {
 
 		[FieldOffset(8)]
 		public uint Offset; // Offset into SHITEMID from start to the beginning of the string
-		[DllImport("shlwapi.dll", EntryPoint = "StrRetToBSTR")]
-		private static extern int StrRetToBSTR([In, Out] ref StrRet p0, [In] IntPtr p1, [MarshalAs(UnmanagedType.BStr)] out string p2);
+		[DllImport("shlwapi.dll")]
+		private static extern int StrRetToBSTR([In, Out] ref StrRet strRet, [In] IntPtr idList, [MarshalAs(UnmanagedType.BStr)] out string text);
 
-		public string ReadString(IntPtr @as) {
+		public string ReadString(IntPtr idList) {
 
-			string by;
-			Marshal.ThrowExceptionForHR(StrRetToBSTR(ref this, @as, out by));
-			return by;
+			string text;
+			Marshal.ThrowExceptionForHR(StrRetToBSTR(ref this, idList, out text));
+			return text;
 		}
 	}
 }
