@@ -11,7 +11,7 @@ public class DarkColorTable : ProfessionalColorTable
     /// <summary>
     /// Background of dark windows and menus.
     /// </summary>
-    public static readonly Color arr = Color.FromArgb(43, 43, 43);
+    public static readonly Color Background = Color.FromArgb(43, 43, 43);
 
     private static readonly Color border = Color.FromArgb(80, 80, 80);
     private static readonly Color selected = Color.FromArgb(65, 65, 65);
@@ -21,10 +21,10 @@ public class DarkColorTable : ProfessionalColorTable
     /// </summary>
     public static bool DarkMode { get; set; }
 
-    public override Color ToolStripDropDownBackground => DarkMode ? arr : base.ToolStripDropDownBackground;
-    public override Color ImageMarginGradientBegin => DarkMode ? arr : base.ImageMarginGradientBegin;
-    public override Color ImageMarginGradientMiddle => DarkMode ? arr : base.ImageMarginGradientMiddle;
-    public override Color ImageMarginGradientEnd => DarkMode ? arr : base.ImageMarginGradientEnd;
+    public override Color ToolStripDropDownBackground => DarkMode ? Background : base.ToolStripDropDownBackground;
+    public override Color ImageMarginGradientBegin => DarkMode ? Background : base.ImageMarginGradientBegin;
+    public override Color ImageMarginGradientMiddle => DarkMode ? Background : base.ImageMarginGradientMiddle;
+    public override Color ImageMarginGradientEnd => DarkMode ? Background : base.ImageMarginGradientEnd;
     public override Color MenuBorder => DarkMode ? border : base.MenuBorder;
     public override Color MenuItemBorder => DarkMode ? border : base.MenuItemBorder;
     public override Color MenuItemSelected => DarkMode ? selected : base.MenuItemSelected;

@@ -15,7 +15,7 @@ public class ImagePanel : Panel
     /// <summary>
     /// Drawing modes: the stretch mode of the blit, chosen by the scale in Auto.
     /// </summary>
-    public enum di
+    public enum DrawingMode
     {
         Auto,
         BlackOnWhite,
@@ -29,30 +29,30 @@ public class ImagePanel : Panel
     private Size imageSize = Size.Empty;
     private bool alpha, actualSize;
     private double zoom; // 0 while the image is fitted to the panel
-    private di mode = di.Auto;
+    private DrawingMode mode = DrawingMode.Auto;
 
     public ImagePanel()
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
     }
 
-    public void aey(EventHandler handler) => previousRequested += handler;
-    public void afa(EventHandler handler) => nextRequested += handler;
-    public void afc(EventHandler handler) => fitRequested += handler;
-    public void afe(EventHandler handler) => colorManagementToggled += handler;
-    public void afg(EventHandler handler) => controlsToggled += handler;
-    public void afi(EventHandler handler) => infoPanelToggled += handler;
-    public void afk(EventHandler handler) => zoomChanged += handler;
+    public void AddPreviousRequested(EventHandler handler) => previousRequested += handler;
+    public void AddNextRequested(EventHandler handler) => nextRequested += handler;
+    public void AddFitRequested(EventHandler handler) => fitRequested += handler;
+    public void AddColorManagementToggled(EventHandler handler) => colorManagementToggled += handler;
+    public void AddControlsToggled(EventHandler handler) => controlsToggled += handler;
+    public void AddInfoPanelToggled(EventHandler handler) => infoPanelToggled += handler;
+    public void AddZoomChanged(EventHandler handler) => zoomChanged += handler;
 
     /// <summary>
     /// Zooms to the given factor (1 = one image pixel a screen pixel).
     /// </summary>
-    public void aey(int factor) => SetZoom(factor);
+    public void ZoomTo(int factor) => SetZoom(factor);
 
     /// <summary>
     /// Sets whether the bitmap has (premultiplied) alpha.
     /// </summary>
-    public void aey(bool hasAlpha)
+    public void SetHasAlpha(bool hasAlpha)
     {
         alpha = hasAlpha;
         Invalidate();
@@ -61,7 +61,7 @@ public class ImagePanel : Panel
     /// <summary>
     /// Sets the bitmap to draw; the caller keeps it.
     /// </summary>
-    public void aey(IntPtr hbitmap)
+    public void SetBitmap(IntPtr hbitmap)
     {
         bitmap = hbitmap;
         DisplayNative.BitmapDescriptor descriptor = default;
@@ -72,13 +72,13 @@ public class ImagePanel : Panel
         Invalidate();
     }
 
-    public void aey(di value) => mode = value;
-    public di aey() => mode;
+    public void SetDrawingMode(DrawingMode value) => mode = value;
+    public DrawingMode GetDrawingMode() => mode;
 
     /// <summary>
     /// Shows the image at its actual size (scrolling) or fitted to the panel.
     /// </summary>
-    public void aez(bool value)
+    public void SetActualSize(bool value)
     {
         actualSize = value;
         zoom = value ? 1d : 0d;
@@ -87,25 +87,25 @@ public class ImagePanel : Panel
         zoomChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public bool afg() => actualSize;
+    public bool IsActualSize() => actualSize;
 
     /// <summary>
     /// The zoom factor, 0 when the image is fitted to the panel.
     /// </summary>
-    public double afc() => zoom;
+    public double GetZoom() => zoom;
 
     /// <summary>
     /// Width of the image as shown.
     /// </summary>
-    public int afd() => (int)Math.Round(imageSize.Width * GetScale());
+    public int GetShownWidth() => (int)Math.Round(imageSize.Width * GetScale());
 
     /// <summary>
     /// Height of the image as shown.
     /// </summary>
-    public int afe() => (int)Math.Round(imageSize.Height * GetScale());
+    public int GetShownHeight() => (int)Math.Round(imageSize.Height * GetScale());
 
-    public void afi() => SetZoom(GetScale() * 1.25d);
-    public void afj() => SetZoom(GetScale() / 1.25d);
+    public void ZoomIn() => SetZoom(GetScale() * 1.25d);
+    public void ZoomOut() => SetZoom(GetScale() / 1.25d);
 
     private void SetZoom(double factor)
     {
@@ -124,7 +124,7 @@ public class ImagePanel : Panel
         return Math.Min((double)ClientSize.Width / imageSize.Width, (double)ClientSize.Height / imageSize.Height);
     }
 
-    private void UpdateScrollSize() => AutoScrollMinSize = zoom > 0d ? new Size(afd(), afe()) : Size.Empty;
+    private void UpdateScrollSize() => AutoScrollMinSize = zoom > 0d ? new Size(GetShownWidth(), GetShownHeight()) : Size.Empty;
 
     protected override void OnResize(EventArgs e)
     {
@@ -137,7 +137,7 @@ public class ImagePanel : Panel
         base.OnPaint(e);
         if (bitmap == IntPtr.Zero || imageSize.IsEmpty)
             return;
-        int width = afd(), height = afe();
+        int width = GetShownWidth(), height = GetShownHeight();
         int x = width < ClientSize.Width ? (ClientSize.Width - width) / 2 : AutoScrollPosition.X;
         int y = height < ClientSize.Height ? (ClientSize.Height - height) / 2 : AutoScrollPosition.Y;
         IntPtr hdc = e.Graphics.GetHdc();
@@ -150,7 +150,7 @@ public class ImagePanel : Panel
                     new DisplayNative.BlendFunction { SourceConstantAlpha = 255, AlphaFormat = 1 });
             else
             {
-                DisplayNative.SetStretchBltMode(hdc, mode != di.Auto ? (DisplayNative.StretchMode)mode
+                DisplayNative.SetStretchBltMode(hdc, mode != DrawingMode.Auto ? (DisplayNative.StretchMode)mode
                     : width < imageSize.Width ? DisplayNative.StretchMode.Halftone : DisplayNative.StretchMode.ColorOnColor);
                 DisplayNative.StretchBlt(hdc, x, y, width, height, memoryDc, 0, 0, imageSize.Width, imageSize.Height, DisplayNative.RasterOperation.SrcCopy);
             }
@@ -191,9 +191,9 @@ public class ImagePanel : Panel
     {
         if ((ModifierKeys & Keys.Control) != 0)
         {
-            if (e.Delta > 0) afi(); else afj();
+            if (e.Delta > 0) ZoomIn(); else ZoomOut();
         }
-        else if (afe() <= ClientSize.Height)
+        else if (GetShownHeight() <= ClientSize.Height)
             (e.Delta > 0 ? previousRequested : nextRequested)?.Invoke(this, EventArgs.Empty);
         else
             base.OnMouseWheel(e);

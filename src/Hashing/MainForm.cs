@@ -180,9 +180,9 @@ public class MainForm : ViewerFormBase, IViewerHost
     private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
 
     /// <summary>
-    /// Determines if this control can be drawn to the modernized.
+    /// Whether the window is in its plain layout: normal state, no slider, no info panel.
     /// </summary>
-    public bool CanModernize() => WindowState == FormWindowState.Normal &&
+    public bool IsPlainLayout() => WindowState == FormWindowState.Normal &&
                                   !positionSlider.Visible && splitContainer.Panel2Collapsed;
 
     private static bool IsSystemDarkMode()
@@ -192,11 +192,11 @@ public class MainForm : ViewerFormBase, IViewerHost
     }
 
     /// <summary>
-    /// Sets whether this control should be modernized or not.
+    /// Switches the window to dark or light mode; null follows the system.
     /// </summary>
-    private void Modernize(bool? modernize)
+    private void ApplyDarkMode(bool? dark)
     {
-        var setMode = modernize ?? IsSystemDarkMode();
+        var setMode = dark ?? IsSystemDarkMode();
         if (appliedDarkMode != setMode)
         {
             var oldOpacity = Opacity;
@@ -213,43 +213,43 @@ public class MainForm : ViewerFormBase, IViewerHost
             VisualStyleHelper.RefreshColorPolicy();
             DwmHelper.SetImmersiveDarkMode(Handle, setMode);
             Action<bool, Control> setRecursively = null;
-            setRecursively = (m, v) =>
+            setRecursively = (useDark, control) =>
             {
-                VisualStyleHelper.ApplyWindowTheme(v.Handle, m ? a.Literals.bps()
+                VisualStyleHelper.ApplyWindowTheme(control.Handle, useDark ? a.Literals.bps()
                         : a.Literals.bpr(),
                         null);
-                if (m)
-                    switch (v)
+                if (useDark)
+                    switch (control)
                     {
                         case Button button:
                             button.FlatStyle = FlatStyle.Flat;
-                            button.FlatAppearance.BorderSize = Math.Max((int)(avv().Width / 96f), 1);
+                            button.FlatAppearance.BorderSize = Math.Max((int)(GetDpi().Width / 96f), 1);
                             button.FlatAppearance.BorderColor = Color.FromArgb(80, 80, 80);
                             button.BackColor = Color.FromArgb(58, 58, 58);
                             break;
                         case TextBox:
-                            v.BackColor = Color.FromArgb(32, 32, 32);
-                            v.ForeColor = Color.White;
+                            control.BackColor = Color.FromArgb(32, 32, 32);
+                            control.ForeColor = Color.White;
                             break;
-                        case ImagePanel: v.BackColor = Color.FromArgb(32, 32, 32); break;
-                        case MainForm: v.BackColor = DarkColorTable.arr; v.ForeColor = Color.White; break;
+                        case ImagePanel: control.BackColor = Color.FromArgb(32, 32, 32); break;
+                        case MainForm: control.BackColor = DarkColorTable.Background; control.ForeColor = Color.White; break;
                     }
                 else
-                    switch (v)
+                    switch (control)
                     {
                         case Button button:
                             button.FlatStyle = FlatStyle.Standard;
                             button.UseVisualStyleBackColor = true;
                             break;
                         case TextBox:
-                            v.BackColor = SystemColors.Window;
-                            v.ForeColor = SystemColors.WindowText;
+                            control.BackColor = SystemColors.Window;
+                            control.ForeColor = SystemColors.WindowText;
                             break;
-                        case ImagePanel: v.BackColor = SystemColors.AppWorkspace; break;
-                        case MainForm: v.BackColor = SystemColors.Control; v.ForeColor = SystemColors.ControlText; break;
+                        case ImagePanel: control.BackColor = SystemColors.AppWorkspace; break;
+                        case MainForm: control.BackColor = SystemColors.Control; control.ForeColor = SystemColors.ControlText; break;
                     }
-                foreach (Control c in v.Controls)
-                    setRecursively(m, c);
+                foreach (Control c in control.Controls)
+                    setRecursively(useDark, c);
             };
             setRecursively(setMode, this);
             DarkColorTable.DarkMode = setMode;
@@ -259,11 +259,11 @@ public class MainForm : ViewerFormBase, IViewerHost
         }
     }
 
-    private void InitializeBYDLayout()
+    private void InitializeDarkModeMenu()
     {
         if (!VisualStyleHelper.IsWindows10Rs5OrLater)
             return;
-        Modernize(darkMode);
+        ApplyDarkMode(darkMode);
         // Determine the mode of ToolStripMenuItem should have
         ToolStripManager.Renderer = new DarkToolStripRenderer(new DarkColorTable());
         ToolStripMenuItem[] modeItems = new ToolStripMenuItem[3] {
@@ -280,11 +280,11 @@ public class MainForm : ViewerFormBase, IViewerHost
                     var modeTag = clicked.Tag as bool?;
                     foreach (var modeItem in modeItems)
                         modeItem.Checked = modeItem == clicked;
-                    Modernize(modeTag);
+                    ApplyDarkMode(modeTag);
                     darkMode = modeTag;
                 }
             };
-        ToolStripMenuItem dwmOpt = new(a.Literals.bdn(), null, modeItems);
+        ToolStripMenuItem darkModeMenuItem = new(a.Literals.bdn(), null, modeItems);
         if (VisualStyleHelper.IsWindows11OrLater)
         {
             ToolStripMenuItem[] backdropItems = new ToolStripMenuItem[4] {
@@ -304,19 +304,19 @@ public class MainForm : ViewerFormBase, IViewerHost
                         Backdrop = (DwmHelper.BackdropType)clicked.Tag;
                     }
                 };
-            dwmOpt.DropDownItems.Add(new ToolStripSeparator());
-            dwmOpt.DropDownItems.AddRange(backdropItems);
+            darkModeMenuItem.DropDownItems.Add(new ToolStripSeparator());
+            darkModeMenuItem.DropDownItems.AddRange(backdropItems);
         }
         // Modify ToolStripMenuItems
         var anchor = contextMenu.Items.IndexOf(settingsMenuItem);
-        contextMenu.Items.Insert(anchor + 1, dwmOpt);
+        contextMenu.Items.Insert(anchor + 1, darkModeMenuItem);
     }
 
-    private void InitializeSWLayout()
+    private void InitializeDragDropAndClipboard()
     {
-        DragEnter += (sender, f) => f.Effect = f.Data.GetDataPresent(DataFormats.FileDrop) ||
-                                               f.Data.GetDataPresent(a.Literals.bph())      ||
-                                               f.Data.GetFormats().Contains(a.Literals.bdt())
+        DragEnter += (sender, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ||
+                                               e.Data.GetDataPresent(a.Literals.bph())      ||
+                                               e.Data.GetFormats().Contains(a.Literals.bdt())
                                                    ? DragDropEffects.Copy
                                                    : DragDropEffects.None;
         DragDrop += Form_DragDrop;
@@ -324,13 +324,13 @@ public class MainForm : ViewerFormBase, IViewerHost
         pasteMenuItem.Click += Form_Paste;
     }
 
-    private void Form_DragDrop(object sender, DragEventArgs f)
+    private void Form_DragDrop(object sender, DragEventArgs e)
     {
         try
         {
-            if (f.Data.GetDataPresent(a.Literals.bph()))
+            if (e.Data.GetDataPresent(a.Literals.bph()))
             {
-                OpenFiles(new[] { f.Data.GetData(DataFormats.Text).ToString() });
+                OpenFiles(new[] { e.Data.GetData(DataFormats.Text).ToString() });
                 Activate();
                 return;
             }
@@ -338,16 +338,16 @@ public class MainForm : ViewerFormBase, IViewerHost
         catch { }
         try
         {
-            if (f.Data.GetDataPresent(DataFormats.FileDrop))
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
-                OpenFiles((string[])f.Data.GetData(DataFormats.FileDrop, false));
+                OpenFiles((string[])e.Data.GetData(DataFormats.FileDrop, false));
                 Activate();
                 return;
             }
         }
         catch { }
         object dibstream;
-        if ((dibstream = f.Data.GetData(a.Literals.bdt())) != null)
+        if ((dibstream = e.Data.GetData(a.Literals.bdt())) != null)
         {
             LoadFromDibStream(dibstream as MemoryStream);
             Activate();
@@ -566,12 +566,12 @@ public class MainForm : ViewerFormBase, IViewerHost
                     fullScreenMenuItem.Checked = false;
                 else if (arg == a.Literals.bfz() || arg == a.Literals.bga())
                 {
-                    imagePanel.aez(true);
+                    imagePanel.SetActualSize(true);
                     actualSizeMenuItem.Checked = true;
                 }
                 else if (arg == a.Literals.bgb())
                 {
-                    imagePanel.aez(false);
+                    imagePanel.SetActualSize(false);
                     actualSizeMenuItem.Checked = false;
                 }
                 else if (arg == a.Literals.bgc() || arg == a.Literals.bgd())
@@ -638,7 +638,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         settings += string.Format(a.Literals.bhu(), showSliderMenuItem.Checked ? a.Literals.bhk() : a.Literals.bhj());
         settings += string.Format(a.Literals.bhv(), sliderForFoldersMenuItem.Checked ? a.Literals.bhk() : a.Literals.bhj());
         settings += string.Format(a.Literals.bhw(), fullScreenMenuItem.Checked ? a.Literals.bhk() : a.Literals.bhj());
-        settings += string.Format(a.Literals.bhx(), imagePanel.afg() ? a.Literals.bhk() : a.Literals.bhj());
+        settings += string.Format(a.Literals.bhx(), imagePanel.IsActualSize() ? a.Literals.bhk() : a.Literals.bhj());
         settings += string.Format(a.Literals.bhy(), fitWindowOnLoadMenuItem.Checked ? a.Literals.bhk() : a.Literals.bhj());
         settings += string.Format(a.Literals.bhz(), fitWindowOnZoomMenuItem.Checked ? a.Literals.bhk() : a.Literals.bhj());
         settings += string.Format(a.Literals.bia(), readAsStreamMenuItem.Checked ? a.Literals.bhk() : a.Literals.bhj());
@@ -707,12 +707,12 @@ public class MainForm : ViewerFormBase, IViewerHost
     {
         parallelOptions.MaxDegreeOfParallelism = Environment.ProcessorCount;
         InitializeComponent();
-        base.bqn = new List<Control> { contextMenu };
+        base.outsideControls = new List<Control> { contextMenu };
         Font = SystemFonts.MessageBoxFont;
         Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
         foreach (Control textBox in infoTable.Controls.OfType<TextBox>().ToArray())
             textBox.Font = new Font(a.Literals.bii(), Font.Size * 0.9f);
-        splitContainer.Panel2MinSize = (int)Math.Floor(240f * (avv().Width / 96f));
+        splitContainer.Panel2MinSize = (int)Math.Floor(240f * (GetDpi().Width / 96f));
         splitContainer.SplitterDistance = Width;
         splitContainer.Panel2Collapsed = true;
         colorSetupMenuItem.Enabled = pageSetupMenuItem.Enabled = printMenuItem.Enabled = PrintDialogDocument.GetHasPrinters();
@@ -738,8 +738,8 @@ public class MainForm : ViewerFormBase, IViewerHost
         IsBusy = false;
         previousButton.Click += previous;
         nextButton.Click += next;
-        imagePanel.aey(previous);
-        imagePanel.afa(next);
+        imagePanel.AddPreviousRequested(previous);
+        imagePanel.AddNextRequested(next);
         previousMenuItem.Click += previous;
         nextMenuItem.Click += next;
         reverseNavigationMenuItem.CheckedChanged += ReverseNavigation_CheckedChanged;
@@ -749,24 +749,24 @@ public class MainForm : ViewerFormBase, IViewerHost
         positionSlider.MouseDown += Slider_MouseDown;
         positionSlider.MouseUp += Slider_MouseUp;
         positionSlider.UserChanged += Slider_UserChanged;
-        imagePanel.afc(ImagePanel_FitRequested);
+        imagePanel.AddFitRequested(ImagePanel_FitRequested);
         actualSizeMenuItem.CheckedChanged += ActualSize_CheckedChanged;
         fitWindowMenuItem.Click += FitWindow_Click;
         actualSizeMenuItem.CheckedChanged += ActualSize_CheckedChanged;
         colorManagementMenuItem.CheckedChanged += ColorManagementMenuItem_CheckedChanged;
         colorManagementCheckBox.CheckedChanged += ColorManagementCheckBox_CheckedChanged;
-        imagePanel.afe(ImagePanel_ToggleColorManagement);
+        imagePanel.AddColorManagementToggled(ImagePanel_ToggleColorManagement);
         fullScreenMenuItem.CheckedChanged += FullScreen_CheckedChanged;
         topMostMenuItem.CheckedChanged += TopMost_CheckedChanged;
         showControlsMenuItem.CheckedChanged += ShowControls_CheckedChanged;
-        imagePanel.afg(ImagePanel_ToggleControls);
+        imagePanel.AddControlsToggled(ImagePanel_ToggleControls);
         toolbarMenuItem.CheckedChanged += Toolbar_CheckedChanged;
         infoPanelMenuItem.CheckedChanged += InfoPanel_CheckedChanged;
-        imagePanel.afi(ImagePanel_ToggleInfoPanel);
+        imagePanel.AddInfoPanelToggled(ImagePanel_ToggleInfoPanel);
         colorSetupMenuItem.Click += ColorSetup_Click;
-        imagePanel.afk(ImagePanel_ZoomChanged);
+        imagePanel.AddZoomChanged(ImagePanel_ZoomChanged);
         filterSupportedMenuItem.CheckedChanged += FilterSupported_CheckedChanged;
-        InitializeSWLayout();
+        InitializeDragDropAndClipboard();
         saveAsMenuItem.Click += SaveAs_Click;
         saveSettingsMenuItem.Click += SaveSettings_Click;
         clearSettingsMenuItem.Click += ClearSettings_Click;
@@ -779,7 +779,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         QueryPrinterColorManagement();
         UpdateCheckBoxStates();
         printerProfile = printDocument.GetDriverName();
-        pageSetupMenuItem.Click += Open_PageSetup;
+        pageSetupMenuItem.Click += PageSetup_Click;
         printMenuItem.Click += Print_Click;
         printDocument.PrintPage += PrintDocument_PrintPage;
         customPrinterProfileMenuItem.CheckedChanged += reconvert;
@@ -787,8 +787,8 @@ public class MainForm : ViewerFormBase, IViewerHost
         printSystemManagedOnlyMenuItem.CheckedChanged += PrintSystemManagedOnly_CheckedChanged;
         Closed += Form_Closed;
         args = ParseArguments(args);
-        InitializeBYDLayout();
-        InitializeCompatibilityMenu();
+        InitializeDarkModeMenu();
+        InitializeConversionMenu();
         if (PasteOnStart)
             PasteFromClipboard();
         else if (args.Length != 0)
@@ -839,14 +839,14 @@ public class MainForm : ViewerFormBase, IViewerHost
             int splitterDistance = splitContainer.SplitterDistance;
             int panelMinSize = splitContainer.Panel2MinSize;
             SizeF newDpi = new SizeF((int)m.WParam >> 16 & 65535, (int)m.WParam & 4095);
-            float factor = newDpi.Width / avv().Width;
+            float factor = newDpi.Width / GetDpi().Width;
             base.WndProc(ref m);
             splitContainer.Panel2MinSize = (int)(panelMinSize * factor);
             splitContainer.SplitterDistance = (int)(splitterDistance * factor);
             return;
         }
         else if (m.Msg == WM_SETTINGCHANGE && Marshal.PtrToStringAuto(m.LParam) == a.Literals.bin())
-            Modernize(darkMode);
+            ApplyDarkMode(darkMode);
         base.WndProc(ref m);
     }
 
@@ -870,19 +870,19 @@ public class MainForm : ViewerFormBase, IViewerHost
                 break;
             case Keys.D0:
             case Keys.NumPad0:
-                imagePanel.aez(!imagePanel.afg());
+                imagePanel.SetActualSize(!imagePanel.IsActualSize());
                 break;
             case Keys.Up:
             case Keys.Up | Keys.Alt:
-                imagePanel.afi();
+                imagePanel.ZoomIn();
                 break;
             case Keys.Down:
             case Keys.Down | Keys.Alt:
-                imagePanel.afj();
+                imagePanel.ZoomOut();
                 break;
             case Keys.D1:
             case Keys.NumPad1:
-                imagePanel.aey(1);
+                imagePanel.ZoomTo(1);
                 break;
             case Keys.D0 | Keys.Alt:
             case Keys.NumPad0 | Keys.Alt:
@@ -980,7 +980,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 Log(string.Format(a.Literals.biv(), string.Join(a.Literals.biw(), DibImage.GetSupportedFormats(DibImage.GetPluginDirectory()))), MessageKind.Information);
                 break;
             case Keys.T | Keys.Control | Keys.Alt:
-                imagePanel.aey((ImagePanel.di)(((int)imagePanel.aey() + 1) % 5));
+                imagePanel.SetDrawingMode((ImagePanel.DrawingMode)(((int)imagePanel.GetDrawingMode() + 1) % 5));
                 imagePanel.Refresh();
                 break;
             default:
@@ -998,7 +998,7 @@ public class MainForm : ViewerFormBase, IViewerHost
             Text = string.Format(a.Literals.biy(), prefix, version.Major, version.Minor);
             return;
         }
-        string zoom = imagePanel.afc() == 0d ? a.Literals.bbe() : string.Format(a.Literals.biz(), imagePanel.afc());
+        string zoom = imagePanel.GetZoom() == 0d ? a.Literals.bbe() : string.Format(a.Literals.biz(), imagePanel.GetZoom());
         Text = string.Format(a.Literals.bja(), new object[] {
             prefix, currentMedia.GetDisplayName(), zoom, currentMedia.GetIndex() + 1, currentMedia.GetCount(),
             !colorManaged ? a.Literals.bjb() : a.Literals.bbe(),
@@ -1027,11 +1027,11 @@ public class MainForm : ViewerFormBase, IViewerHost
 
     private void FitWindowToImage()
     {
-        if (currentImage != null && !imagePanel.afg())
+        if (currentImage != null && !imagePanel.IsActualSize())
         {
             Rectangle screen = Screen.FromControl(this).Bounds;
             Rectangle bounds = Bounds;
-            Size delta = new Size(imagePanel.afd(), imagePanel.afe());
+            Size delta = new Size(imagePanel.GetShownWidth(), imagePanel.GetShownHeight());
             delta -= imagePanel.Size;
             bounds.Size += delta;
             bounds.Width = Math.Max(bounds.Width, MinimumSize.Width);
@@ -1064,8 +1064,8 @@ public class MainForm : ViewerFormBase, IViewerHost
 
     private void UpdatePanelBitmap()
     {
-        imagePanel.aey(hasAlpha);
-        imagePanel.aey(bitmaps[!colorManagementCheckBox.Checked || !colorManaged ? 0 : 1]);
+        imagePanel.SetHasAlpha(hasAlpha);
+        imagePanel.SetBitmap(bitmaps[!colorManagementCheckBox.Checked || !colorManaged ? 0 : 1]);
     }
 
     private void PrepareRecentTask(MediaItem media)
@@ -1384,7 +1384,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 IntPtr source = bits;
                 if (flattenAlpha)
                 {
-                    if (flattenAlpha = ColorFilter(bits, ref flattened, width, height, true))
+                    if (flattenAlpha = PremultiplyAlpha(bits, ref flattened, width, height, true))
                         source = flattened;
                 }
                 if (DisplayNative.SetDIBits(memoryDc, display, 0u, (uint)height, source, header, DisplayNative.ColorUsage.RgbColors) > 0)
@@ -1555,7 +1555,7 @@ public class MainForm : ViewerFormBase, IViewerHost
                 if (flattenAlpha)
                 {
                     IntPtr unused = IntPtr.Zero;
-                    ColorFilter(convertBuffer, ref unused, width, height, false);
+                    PremultiplyAlpha(convertBuffer, ref unused, width, height, false);
                 }
                 info.Compression = CompressionKind.BI_BITFIELDS;
                 info.RedMask = 0x00FF0000u;
@@ -1593,35 +1593,34 @@ public class MainForm : ViewerFormBase, IViewerHost
     /// <summary>
     /// Premultiplies translucent pixels by their alpha value.
     /// </summary>
-    /// <param name="pWidth">Width of the image</param>
-    /// <param name="pHeight">Height of the image</param>
-    /// <param name="wcs">True to write into a newly allocated buffer instead of in place</param>
+    /// <param name="width">Width of the image</param>
+    /// <param name="height">Height of the image</param>
+    /// <param name="copy">True to write into a newly allocated buffer instead of in place</param>
     /// <returns>True if the image has enough translucent pixels to keep the result.</returns>
-    private bool ColorFilter(IntPtr bits, ref IntPtr filtered, int pWidth, int pHeight, bool wcs = true)
+    private bool PremultiplyAlpha(IntPtr bits, ref IntPtr filtered, int width, int height, bool copy = true)
     {
-        IntPtr handle = bits;
         IntPtr target = IntPtr.Zero;
-        var pSize = pWidth * pHeight;
-        var order = false;
+        var pixelCount = width * height;
+        var opaque = false;
         try
         {
-            if (wcs)
+            if (copy)
             {
-                target = Marshal.AllocCoTaskMem(pSize * 4);
-                GC.AddMemoryPressure(pSize * 4);
+                target = Marshal.AllocCoTaskMem(pixelCount * 4);
+                GC.AddMemoryPressure(pixelCount * 4);
             }
             else
-                target = handle;
+                target = bits;
 
-            long opacityCount = 0;
-            int opacityPixels = 0;
+            long transparencySum = 0;
+            int transparentPixels = 0;
 
             Parallel.For(
-                0, pSize, parallelOptions, () => default(PixelStats),
+                0, pixelCount, parallelOptions, () => default(PixelStats),
                 (i, state, colors) =>
                 {
-                    var y = i << 2;
-                    var color = Marshal.ReadInt32(handle, y);
+                    var offset = i << 2;
+                    var color = Marshal.ReadInt32(bits, offset);
                     int opacity = (color >> 24) & 0xFF;
                     if (opacity < 255)
                     {
@@ -1630,57 +1629,57 @@ public class MainForm : ViewerFormBase, IViewerHost
                         var red = ((color & 0x00FF0000) / 255 * opacity) & 0x00FF0000;
                         var green = ((color & 0x0000FF00) / 255 * opacity) & 0x0000FF00;
                         var blue = (color & 0x000000FF) * opacity / 255;
-                        Marshal.WriteInt32(target, y, (opacity << 24) | red | green | blue);
+                        Marshal.WriteInt32(target, offset, (opacity << 24) | red | green | blue);
                     }
                     else
-                        Marshal.WriteInt32(target, y, color);
+                        Marshal.WriteInt32(target, offset, color);
                     return colors;
                 },
                 colors =>
                 {
-                    Interlocked.Add(ref opacityCount, colors.TransparencySum);
-                    Interlocked.Add(ref opacityPixels, colors.TransparentPixels);
+                    Interlocked.Add(ref transparencySum, colors.TransparencySum);
+                    Interlocked.Add(ref transparentPixels, colors.TransparentPixels);
                 });
 
-            if (pSize > 1024)
-                order = opacityPixels <= 4 || opacityCount / opacityPixels < 4L;
+            if (pixelCount > 1024)
+                opaque = transparentPixels <= 4 || transparencySum / transparentPixels < 4L;
             else
-                order = opacityPixels == 0;
+                opaque = transparentPixels == 0;
 
-            if (order && wcs)
+            if (opaque && copy)
             {
                 Marshal.FreeCoTaskMem(target);
-                GC.RemoveMemoryPressure(pSize * 4);
+                GC.RemoveMemoryPressure(pixelCount * 4);
                 target = IntPtr.Zero;
             }
         }
         catch
         {
-            order = true;
-            if (wcs && target != IntPtr.Zero)
+            opaque = true;
+            if (copy && target != IntPtr.Zero)
             {
                 Marshal.FreeCoTaskMem(target);
-                GC.RemoveMemoryPressure(pSize * 4);
+                GC.RemoveMemoryPressure(pixelCount * 4);
                 target = IntPtr.Zero;
             }
         }
         filtered = target;
-        return !order;
+        return !opaque;
     }
 
-    private void InitializeCompatibilityMenu()
+    private void InitializeConversionMenu()
     {
-        ToolStripMenuItem[] maxCompatibility = new ToolStripMenuItem[3] {
+        ToolStripMenuItem[] conversionItems = new ToolStripMenuItem[3] {
             new(a.Literals.bjm()) { Checked = conversionOptions[0], CheckOnClick = true, Tag = 0 },
             new(a.Literals.bjn()) { Checked = conversionOptions[1], CheckOnClick = true, Tag = 1 },
             new(a.Literals.bjo()) { Checked = conversionOptions[2], CheckOnClick = true, Tag = 2 },
         };
-        foreach (ToolStripMenuItem item in maxCompatibility)
-            item.Click += SaveItems_Setup_CheckedChanged;
-        ToolStripMenuItem tsmiPref_Compatibility = new(a.Literals.bjp(), null, maxCompatibility);
+        foreach (ToolStripMenuItem item in conversionItems)
+            item.Click += ConversionOption_Click;
+        ToolStripMenuItem conversionMenuItem = new(a.Literals.bjp(), null, conversionItems);
         // Modify ToolStripMenuItems
         var anchor = contextMenu.Items.IndexOf(settingsMenuItem);
-        contextMenu.Items.Insert(anchor + 2, tsmiPref_Compatibility);
+        contextMenu.Items.Insert(anchor + 2, conversionMenuItem);
     }
 
     private void QueryPrinterColorManagement()
@@ -2221,7 +2220,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         imagePanel.BackColor = SystemColors.AppWorkspace;
         imagePanel.ContextMenuStrip = contextMenu;
         imagePanel.Dock = DockStyle.Fill;
-        imagePanel.aez(false);
+        imagePanel.SetActualSize(false);
         imagePanel.Location = new Point(4, 0);
         imagePanel.Margin = new Padding(0);
         imagePanel.Name = a.Literals.bmx();
@@ -2605,10 +2604,10 @@ public class MainForm : ViewerFormBase, IViewerHost
         Controls.Add(positionSlider);
         Controls.Add(toolbarPanel);
         DoubleBuffered = true;
-        base.bqm = true;
+        base.scaleOutsideControls = true;
         Margin = new Padding(52, 15, 52, 15);
         MinimumSize = new Size(320, 160);
-        base.bql = true;
+        base.followDpiBounds = true;
         Text = a.Literals.bdg();
         TopMost = true;
         contextMenu.ResumeLayout(false);
@@ -2765,7 +2764,7 @@ public class MainForm : ViewerFormBase, IViewerHost
 
     private void ActualSize_CheckedChanged(object sender, EventArgs e)
     {
-        imagePanel.aez(((ToolStripMenuItem)sender).Checked);
+        imagePanel.SetActualSize(((ToolStripMenuItem)sender).Checked);
     }
 
     private void FitWindow_Click(object sender, EventArgs e)
@@ -2859,7 +2858,7 @@ public class MainForm : ViewerFormBase, IViewerHost
         ColorMatchSetup setup = new ColorMatchSetup(true);
         setup.Flags = CMS_DISABLERENDERINTENT | CMS_USEDESCRIPTION | (colorManagementCheckBox.Checked ? 0u : CMS_DISABLEICM) | (proofingEnabled ? CMS_SETPROOFINTENT | CMS_ENABLEPROOFING : CMS_SETRENDERINTENT);
         setup.Owner = Handle;
-        setup.SourceName = currentImage == null ? a.Literals.bda() : currentImage.GetResolvedHeader().CSType == 1296188740u ? currentImage.GetErrorMessage() : currentImage.GetResolvedHeader().CSType == 0u ? a.Literals.bpk() : a.Literals.bpj();
+        setup.SourceName = currentImage == null ? a.Literals.bda() : currentImage.GetResolvedHeader().CSType == (uint)ColorSpaceType.PROFILE_EMBEDDED ? currentImage.GetErrorMessage() : currentImage.GetResolvedHeader().CSType == (uint)ColorSpaceType.LCS_CALIBRATED_RGB ? a.Literals.bpk() : a.Literals.bpj();
         setup.PrinterName = printDocument.PrinterSettings.PrinterName;
         if (!string.IsNullOrEmpty(targetProfilePath))
         {
@@ -2950,7 +2949,7 @@ public class MainForm : ViewerFormBase, IViewerHost
             zoomModes.Checked = (float)zoomModes.Tag == scale;
     }
 
-    private void Open_PageSetup(object sender, EventArgs e) => new PageSetupDialog { Document = printDocument }.ShowDialog(this);
+    private void PageSetup_Click(object sender, EventArgs e) => new PageSetupDialog { Document = printDocument }.ShowDialog(this);
 
     private void Print_Click(object sender, EventArgs e)
     {
@@ -2978,54 +2977,54 @@ public class MainForm : ViewerFormBase, IViewerHost
         RectangleF bounds = e.PageSettings.Landscape
             ? new RectangleF(e.PageSettings.PrintableArea.Top, e.PageSettings.PrintableArea.Left, e.PageSettings.PrintableArea.Height, e.PageSettings.PrintableArea.Width)
             : e.PageSettings.PrintableArea;
-        var device = g.DpiX;
-        var height = g.DpiY;
+        var dpiX = g.DpiX;
+        var dpiY = g.DpiY;
         float scaleFactor = ((PrintDialogDocument)sender).GetScale();
-        float scanRatio = (float)currentImage.GetWidth() / currentImage.GetHeight();
+        float aspectRatio = (float)currentImage.GetWidth() / currentImage.GetHeight();
         float scaledWidth, scaledHeight;
-        var sWidth = (int)Math.Floor(bounds.Width * (device / 100f));
-        var sHeight = (int)Math.Floor(bounds.Height * (height / 100f));
+        var pageWidth = (int)Math.Floor(bounds.Width * (dpiX / 100f));
+        var pageHeight = (int)Math.Floor(bounds.Height * (dpiY / 100f));
         int destWidth, destHeight;
-        var hn = g.GetHdc();
-        DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.IcmOff);
-        var hdc = DisplayNative.CreateCompatibleDC(hn);
-        var filtered = IntPtr.Zero;
+        var printerDc = g.GetHdc();
+        DisplayNative.SetICMMode(printerDc, DisplayNative.IcmMode.IcmOff);
+        var memoryDc = DisplayNative.CreateCompatibleDC(printerDc);
+        var converted = IntPtr.Zero;
         if (!printUnmanagedMenuItem.Checked && colorManagementCheckBox.Checked && (!printSystemManagedOnlyMenuItem.Checked || printerIcmBySystem) &&
-            ConvertBitmap(hn, ref filtered, currentImage.GetPixelDataPointer(), currentImage.GetBufferStart(), currentImage.GetWidth(), currentImage.GetHeight(), true, false))
+            ConvertBitmap(printerDc, ref converted, currentImage.GetPixelDataPointer(), currentImage.GetBufferStart(), currentImage.GetWidth(), currentImage.GetHeight(), true, false))
         {
             Log(a.Literals.bpn(), MessageKind.Information);
-            DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.IcmDoneOutsideDc);
+            DisplayNative.SetICMMode(printerDc, DisplayNative.IcmMode.IcmDoneOutsideDc);
         }
         else
             Log(a.Literals.bpo(), MessageKind.Information);
-        if ((scaleFactor == 0f && bounds.Width / scanRatio > bounds.Height) ||
-            (scaleFactor < 0f && bounds.Height * scanRatio > bounds.Width))
+        if ((scaleFactor == 0f && bounds.Width / aspectRatio > bounds.Height) ||
+            (scaleFactor < 0f && bounds.Height * aspectRatio > bounds.Width))
         {
-            scaledWidth = bounds.Height * scanRatio;
+            scaledWidth = bounds.Height * aspectRatio;
             scaledHeight = bounds.Height;
         }
         else
         {
             scaledWidth = bounds.Width;
-            scaledHeight = bounds.Width / scanRatio;
+            scaledHeight = bounds.Width / aspectRatio;
         }
         if (scaleFactor <= 0f)
         {
-            destWidth = (int)Math.Floor(scaledWidth * (device / 100f));
-            destHeight = (int)Math.Floor(scaledHeight * (height / 100f));
+            destWidth = (int)Math.Floor(scaledWidth * (dpiX / 100f));
+            destHeight = (int)Math.Floor(scaledHeight * (dpiY / 100f));
         }
         else
         {
-            destWidth = (int)Math.Floor(currentImage.GetWidth() * (100f / currentImage.GetHorizontalDpi()) * (device / 100f) * scaleFactor);
-            destHeight = (int)Math.Floor(currentImage.GetHeight() * (100f / currentImage.GetVerticalDpi()) * (height / 100f) * scaleFactor);
+            destWidth = (int)Math.Floor(currentImage.GetWidth() * (100f / currentImage.GetHorizontalDpi()) * (dpiX / 100f) * scaleFactor);
+            destHeight = (int)Math.Floor(currentImage.GetHeight() * (100f / currentImage.GetVerticalDpi()) * (dpiY / 100f) * scaleFactor);
         }
-        var backup = DisplayNative.SelectObject(hdc, filtered != IntPtr.Zero ? filtered : bitmaps[0]);
-        DisplayNative.SetStretchBltMode(hn, DisplayNative.StretchMode.Halftone);
-        DisplayNative.StretchBlt(hn, (sWidth - destWidth) / 2, (sHeight - destHeight) / 2, destWidth, destHeight, hdc, 0, 0, currentImage.GetWidth(), currentImage.GetHeight(), DisplayNative.RasterOperation.SrcCopy);
-        DisplayNative.SelectObject(hdc, backup);
-        DisplayNative.DeleteDC(hdc);
-        if (filtered != IntPtr.Zero) DisplayNative.DeleteObject(filtered);
-        DisplayNative.SetICMMode(hn, DisplayNative.IcmMode.IcmOff);
+        var oldBitmap = DisplayNative.SelectObject(memoryDc, converted != IntPtr.Zero ? converted : bitmaps[0]);
+        DisplayNative.SetStretchBltMode(printerDc, DisplayNative.StretchMode.Halftone);
+        DisplayNative.StretchBlt(printerDc, (pageWidth - destWidth) / 2, (pageHeight - destHeight) / 2, destWidth, destHeight, memoryDc, 0, 0, currentImage.GetWidth(), currentImage.GetHeight(), DisplayNative.RasterOperation.SrcCopy);
+        DisplayNative.SelectObject(memoryDc, oldBitmap);
+        DisplayNative.DeleteDC(memoryDc);
+        if (converted != IntPtr.Zero) DisplayNative.DeleteObject(converted);
+        DisplayNative.SetICMMode(printerDc, DisplayNative.IcmMode.IcmOff);
         g.ReleaseHdc();
         e.HasMorePages = false;
     }
@@ -3073,7 +3072,7 @@ public class MainForm : ViewerFormBase, IViewerHost
     private void SetTitleText(string text) => Text = text;
     private void LogError(string error) => Log(error, MessageKind.Error);
 
-    private void SaveItems_Setup_CheckedChanged(object sender, EventArgs e)
+    private void ConversionOption_Click(object sender, EventArgs e)
     {
         ToolStripMenuItem item = sender as ToolStripMenuItem;
         int index = (int)item.Tag;

@@ -13,7 +13,7 @@ public interface IViewerHost
     /// <summary>
     /// Whether the window is in its plain layout (normal state, no slider, no info panel).
     /// </summary>
-    bool CanModernize();
+    bool IsPlainLayout();
 }
 
 /// <summary>
@@ -26,24 +26,24 @@ public class ViewerFormBase : Form
     /// <summary>
     /// Moves the window to the bounds Windows suggests when the DPI changes, while the host is in its plain layout.
     /// </summary>
-    protected bool bql;
+    protected bool followDpiBounds;
 
     /// <summary>
-    /// Scales the controls of <see cref="bqn"/>, which are not in <see cref="Control.Controls"/>, when the DPI changes.
+    /// Scales the controls of <see cref="outsideControls"/>, which are not in <see cref="Control.Controls"/>, when the DPI changes.
     /// </summary>
-    protected bool bqm;
+    protected bool scaleOutsideControls;
 
     /// <summary>
     /// Controls outside the form's control tree, such as context menus.
     /// </summary>
-    protected List<Control> bqn = new();
+    protected List<Control> outsideControls = new();
 
     private SizeF dpi;
 
     /// <summary>
     /// The current DPI of the window.
     /// </summary>
-    protected SizeF avv()
+    protected SizeF GetDpi()
     {
         if (dpi.IsEmpty)
             using (Graphics g = CreateGraphics())
@@ -56,12 +56,12 @@ public class ViewerFormBase : Form
         if (m.Msg == WM_DPICHANGED)
         {
             SizeF newDpi = new((int)m.WParam & 0xFFFF, (int)m.WParam >> 16 & 0xFFFF);
-            float factor = newDpi.Width / avv().Width;
+            float factor = newDpi.Width / GetDpi().Width;
             dpi = newDpi;
-            if (bqm)
-                foreach (Control control in bqn)
+            if (scaleOutsideControls)
+                foreach (Control control in outsideControls)
                     control.Font = new Font(control.Font.FontFamily, control.Font.Size * factor, control.Font.Style);
-            if (bql && (this as IViewerHost)?.CanModernize() != false)
+            if (followDpiBounds && (this as IViewerHost)?.IsPlainLayout() != false)
             {
                 int[] rect = new int[4];
                 Marshal.Copy(m.LParam, rect, 0, 4);

@@ -59,7 +59,7 @@ public abstract class BitmapFolder : IDisposable
     protected static void AssertQuadrants(Viewer viewer, int bits)
     {
         ImagePanel panel = viewer.Get<ImagePanel>("imagePanel");
-        int w = panel.afd(), h = panel.afe(), x = (panel.ClientSize.Width - w) / 2, y = (panel.ClientSize.Height - h) / 2;
+        int w = panel.GetShownWidth(), h = panel.GetShownHeight(), x = (panel.ClientSize.Width - w) / 2, y = (panel.ClientSize.Height - h) / 2;
         using Bitmap shot = viewer.Shot();
         Assert.Equal(Enumerable.Range(0, 4).Select(q => Quadrant(bits, q).ToArgb()),
             Enumerable.Range(0, 4).Select(q => shot.GetPixel(x + w * (1 + q % 2 * 2) / 4, y + h * (1 + q / 2 * 2) / 4).ToArgb()));
@@ -133,7 +133,7 @@ public class BitmapTests : BitmapFolder
             Assert.Equal(bits == 8 ? "BI_RLE8" : "BI_RLE4", viewer.Get<TextBox>("compressionTextBox").Text);
             AssertQuadrants(viewer, bits);
             ImagePanel panel = viewer.Get<ImagePanel>("imagePanel");
-            int w = panel.afd(), h = panel.afe();
+            int w = panel.GetShownWidth(), h = panel.GetShownHeight();
             using Bitmap shot = viewer.Shot();
             Assert.Equal(new[] { Color.Black.ToArgb(), Quadrant(bits, 3).ToArgb() }, new[] { 37, 45 }.Select(x =>
                 shot.GetPixel((panel.ClientSize.Width - w) / 2 + w * x / 66, (panel.ClientSize.Height - h) / 2 + h * 39 / 40).ToArgb()));

@@ -16,7 +16,7 @@ public class ViewTests : BitmapFolder
         Viewer.Run(new[] { "-fitonload+", "-fitonzoom+", Write(40, 24, width: 400, height: 240) }, viewer =>
         {
             ImagePanel panel = viewer.Get<ImagePanel>("imagePanel");
-            Size Shown() => new(panel.afd(), panel.afe());
+            Size Shown() => new(panel.GetShownWidth(), panel.GetShownHeight());
             void AssertFitted()
             {
                 Size gap = Shown() - panel.ClientSize;
@@ -28,7 +28,7 @@ public class ViewTests : BitmapFolder
             {
                 viewer.Key(key);
                 Assert.Contains($" [{zoom}%] ", viewer.Form.Text);
-                Assert.Equal(size, panel.afd());
+                Assert.Equal(size, panel.GetShownWidth());
                 AssertFitted();
             }
             viewer.Get<ToolStripMenuItem>("actualSizeMenuItem").PerformClick();
@@ -86,10 +86,10 @@ public class ViewTests : BitmapFolder
                 return shot.GetPixel(panel.ClientSize.Width / 2, panel.ClientSize.Height / 2).G;
             }
             Assert.InRange(Green(), 64, 192);
-            foreach (var (mode, low, high) in new[] { (ImagePanel.di.BlackOnWhite, 0, 0), (ImagePanel.di.WhiteOnBlack, 255, 255), (ImagePanel.di.ColorOnColor, 0, 255), (ImagePanel.di.Halftone, 64, 192), (ImagePanel.di.Auto, 64, 192) })
+            foreach (var (mode, low, high) in new[] { (ImagePanel.DrawingMode.BlackOnWhite, 0, 0), (ImagePanel.DrawingMode.WhiteOnBlack, 255, 255), (ImagePanel.DrawingMode.ColorOnColor, 0, 255), (ImagePanel.DrawingMode.Halftone, 64, 192), (ImagePanel.DrawingMode.Auto, 64, 192) })
             {
                 viewer.Key(Keys.Control | Keys.Alt | Keys.T);
-                Assert.Equal(mode, panel.aey());
+                Assert.Equal(mode, panel.GetDrawingMode());
                 int seen = Green();
                 Assert.InRange(seen, low, high);
                 Assert.True(low > 0 || seen % 255 == 0);
