@@ -105,7 +105,7 @@ namespace App.Widgets {
 		public static string GetSrgbProfileName() {
 			StringBuilder name = new StringBuilder(1024);
 			uint size = 2048u;
-			return GetStandardColorSpaceProfileW(null, 0x73524742u, name, ref size) ? name.ToString() : null;
+			return GetStandardColorSpaceProfileW(null, (uint)ColorSpaceType.LCS_sRGB, name, ref size) ? name.ToString() : null;
 		}
 
 		// An sRGB profile made from a LOGCOLORSPACE.

@@ -165,38 +165,38 @@ namespace App.Widgets {
 						throw new FileLoadException();
 				}
 				gch = GCHandle.Alloc(lpMem, GCHandleType.Pinned);
-				var hg = gch.AddrOfPinnedObject();
+				var data = gch.AddrOfPinnedObject();
 
-				var bh = (BitmapFileHeader)Marshal.PtrToStructure(hg, typeof(BitmapFileHeader));
+				var bh = (BitmapFileHeader)Marshal.PtrToStructure(data, typeof(BitmapFileHeader));
 				if (bh.SignatureB == 0x42 && bh.SignatureM == 0x4D && bh.FileSize <= length) {
 					int bs = Marshal.SizeOf(bh);
 					int ln = (int)(length - bs);
 
-					IntPtr btm;
+					IntPtr dib;
 					GCHandle gch2 = default;
 					try {
 						if (b != null)
-							btm = hg + bs;
+							dib = data + bs;
 						else {
-							var re = new byte[ln];
+							var rest = new byte[ln];
 							int nr = ln, pos = 0;
 
 							stm.Seek(bs, SeekOrigin.Begin);
 							update?.Invoke(0, ln, 0);
 							do {
-								count = stm.Read(re, pos, Math.Min(nr, 10 * 1024 * 1024));
+								count = stm.Read(rest, pos, Math.Min(nr, 10 * 1024 * 1024));
 								pos += count;
 								nr -= count;
 								update?.Invoke(pos, ln, 0);
 							} while (count > 0 && nr > 0);
 
-							gch2 = GCHandle.Alloc(re, GCHandleType.Pinned);
-							btm = gch2.AddrOfPinnedObject();
+							gch2 = GCHandle.Alloc(rest, GCHandleType.Pinned);
+							dib = gch2.AddrOfPinnedObject();
 						}
 
-						var ibm = btm + (int)(bh.OffBits - bs);
+						var bits = dib + (int)(bh.OffBits - bs);
 
-						if (LoadDib(btm, ibm, ln, true)) {
+						if (LoadDib(dib, bits, ln, true)) {
 							SetSourceName(file);
 							SetElapsedMilliseconds(sw.ElapsedMilliseconds);
 							return;
@@ -208,89 +208,89 @@ namespace App.Widgets {
 							gch2.Free();
 					}
 				}
-				foreach (string af in Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly)) {
-					IntPtr hLib = LoadLibrary(af);
+				foreach (string pluginPath in Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly)) {
+					IntPtr hLib = LoadLibrary(pluginPath);
 					if (hLib == IntPtr.Zero)
 						continue;
 
-					PluginInfoFunc bmi;
-					PluginCheckFunc lic;
-					PluginCheckUnicodeFunc licW;
-					DecodeInfoFunc lis = null;
-					DecodeInfoUnicodeFunc lisW = null;
-					DecodeInfoFromBufferFunc liw = null;
-					DecodePixelsFunc bdload = null;
-					DecodePixelsUnicodeFunc bdloadW = null;
-					DecodePixelsFromBufferFunc bdloadM = null;
+					PluginInfoFunc getPluginInfo;
+					PluginCheckFunc isSupported;
+					PluginCheckUnicodeFunc isSupportedW;
+					DecodeInfoFunc getPictureInfo = null;
+					DecodeInfoUnicodeFunc getPictureInfoW = null;
+					DecodeInfoFromBufferFunc getPictureInfoFromMemory = null;
+					DecodePixelsFunc getPicture = null;
+					DecodePixelsUnicodeFunc getPictureW = null;
+					DecodePixelsFromBufferFunc getPictureFromMemory = null;
 					try {
 						var p = GetProcAddress(hLib, a.Literals.bct());
-						bmi = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginInfoFunc));
+						getPluginInfo = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginInfoFunc));
 
 						p = GetProcAddress(hLib, a.Literals.bcu());
-						lic = (PluginCheckFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckFunc));
+						isSupported = (PluginCheckFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckFunc));
 
 						p = GetProcAddress(hLib, a.Literals.bcv());
 						if (p != IntPtr.Zero)
-							licW = (PluginCheckUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckUnicodeFunc));
-						else licW = null;
+							isSupportedW = (PluginCheckUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckUnicodeFunc));
+						else isSupportedW = null;
 
 						if (b == null) {
 							p = GetProcAddress(hLib, a.Literals.bcw());
-							lis = (DecodeInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFunc));
+							getPictureInfo = (DecodeInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFunc));
 
 							p = GetProcAddress(hLib, a.Literals.bcx());
-							bdload = (DecodePixelsFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFunc));
+							getPicture = (DecodePixelsFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFunc));
 
 							p = GetProcAddress(hLib, a.Literals.bcy());
 							if (p != IntPtr.Zero)
-								lisW = (DecodeInfoUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoUnicodeFunc));
-							else lisW = null;
+								getPictureInfoW = (DecodeInfoUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoUnicodeFunc));
+							else getPictureInfoW = null;
 
 							p = GetProcAddress(hLib, a.Literals.bcz());
 							if (p != IntPtr.Zero)
-								bdloadW = (DecodePixelsUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsUnicodeFunc));
-							else bdloadW = null;
+								getPictureW = (DecodePixelsUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsUnicodeFunc));
+							else getPictureW = null;
 						} else {
 							p = GetProcAddress(hLib, a.Literals.bcw());
-							liw = (DecodeInfoFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFromBufferFunc));
+							getPictureInfoFromMemory = (DecodeInfoFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFromBufferFunc));
 
 							p = GetProcAddress(hLib, a.Literals.bcx());
-							bdloadM = (DecodePixelsFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFromBufferFunc));
+							getPictureFromMemory = (DecodePixelsFromBufferFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodePixelsFromBufferFunc));
 						}
 					} catch {
 						FreeLibrary(hLib);
 						continue;
 					}
 
-					SetLibraryPath(af);
-					bmi(0, sb, sb.Capacity);
+					SetLibraryPath(pluginPath);
+					getPluginInfo(0, sb, sb.Capacity);
 					SetLibraryName(sb.ToString());
-					bmi(1, sb, sb.Capacity);
+					getPluginInfo(1, sb, sb.Capacity);
 					SetLibraryVersion(sb.ToString());
 
-					if ((licW == null 
-						? lic(GetSourcePath(), hg) 
-						: licW(file, hg)) != 0) {
-						var rt = new DecodeResult();
+					if ((isSupportedW == null 
+						? isSupported(GetSourcePath(), data) 
+						: isSupportedW(file, data)) != 0) {
+						var info = new DecodeResult();
 						long chunk = 0;
 						if ((b == null
-							? lisW == null 
-								? lis(GetSourcePath(), 0, 0u, rt)
-								: lisW(file, 0, 0u, rt)
-							: liw(hg, count, 1u, rt)
+							? getPictureInfoW == null 
+								? getPictureInfo(GetSourcePath(), 0, 0u, info)
+								: getPictureInfoW(file, 0, 0u, info)
+							: getPictureInfoFromMemory(data, count, 1u, info)
 						) == 0) {
 							/* When the image exceeds 200 MB in raw bitmap data,
 							   increase the GC's awareness */
-							if ((chunk = rt.Width * rt.Height * 4) >= 200_000_000L) {
+							if ((chunk = info.Width * info.Height * 4) >= 200_000_000L) {
 								GC.AddMemoryPressure(chunk);
 								GC.Collect(2, GCCollectionMode.Forced);
 								GC.WaitForFullGCComplete();
 							}
-							if (rt.Info != IntPtr.Zero) {
-								var cs = MemoryNative.LocalLock(rt.Info);
-								SetImageDescription(Marshal.PtrToStringAnsi(cs));
-								MemoryNative.LocalUnlock(rt.Info);
-								MemoryNative.LocalFree(rt.Info);
+							if (info.TextHandle != IntPtr.Zero) {
+								var text = MemoryNative.LocalLock(info.TextHandle);
+								SetImageDescription(Marshal.PtrToStringAnsi(text));
+								MemoryNative.LocalUnlock(info.TextHandle);
+								MemoryNative.LocalFree(info.TextHandle);
 							}
 						}
 
@@ -298,10 +298,10 @@ namespace App.Widgets {
 							hbits = IntPtr.Zero;
 						ProgressCallback invoke = (p0, p1, p2) => update != null ? update(p0, p1, p2) : 0;
 						var result = b == null
-							? bdloadW == null 
-								? bdload(GetSourcePath(), 0, 0u, ref hbi, ref hbits, invoke, 0) 
-								: bdloadW(file, 0, 0u, ref hbi, ref hbits, invoke, 0)
-							: bdloadM(hg, count, 1u, ref hbi, ref hbits, invoke, 0);
+							? getPictureW == null 
+								? getPicture(GetSourcePath(), 0, 0u, ref hbi, ref hbits, invoke, 0) 
+								: getPictureW(file, 0, 0u, ref hbi, ref hbits, invoke, 0)
+							: getPictureFromMemory(data, count, 1u, ref hbi, ref hbits, invoke, 0);
 						rc = result;
 						if (result == LoadStatus.Success) {
 							try {
@@ -344,29 +344,29 @@ namespace App.Widgets {
 		}
 
 		public static string[] GetSupportedFormats(string dir) {
-			var e = Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly);
-			var s = new StringBuilder(2048);
-			var l = new List<string>();
+			var plugins = Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly);
+			var text = new StringBuilder(2048);
+			var formats = new List<string>();
 			var sep = new char[] { ';', ' ' };
-			foreach (string file in e) {
+			foreach (string file in plugins) {
 				IntPtr hLib = LoadLibrary(file);
 				if (hLib == IntPtr.Zero)
 					continue;
-				PluginInfoFunc gft;
+				PluginInfoFunc getPluginInfo;
 				try {
-					gft = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(GetProcAddress(hLib, a.Literals.bct()), typeof(PluginInfoFunc));
+					getPluginInfo = (PluginInfoFunc)Marshal.GetDelegateForFunctionPointer(GetProcAddress(hLib, a.Literals.bct()), typeof(PluginInfoFunc));
 				} catch {
 					FreeLibrary(hLib);
 					continue;
 				}
-				int r = 2;
-				while (gft(r, s, s.Capacity) != 0) {
-					r += 2;
-					l.AddRange(s.ToString().ToLower().Split(sep, StringSplitOptions.RemoveEmptyEntries));
+				int index = 2;
+				while (getPluginInfo(index, text, text.Capacity) != 0) {
+					index += 2;
+					formats.AddRange(text.ToString().ToLower().Split(sep, StringSplitOptions.RemoveEmptyEntries));
 				}
 				FreeLibrary(hLib);
 			}
-			return l.Distinct().ToArray();
+			return formats.Distinct().ToArray();
 		}
 
 		public void Dispose() {
@@ -382,133 +382,131 @@ namespace App.Widgets {
 			}
 		}
 		bool LoadDib(nint lpbi, nint lpBits, int offset = 0, bool bPad = true) {
-			IntPtr lp;
-			int len = 0, i = 0, 
-				cl = 0, mo = 0;
+			int sourceHeaderSize = 0, i = 0, 
+				colorTableSize = 0, profileOffset = 0;
 
-			lp = lpbi;
-			sourceHeader.Size = (uint)Marshal.ReadInt32(lp + (i = 0));
-			sourceHeader.Width = Marshal.ReadInt32(lp + (i += sizeof(int)));
-			sourceHeader.Height = Marshal.ReadInt32(lp + (i += sizeof(int)));
-			sourceHeader.Planes = (ushort)Marshal.ReadInt16(lp + (i += sizeof(int)));
-			sourceHeader.BitCount = ((ushort)Marshal.ReadInt16(lp + (i += sizeof(ushort))));
-			sourceHeader.Compression = (CompressionKind)(uint)Marshal.ReadInt32(lp + (i += sizeof(ushort)));
-			sourceHeader.SizeImage = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.XPelsPerMeter = Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.YPelsPerMeter = Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.ClrUsed = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			sourceHeader.ClrImportant = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-			if (sourceHeader.Size > 40) {
-				sourceHeader.RedMask = (uint)Marshal.ReadInt32(lp + (i = 40));
-				sourceHeader.GreenMask = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.BlueMask = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.AlphaMask = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.CSType = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.Endpoints = (CieXyzTriple)Marshal.PtrToStructure(lp + (i += sizeof(uint)), typeof(CieXyzTriple));
-				sourceHeader.GammaRed = (uint)Marshal.ReadInt32(lp + (i += 36));
-				sourceHeader.GammaGreen = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				sourceHeader.GammaBlue = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-				if (sourceHeader.Size > 108) {
-					sourceHeader.Intent = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-					sourceHeader.ProfileData = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-					sourceHeader.ProfileSize = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
-					sourceHeader.Reserved = (uint)Marshal.ReadInt32(lp + (i += sizeof(uint)));
+			sourceHeader.Size = (uint)Marshal.ReadInt32(lpbi + (i = 0));
+			sourceHeader.Width = Marshal.ReadInt32(lpbi + (i += sizeof(int)));
+			sourceHeader.Height = Marshal.ReadInt32(lpbi + (i += sizeof(int)));
+			sourceHeader.Planes = (ushort)Marshal.ReadInt16(lpbi + (i += sizeof(int)));
+			sourceHeader.BitCount = (ushort)Marshal.ReadInt16(lpbi + (i += sizeof(ushort)));
+			sourceHeader.Compression = (CompressionKind)(uint)Marshal.ReadInt32(lpbi + (i += sizeof(ushort)));
+			sourceHeader.SizeImage = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+			sourceHeader.XPelsPerMeter = Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+			sourceHeader.YPelsPerMeter = Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+			sourceHeader.ClrUsed = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+			sourceHeader.ClrImportant = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+			if (sourceHeader.Size > (uint)HeaderKind.BITMAPINFOHEADER) {
+				sourceHeader.RedMask = (uint)Marshal.ReadInt32(lpbi + (i = 40));
+				sourceHeader.GreenMask = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+				sourceHeader.BlueMask = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+				sourceHeader.AlphaMask = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+				sourceHeader.CSType = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+				sourceHeader.Endpoints = (CieXyzTriple)Marshal.PtrToStructure(lpbi + (i += sizeof(uint)), typeof(CieXyzTriple));
+				sourceHeader.GammaRed = (uint)Marshal.ReadInt32(lpbi + (i += 36));
+				sourceHeader.GammaGreen = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+				sourceHeader.GammaBlue = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+				if (sourceHeader.Size > (uint)HeaderKind.BITMAPV4HEADER) {
+					sourceHeader.Intent = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+					sourceHeader.ProfileData = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+					sourceHeader.ProfileSize = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
+					sourceHeader.Reserved = (uint)Marshal.ReadInt32(lpbi + (i += sizeof(uint)));
 				}
 			} else if (sourceHeader.Compression == CompressionKind.BI_BITFIELDS) {
-				sourceHeader.RedMask = (uint)Marshal.ReadInt32(lp + 40);
-				sourceHeader.GreenMask = (uint)Marshal.ReadInt32(lp + 44);
-				sourceHeader.BlueMask = (uint)Marshal.ReadInt32(lp + 48);
+				sourceHeader.RedMask = (uint)Marshal.ReadInt32(lpbi + 40);
+				sourceHeader.GreenMask = (uint)Marshal.ReadInt32(lpbi + 44);
+				sourceHeader.BlueMask = (uint)Marshal.ReadInt32(lpbi + 48);
 			}
 
 			resolvedHeader = sourceHeader;
 
-			headerSize = 124;
+			headerSize = (int)HeaderKind.BITMAPV5HEADER;
 
-			if (resolvedHeader.Size == 40u) {
+			if (resolvedHeader.Size == (uint)HeaderKind.BITMAPINFOHEADER) {
 				if (resolvedHeader.BitCount == 16 || resolvedHeader.BitCount == 32)
 					headerSize += 16;
 			}
 
 			/* -- Number of colors in the table ... */
-			int ct = (int)(resolvedHeader.ClrUsed == 0u 
+			int colorCount = (int)(resolvedHeader.ClrUsed == 0u 
 				? resolvedHeader.BitCount <= 8 ? Math.Pow(2, resolvedHeader.BitCount) : 0 
 				: resolvedHeader.ClrUsed);
-			cl = ct * (int)sizeof(uint);
-			headerSize += cl;
+			colorTableSize = colorCount * sizeof(uint);
+			headerSize += colorTableSize;
 
-			len += (int)sourceHeader.Size;
-			if (resolvedHeader.Size == 124u && resolvedHeader.CSType == ProfileEmbedded) {
-				mo = (int)resolvedHeader.ProfileData;
+			sourceHeaderSize += (int)sourceHeader.Size;
+			if (resolvedHeader.Size == (uint)HeaderKind.BITMAPV5HEADER && resolvedHeader.CSType == ProfileEmbedded) {
+				profileOffset = (int)resolvedHeader.ProfileData;
 
 				/* Fixup offset */
 				resolvedHeader.ProfileData = (uint)headerSize;
 				headerSize += (int)resolvedHeader.ProfileSize;
 			}
 
-			IntPtr dp;
+			IntPtr target;
 
-			if (resolvedHeader.Compression == 0 || resolvedHeader.Compression == CompressionKind.BI_BITFIELDS) {
-				double _s = resolvedHeader.BitCount / 8.0;
-				resolvedHeader.SizeImage = (uint)Math.Ceiling(_s * resolvedHeader.Width);
+			if (resolvedHeader.Compression == CompressionKind.BI_RGB || resolvedHeader.Compression == CompressionKind.BI_BITFIELDS) {
+				double bytesPerPixel = resolvedHeader.BitCount / 8.0;
+				resolvedHeader.SizeImage = (uint)Math.Ceiling(bytesPerPixel * resolvedHeader.Width);
 				
 				/* Size of each scanline padded to 4-byte padding, multiplied by height */
 				resolvedHeader.SizeImage = (uint) (((((long) resolvedHeader.SizeImage + 3u) & ~3u) * Math.Abs(resolvedHeader.Height)));
 
-				Marshal.WriteInt32(lp + 20, (int)resolvedHeader.SizeImage);
+				Marshal.WriteInt32(lpbi + 20, (int)resolvedHeader.SizeImage);
 			}
 			pixelDataSize = (int)resolvedHeader.SizeImage;
 
 			if (resolvedHeader.XPelsPerMeter == 0) {
 				resolvedHeader.XPelsPerMeter = 2834;
-				Marshal.WriteInt32(lp + 24, 2834);
+				Marshal.WriteInt32(lpbi + 24, 2834);
 			}
 			if (resolvedHeader.YPelsPerMeter == 0) {
 				resolvedHeader.YPelsPerMeter = 2834;
-				Marshal.WriteInt32(lp + 28, 2834);
+				Marshal.WriteInt32(lpbi + 28, 2834);
 			}
-			if (resolvedHeader.Size < 108 || resolvedHeader.CSType == ProfileLinked || (resolvedHeader.CSType == ProfileEmbedded && (resolvedHeader.ProfileData == 0u || resolvedHeader.ProfileSize == 0u)))
+			if (resolvedHeader.Size < (uint)HeaderKind.BITMAPV4HEADER || resolvedHeader.CSType == ProfileLinked || (resolvedHeader.CSType == ProfileEmbedded && (resolvedHeader.ProfileData == 0u || resolvedHeader.ProfileSize == 0u)))
 				resolvedHeader.CSType = ColorSpaceSrgb;
 
 			/* -- The colour table, the profile and the bits lie within the data, when its length is known */
-			long bitsAt = lpBits != IntPtr.Zero ? (long)lpBits - (long)lp : offset - (long)resolvedHeader.SizeImage;
-			if (offset > 0 && (ct < 0 || len + (long)ct * sizeof(uint) > offset || bitsAt < 0 || bitsAt + resolvedHeader.SizeImage > offset
-				|| resolvedHeader.CSType == ProfileEmbedded && (uint)mo + (long)resolvedHeader.ProfileSize > offset))
+			long bitsAt = lpBits != IntPtr.Zero ? (long)lpBits - (long)lpbi : offset - (long)resolvedHeader.SizeImage;
+			if (offset > 0 && (colorCount < 0 || sourceHeaderSize + (long)colorCount * sizeof(uint) > offset || bitsAt < 0 || bitsAt + resolvedHeader.SizeImage > offset
+				|| resolvedHeader.CSType == ProfileEmbedded && (uint)profileOffset + (long)resolvedHeader.ProfileSize > offset))
 				return false;
 
-			resolvedHeader.Size = 124u;
-			headerSize = 124 + cl + (resolvedHeader.CSType == ProfileEmbedded ? (int)resolvedHeader.ProfileSize : 0);
+			resolvedHeader.Size = (uint)HeaderKind.BITMAPV5HEADER;
+			headerSize = (int)HeaderKind.BITMAPV5HEADER + colorTableSize + (resolvedHeader.CSType == ProfileEmbedded ? (int)resolvedHeader.ProfileSize : 0);
 
-			SetHasAlphaChannel((bPad && resolvedHeader.Compression == 0 && resolvedHeader.BitCount == 32) || (resolvedHeader.Compression == CompressionKind.BI_BITFIELDS && resolvedHeader.RedMask == 0xFF0000 && resolvedHeader.GreenMask == 0xFF00 && resolvedHeader.BlueMask == 0xFF && resolvedHeader.AlphaMask == 0xFF000000));
+			SetHasAlphaChannel((bPad && resolvedHeader.Compression == CompressionKind.BI_RGB && resolvedHeader.BitCount == 32) || (resolvedHeader.Compression == CompressionKind.BI_BITFIELDS && resolvedHeader.RedMask == 0xFF0000 && resolvedHeader.GreenMask == 0xFF00 && resolvedHeader.BlueMask == 0xFF && resolvedHeader.AlphaMask == 0xFF000000));
 			buffer = Marshal.AllocCoTaskMem(headerSize + pixelDataSize);
 			pixelData = buffer + headerSize;
 
-			dp = buffer;
+			target = buffer;
 
 			/* +124 for BITMAPV5HEADER */
-			Marshal.StructureToPtr(resolvedHeader, dp, true);
+			Marshal.StructureToPtr(resolvedHeader, target, true);
 
-			dp += (int)Marshal.SizeOf(resolvedHeader);
+			target += Marshal.SizeOf(resolvedHeader);
 
-			if (cl > 0) {
-				MemoryNative.CopyMemory(dp, lp + len, cl);
-				dp += cl; /* Advance */
+			if (colorTableSize > 0) {
+				MemoryNative.CopyMemory(target, lpbi + sourceHeaderSize, colorTableSize);
+				target += colorTableSize; /* Advance */
 			}
 
 			/* -- Profile data, if any */
 			if (resolvedHeader.CSType == ProfileEmbedded && resolvedHeader.ProfileSize > 0) {
-				MemoryNative.CopyMemory(dp, lp + mo, (int)resolvedHeader.ProfileSize);
+				MemoryNative.CopyMemory(target, lpbi + profileOffset, (int)resolvedHeader.ProfileSize);
 			}
 
 			if (offset > 0) {
 				offset -= pixelDataSize;
 				var src = lpBits != IntPtr.Zero
-					? (IntPtr)lpBits
-					: lp + offset;
+					? lpBits
+					: lpbi + offset;
 				MemoryNative.CopyMemory(pixelData, src, pixelDataSize);
 			}
 			else MemoryNative.CopyMemory(pixelData, lpBits, pixelDataSize);
 
-			if (sourceHeader.Size != 124u) SetErrorMessage(a.Literals.bda());
+			if (sourceHeader.Size != (uint)HeaderKind.BITMAPV5HEADER) SetErrorMessage(a.Literals.bda());
 			else if (resolvedHeader.CSType == ProfileEmbedded && resolvedHeader.ProfileSize >= 152u) {
 				try {
 					using (var profile = new ColorProfile(buffer + (int)resolvedHeader.ProfileData, resolvedHeader.ProfileSize))
@@ -541,25 +539,25 @@ namespace App.Widgets {
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
 		public string FileName;
 
-		public LogColorSpace(bool ms) {
+		public LogColorSpace(bool srgb) {
 			signature = 0x50534F43;
 			version = 1024;
-			Size = (uint) Marshal.SizeOf(typeof(LogColorSpace));
-			ColorSpace = (ColorSpaceType) (uint) (ms ? 0x73524742 : 0x57696E20);
+			Size = (uint)Marshal.SizeOf(typeof(LogColorSpace));
+			ColorSpace = srgb ? ColorSpaceType.LCS_sRGB : ColorSpaceType.LCS_WINDOWS_COLOR_SPACE;
 			Intent = DisplayNative.RenderingIntentFlags.RelativeColorimetric;
 			Endpoints = default;
 			GammaRed = GammaGreen = GammaBlue = 0;
 			FileName = new string('\0', 260);
 		}
-		public LogColorSpace(string str) {
+		public LogColorSpace(string fileName) {
 			signature = 0x50534F43;
 			version = 1024;
 			Size = (uint)Marshal.SizeOf(typeof(LogColorSpace));
-			ColorSpace = 0x0;
+			ColorSpace = ColorSpaceType.LCS_CALIBRATED_RGB;
 			Intent = DisplayNative.RenderingIntentFlags.RelativeColorimetric;
 			Endpoints = default;
 			GammaRed = GammaGreen = GammaBlue = 0;
-			FileName = str;
+			FileName = fileName;
 		}
 	}
 }

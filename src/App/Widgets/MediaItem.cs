@@ -21,15 +21,15 @@ namespace App.Widgets {
     /// <summary>
     /// Event used to signal progress on url download/etc. 
     /// </summary>
-    public event EventHandler<DownloadProgressEventArgs> NewPercent;
+    public event EventHandler<DownloadProgressEventArgs> DownloadProgress;
     /// <summary>
     /// Occurs when the current position or the list of items changes.
     /// </summary>
-    public event EventHandler<PositionChangedEventArgs> OnDiscoverData;
+    public event EventHandler<PositionChangedEventArgs> PositionChanged;
     /// <summary>
     /// Occurs when the enumeration of the folder has finished.
     /// </summary>
-    public event EventHandler<LoadCompletedEventArgs> OnDiscoverDataDone;
+    public event EventHandler<LoadCompletedEventArgs> LoadCompleted;
 
     /// <summary>
     /// Retrieves the desktop folder of the shell namespace.
@@ -68,12 +68,12 @@ namespace App.Widgets {
       ClipboardDib = ValidArchiveFolder,
     }
 
-    public void AddChangedHandler(EventHandler<DownloadProgressEventArgs> handler) => NewPercent += handler;
-    public void AddChangedHandler(EventHandler<PositionChangedEventArgs> handler) => OnDiscoverData += handler;
-    public void AddChangedHandler(EventHandler<LoadCompletedEventArgs> handler) => OnDiscoverDataDone += handler;
-    public void RemoveChangedHandler(EventHandler<DownloadProgressEventArgs> handler) => NewPercent -= handler;
-    public void RemoveChangedHandler(EventHandler<PositionChangedEventArgs> handler) => OnDiscoverData -= handler;
-    public void RemoveChangedHandler(EventHandler<LoadCompletedEventArgs> handler) => OnDiscoverDataDone -= handler;
+    public void AddChangedHandler(EventHandler<DownloadProgressEventArgs> handler) => DownloadProgress += handler;
+    public void AddChangedHandler(EventHandler<PositionChangedEventArgs> handler) => PositionChanged += handler;
+    public void AddChangedHandler(EventHandler<LoadCompletedEventArgs> handler) => LoadCompleted += handler;
+    public void RemoveChangedHandler(EventHandler<DownloadProgressEventArgs> handler) => DownloadProgress -= handler;
+    public void RemoveChangedHandler(EventHandler<PositionChangedEventArgs> handler) => PositionChanged -= handler;
+    public void RemoveChangedHandler(EventHandler<LoadCompletedEventArgs> handler) => LoadCompleted -= handler;
 
     protected void SetKind(SourceState state) {
       kind = state;
@@ -270,7 +270,7 @@ namespace App.Widgets {
         return;
       }
       displayName = null;
-      OnDiscoverData?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
+      PositionChanged?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
     }
 
     /// <summary>
@@ -364,14 +364,14 @@ namespace App.Widgets {
             Interlocked.CompareExchange(ref loadCancellation, null, cancellation); cancellation.Dispose();
             var completed = task.Status == TaskStatus.RanToCompletion;
             if (completed) {
-              OnDiscoverData?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
+              PositionChanged?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
             }
-            OnDiscoverDataDone?.Invoke(this, new LoadCompletedEventArgs(completed));
+            LoadCompleted?.Invoke(this, new LoadCompletedEventArgs(completed));
           });
         return;
       }
       work();
-      OnDiscoverData?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
+      PositionChanged?.Invoke(this, new PositionChangedEventArgs(GetIndex(), GetCount(), GetDisplayName()));
     }
 
     /// <summary>
@@ -484,7 +484,7 @@ namespace App.Widgets {
           while ((read = stream.Read(buffer, 0, 262144)) > 0) {
             total += read;
             memory.Write(buffer, 0, read);
-            NewPercent?.Invoke(this, new DownloadProgressEventArgs(total, (int)response.ContentLength));
+            DownloadProgress?.Invoke(this, new DownloadProgressEventArgs(total, (int)response.ContentLength));
           }
           if (memory.Length > 0) {
             Extension = ResolveFormat(response.ContentType.Split('/')[1]);
@@ -521,7 +521,7 @@ namespace App.Widgets {
               read = Marshal.ReadInt32(readCount); // read a 32 bit integer from the unmanaged pointer
               target.Write(buffer, 0, read);// writes the block to the target array
               total += read; // keep track of the bytes transferred
-              NewPercent?.Invoke(this, new DownloadProgressEventArgs(total, (int)statistics.cbSize));
+              DownloadProgress?.Invoke(this, new DownloadProgressEventArgs(total, (int)statistics.cbSize));
             } while (read > 0 && total < statistics.cbSize);
             Marshal.FreeCoTaskMem(readCount);
             Marshal.FinalReleaseComObject(stream);

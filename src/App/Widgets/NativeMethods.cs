@@ -492,44 +492,44 @@ namespace App.Widgets {
                 }
             }
             HasRegistryOverride = false;
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(a.Literals.bbf());
-            if (rk != null) {
-                string[] asValueNames = rk.GetValueNames();
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(a.Literals.bbf());
+            if (key != null) {
+                string[] asValueNames = key.GetValueNames();
                 foreach (string value in asValueNames) {
                     if (value.Equals(a.Literals.bbg())) {
                         HasRegistryOverride = true;
                         break;
                     }
                 }
-                rk.Close();
+                key.Close();
             }
         }
         public static string GetDisplayProfileName(nint monitor) {
             string name = null;
             // Get monitor
-            DisplayNative.MonitorInfoEx lpmi = new DisplayNative.MonitorInfoEx();
-            lpmi.Size = (uint)Marshal.SizeOf(lpmi);
-            DisplayNative.DisplayConfigNative.GetMonitorInfo(monitor, ref lpmi);
+            DisplayNative.MonitorInfoEx monitorInfo = new DisplayNative.MonitorInfoEx();
+            monitorInfo.Size = (uint)Marshal.SizeOf(monitorInfo);
+            DisplayNative.DisplayConfigNative.GetMonitorInfo(monitor, ref monitorInfo);
             // If we're running Windows Vista, we should go with the instructions
             // in http://msdn.microsoft.com/en-us/library/windows/desktop/dd372474%28v=vs.85%29.aspx
             if (ColorProfileHelper.IsWcsEnabled) {
                 try {
                     // Look up the display path for the monitor
-                    ProfileCacheEntry dd;
-                    IntPtr dc = IntPtr.Zero;
-                    if (!profileCache.TryGetValue(lpmi.DeviceName, out dd)) {
-                        DisplayNative.DisplayPathInfo pathInfo = new DisplayNative.DisplayPathInfo(lpmi.DeviceName);
-                        dd = new ProfileCacheEntry();
-                        dd.AdapterLuid = pathInfo.Source.AdapterId;
-                        dd.TargetId = pathInfo.Source.SourceId;
-                        profileCache.Add(lpmi.DeviceName, dd);
+                    ProfileCacheEntry entry;
+                    IntPtr profileName = IntPtr.Zero;
+                    if (!profileCache.TryGetValue(monitorInfo.DeviceName, out entry)) {
+                        DisplayNative.DisplayPathInfo pathInfo = new DisplayNative.DisplayPathInfo(monitorInfo.DeviceName);
+                        entry = new ProfileCacheEntry();
+                        entry.AdapterLuid = pathInfo.Source.AdapterId;
+                        entry.TargetId = pathInfo.Source.SourceId;
+                        profileCache.Add(monitorInfo.DeviceName, entry);
                     }
                     // Get user profile via API
-                    if (ColorProfileNative.ColorProfileGetDisplayUserScope(dd.AdapterLuid, dd.TargetId, out userScope) == 0) {
-                        int hr = ColorProfileNative.ColorProfileGetDisplayDefault(userScope, dd.AdapterLuid, dd.TargetId, ProfileType.Icc, ProfileSubtype.Saturation, out dc);
+                    if (ColorProfileNative.ColorProfileGetDisplayUserScope(entry.AdapterLuid, entry.TargetId, out userScope) == 0) {
+                        int hr = ColorProfileNative.ColorProfileGetDisplayDefault(userScope, entry.AdapterLuid, entry.TargetId, ProfileType.Icc, ProfileSubtype.Saturation, out profileName);
                         if (hr == 0) {
-                            name = Marshal.PtrToStringUni(dc);
-                            Marshal.FreeHGlobal(dc);
+                            name = Marshal.PtrToStringUni(profileName);
+                            Marshal.FreeHGlobal(profileName);
                         } else if (hr == unchecked((int)0x80070002)) {
                             name = ColorProfile.GetSrgbProfileName();
                         }
@@ -541,7 +541,7 @@ namespace App.Widgets {
                 // Fall back to the CreateIC/GetICMProfile method
                 StringBuilder sb = new StringBuilder(2048);
                 int nSize = sb.Capacity;
-                IntPtr hdc = DisplayNative.CreateIC(a.Literals.bbh(), lpmi.DeviceName, IntPtr.Zero, IntPtr.Zero);
+                IntPtr hdc = DisplayNative.CreateIC(a.Literals.bbh(), monitorInfo.DeviceName, IntPtr.Zero, IntPtr.Zero);
                 DisplayNative.GetICMProfile(hdc, out nSize, sb);
                 DisplayNative.DeleteDC(hdc);
                 name = sb.ToString();

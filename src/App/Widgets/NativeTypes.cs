@@ -102,7 +102,7 @@ namespace App.Widgets {
 		public int Left, Top, Width, Height;
 		public ushort XDensity, YDensity;
 		public short ColorDepth;
-		public IntPtr Info;
+		public IntPtr TextHandle;
 	}
 
 	/// <summary>
