@@ -124,19 +124,19 @@ namespace App.Widgets {
 			elapsedMilliseconds = value;
 		}
 
-		public DibImage(byte[] b) {
+		public DibImage(byte[] bytes) {
 			var sw = Stopwatch.StartNew();
-			var h = GCHandle.Alloc(b, GCHandleType.Pinned);
+			var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
 			try {
-				if (!LoadDib(h.AddrOfPinnedObject(), IntPtr.Zero, b.Length, true))
+				if (!LoadDib(handle.AddrOfPinnedObject(), IntPtr.Zero, bytes.Length, true))
 					throw new ArgumentException();
 			} finally {
-				h.Free();
+				handle.Free();
 			}
 			SetElapsedMilliseconds(sw.ElapsedMilliseconds);
 			sw.Reset();
 		}
-		public DibImage(string file, byte[] b, string dir, Func<int, int, int, int> update = null) {
+		public DibImage(string file, byte[] bytes, string dir, Func<int, int, int, int> update = null) {
 			var sw = Stopwatch.StartNew();
 			byte[] lpMem;
 			Stream stm = null;
@@ -147,15 +147,15 @@ namespace App.Widgets {
 			var sb = new StringBuilder(2048);
 			LoadStatus rc = LoadStatus.Success;
 			try {
-				if (b == null && String.IsNullOrEmpty(file) || String.IsNullOrEmpty(dir))
+				if (bytes == null && String.IsNullOrEmpty(file) || String.IsNullOrEmpty(dir))
 					throw new ArgumentException();
-				if (b != null) {
-					lpMem = b;
+				if (bytes != null) {
+					lpMem = bytes;
 					length = count = lpMem.Length;
 				} else {
-					int n2 = sb.Capacity;
-					n2 = GetShortPathName(file, sb, n2);
-					SetSourcePath(n2 > 0 ? sb.ToString() : file);
+					int shortLength = sb.Capacity;
+					shortLength = GetShortPathName(file, sb, shortLength);
+					SetSourcePath(shortLength > 0 ? sb.ToString() : file);
 
 					stm = File.OpenRead(GetSourcePath()) ?? throw new FileLoadException();
 					length = stm.Length;
@@ -167,36 +167,36 @@ namespace App.Widgets {
 				gch = GCHandle.Alloc(lpMem, GCHandleType.Pinned);
 				var data = gch.AddrOfPinnedObject();
 
-				var bh = (BitmapFileHeader)Marshal.PtrToStructure(data, typeof(BitmapFileHeader));
-				if (bh.SignatureB == 0x42 && bh.SignatureM == 0x4D && bh.FileSize <= length) {
-					int bs = Marshal.SizeOf(bh);
-					int ln = (int)(length - bs);
+				var fileHeader = (BitmapFileHeader)Marshal.PtrToStructure(data, typeof(BitmapFileHeader));
+				if (fileHeader.SignatureB == 0x42 && fileHeader.SignatureM == 0x4D && fileHeader.FileSize <= length) {
+					int fileHeaderSize = Marshal.SizeOf(fileHeader);
+					int dibSize = (int)(length - fileHeaderSize);
 
 					IntPtr dib;
-					GCHandle gch2 = default;
+					GCHandle dibHandle = default;
 					try {
-						if (b != null)
-							dib = data + bs;
+						if (bytes != null)
+							dib = data + fileHeaderSize;
 						else {
-							var rest = new byte[ln];
-							int nr = ln, pos = 0;
+							var dibBytes = new byte[dibSize];
+							int remaining = dibSize, pos = 0;
 
-							stm.Seek(bs, SeekOrigin.Begin);
-							update?.Invoke(0, ln, 0);
+							stm.Seek(fileHeaderSize, SeekOrigin.Begin);
+							update?.Invoke(0, dibSize, 0);
 							do {
-								count = stm.Read(rest, pos, Math.Min(nr, 10 * 1024 * 1024));
+								count = stm.Read(dibBytes, pos, Math.Min(remaining, 10 * 1024 * 1024));
 								pos += count;
-								nr -= count;
-								update?.Invoke(pos, ln, 0);
-							} while (count > 0 && nr > 0);
+								remaining -= count;
+								update?.Invoke(pos, dibSize, 0);
+							} while (count > 0 && remaining > 0);
 
-							gch2 = GCHandle.Alloc(rest, GCHandleType.Pinned);
-							dib = gch2.AddrOfPinnedObject();
+							dibHandle = GCHandle.Alloc(dibBytes, GCHandleType.Pinned);
+							dib = dibHandle.AddrOfPinnedObject();
 						}
 
-						var bits = dib + (int)(bh.OffBits - bs);
+						var bits = dib + (int)(fileHeader.OffBits - fileHeaderSize);
 
-						if (LoadDib(dib, bits, ln, true)) {
+						if (LoadDib(dib, bits, dibSize, true)) {
 							SetSourceName(file);
 							SetElapsedMilliseconds(sw.ElapsedMilliseconds);
 							return;
@@ -204,8 +204,8 @@ namespace App.Widgets {
 						throw new ArgumentException();
 					} finally {
 						gch.Free();
-						if (gch2.IsAllocated)
-							gch2.Free();
+						if (dibHandle.IsAllocated)
+							dibHandle.Free();
 					}
 				}
 				foreach (string pluginPath in Directory.EnumerateFiles(dir, a.Literals.bcs(), SearchOption.TopDirectoryOnly)) {
@@ -234,7 +234,7 @@ namespace App.Widgets {
 							isSupportedW = (PluginCheckUnicodeFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(PluginCheckUnicodeFunc));
 						else isSupportedW = null;
 
-						if (b == null) {
+						if (bytes == null) {
 							p = GetProcAddress(hLib, a.Literals.bcw());
 							getPictureInfo = (DecodeInfoFunc)Marshal.GetDelegateForFunctionPointer(p, typeof(DecodeInfoFunc));
 
@@ -273,7 +273,7 @@ namespace App.Widgets {
 						: isSupportedW(file, data)) != 0) {
 						var info = new DecodeResult();
 						long chunk = 0;
-						if ((b == null
+						if ((bytes == null
 							? getPictureInfoW == null 
 								? getPictureInfo(GetSourcePath(), 0, 0u, info)
 								: getPictureInfoW(file, 0, 0u, info)
@@ -297,7 +297,7 @@ namespace App.Widgets {
 						IntPtr hbi = IntPtr.Zero,
 							hbits = IntPtr.Zero;
 						ProgressCallback invoke = (p0, p1, p2) => update != null ? update(p0, p1, p2) : 0;
-						var result = b == null
+						var result = bytes == null
 							? getPictureW == null 
 								? getPicture(GetSourcePath(), 0, 0u, ref hbi, ref hbits, invoke, 0) 
 								: getPictureW(file, 0, 0u, ref hbi, ref hbits, invoke, 0)
