@@ -12,7 +12,7 @@ using Xunit;
 namespace Hashing.Tests;
 
 /// <summary>
-/// Job 4: lists and folders, walked forwards and backwards.
+/// Lists and folders, walked forwards and backwards.
 /// </summary>
 public class ListTests : IDisposable
 {

@@ -10,7 +10,7 @@ using Xunit;
 namespace Hashing.Tests;
 
 /// <summary>
-/// Job 3: other formats through the Susie plug-in (the PNG stand-in).
+/// Other formats through the Susie plug-in (the PNG stand-in).
 /// </summary>
 public class PluginTests : IDisposable
 {

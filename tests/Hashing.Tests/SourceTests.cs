@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Hashing.Tests;
 
-// Jobs 5, 8 and 9: remote and inline sources, the clipboard and drag and drop, saving.
+// Remote and inline sources, the clipboard and drag and drop, saving.
 public class SourceTests
 {
     private const int Width = 40, Height = 30;

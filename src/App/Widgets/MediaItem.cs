@@ -488,8 +488,7 @@ namespace App.Widgets {
           }
           if (memory.Length > 0) {
             Extension = ResolveFormat(response.ContentType.Split('/')[1]);
-            var bytes = memory.ToArray();
-            return bytes;
+            return memory.ToArray();
           }
         } finally {
           response.Close();

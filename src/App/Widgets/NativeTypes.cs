@@ -4,8 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace App.Widgets {
 	/// <summary>
-	/// BITMAPV5HEADER: bV5Size, Width, Height, Planes, BitCount, Compression, SizeImage, X/YPelsPerMeter, ClrUsed,
-	/// ClrImportant, Red/Green/Blue/AlphaMask, CSType, Endpoints, GammaRed/Green/Blue, Intent, ProfileData, ProfileSize, Reserved.
+	/// BITMAPV5HEADER.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
 	public struct BitmapV5Header {
