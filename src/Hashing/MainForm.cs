@@ -1704,7 +1704,7 @@ public class MainForm : ViewerFormBase, IViewerHost
     private void UpdateCheckBoxStates()
     {
         bool enabled = colorManagementCheckBox.Checked;
-        alternateCmmCheckBox.Enabled = enabled && ColorProfileHelper.HasRegistryOverride;
+        alternateCmmCheckBox.Enabled = enabled && ColorProfileHelper.HasAlternateCmm;
         softProofCheckBox.Enabled = enabled && (proofingEnabled || printerIcmEnabled);
     }
 

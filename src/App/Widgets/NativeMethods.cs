@@ -450,13 +450,13 @@ namespace App.Widgets {
             Adobe = 1094992453,
             CmmVariantC = 1433897113
         }
-        static bool registryOverride;
-        public static bool HasRegistryOverride {
+        static bool alternateCmm;
+        public static bool HasAlternateCmm {
             get {
-                return registryOverride;
+                return alternateCmm;
             }
             private set {
-                registryOverride = value;
+                alternateCmm = value;
             }
         }
         public enum ProfileType {
@@ -491,13 +491,13 @@ namespace App.Widgets {
                     IsWcsEnabled = false;
                 }
             }
-            HasRegistryOverride = false;
+            HasAlternateCmm = false;
             RegistryKey key = Registry.LocalMachine.OpenSubKey(a.Literals.bbf());
             if (key != null) {
                 string[] asValueNames = key.GetValueNames();
                 foreach (string value in asValueNames) {
                     if (value.Equals(a.Literals.bbg())) {
-                        HasRegistryOverride = true;
+                        HasAlternateCmm = true;
                         break;
                     }
                 }
