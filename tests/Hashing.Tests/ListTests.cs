@@ -123,6 +123,9 @@ public class ListTests : IDisposable
     [Fact]
     public void SecondListingOfAFolderCancelsTheFirstAndCompletes()
     {
+        // Enough items that the first listing is still running when the second one starts.
+        for (int i = 0; i < 2000; i++)
+            File.WriteAllText(In($"n{i}.png"), "");
         using MediaItem media = new(In("b.png"));
         System.Collections.Concurrent.ConcurrentQueue<bool> ends = new();
         media.AddChangedHandler(new EventHandler<MediaItem.LoadCompletedEventArgs>((_, e) => ends.Enqueue(e.GetSucceeded())));
@@ -130,7 +133,7 @@ public class ListTests : IDisposable
         media.LoadAsync();
         Assert.True(SpinWait.SpinUntil(() => ends.Count == 2 && !media.IsLoading(), 10000));
         Assert.Equal(new[] { false, true }, ends.OrderBy(end => end));
-        Assert.Equal(4, media.GetCount());
+        Assert.Equal(2004, media.GetCount());
     }
 
     [Theory]
