@@ -25,9 +25,9 @@ namespace App.Widgets {
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		delegate int PluginInfoFunc(int index, StringBuilder text, int size);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-		delegate int PluginCheckFunc([MarshalAs(UnmanagedType.LPStr)] string fn, [In, Out] IntPtr bih);
+		delegate int PluginCheckFunc([MarshalAs(UnmanagedType.LPStr)] string fn, [In, Out] IntPtr header);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-		delegate int PluginCheckUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, [In, Out] IntPtr bih);
+		delegate int PluginCheckUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, [In, Out] IntPtr header);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
 		delegate int DecodeInfoFunc([MarshalAs(UnmanagedType.LPStr)] string fn, int length, uint flags, DecodeResult info);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
@@ -35,13 +35,13 @@ namespace App.Widgets {
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		delegate int DecodeInfoFromBufferFunc([In, Out] IntPtr lpMem, int length, uint flags, DecodeResult info);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-		delegate int ProgressCallback(int done, int total, int p2);
+		delegate int ProgressCallback(int done, int total, int userData);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-		delegate LoadStatus DecodePixelsFunc([MarshalAs(UnmanagedType.LPStr)] string fn, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int p6);
+		delegate LoadStatus DecodePixelsFunc([MarshalAs(UnmanagedType.LPStr)] string fn, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int userData);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-		delegate LoadStatus DecodePixelsUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int p6);
+		delegate LoadStatus DecodePixelsUnicodeFunc([MarshalAs(UnmanagedType.LPWStr)] string fn, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int userData);
 		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-		delegate LoadStatus DecodePixelsFromBufferFunc([In, Out] nint lpMem, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int p6);
+		delegate LoadStatus DecodePixelsFromBufferFunc([In, Out] nint lpMem, int length, uint flags, ref nint bi, ref nint bits, ProgressCallback update, [MarshalAs(UnmanagedType.I4)] int userData);
 
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = true)]
 		static extern nint LoadLibrary(string lpFileName);
@@ -296,7 +296,7 @@ namespace App.Widgets {
 
 						IntPtr hbi = IntPtr.Zero,
 							hbits = IntPtr.Zero;
-						ProgressCallback invoke = (p0, p1, p2) => update != null ? update(p0, p1, p2) : 0;
+						ProgressCallback invoke = (done, total, userData) => update != null ? update(done, total, userData) : 0;
 						var result = bytes == null
 							? getPictureW == null 
 								? getPicture(GetSourcePath(), 0, 0u, ref hbi, ref hbits, invoke, 0) 
